@@ -134,6 +134,8 @@ public sealed class CyriDexClientSystem
         // The tick interval is fixed here. ApplyConfig re-registers the listener when
         // TickIntervalMs changes.
         _tickId = api.Event.RegisterGameTickListener(Tick, c.TickIntervalMs);
+        // AutoDeepSec > 0: entering the world starts a deep probe for that many seconds.
+        api.Event.LevelFinalize += () => { int sec = Config.AutoDeepSec; if (sec > 0 && !DeepProbe.Running) DeepProbe.Begin(api, sec, null); };
         if (c.Enabled && c.UseDedicatedRenderer) EnsureAttached();
     }
 

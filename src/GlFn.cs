@@ -11,7 +11,7 @@ using Vintagestory.API.Client;
 namespace CyriDex
 {
     /// <summary>Константы и загрузчик функций через уже проинициализированный GLFW.</summary>
-    public static class GlFn
+    public static unsafe class GlFn
     {
         public const uint ANY_SAMPLES_PASSED = 0x8C2F;
         public const uint QUERY_WAIT = 0x8E13;
@@ -34,5 +34,62 @@ namespace CyriDex
             if (p == IntPtr.Zero) throw new Exception(n);
             return p;
         }
+        static delegate* unmanaged<int, uint*, void> genQueries, deleteQueries;
+        static delegate* unmanaged<uint, uint, void> beginQuery, beginConditional;
+        static delegate* unmanaged<uint, void> endQuery;
+        static delegate* unmanaged<void> endConditional;
+        static delegate* unmanaged<uint, uint, uint*, void> getQueryObjectuiv;
+        static delegate* unmanaged<uint, byte*, void> getBooleanv;
+        static delegate* unmanaged<byte, byte, byte, byte, void> colorMask;
+        static delegate* unmanaged<byte, void> depthMask;
+
+        /// <summary>
+        /// Resolves every entry point once; later calls hand back the cached outcome, and Error
+        /// names the first function GLFW could not give.
+        /// </summary>
+        public static bool Init()
+        {
+            if (tried) return Ok;
+            tried = true;
+            try
+            {
+                genQueries = (delegate* unmanaged<int, uint*, void>)fv("glGenQueries");
+                deleteQueries = (delegate* unmanaged<int, uint*, void>)fv("glDeleteQueries");
+                beginQuery = (delegate* unmanaged<uint, uint, void>)fv("glBeginQuery");
+                endQuery = (delegate* unmanaged<uint, void>)fv("glEndQuery");
+                getQueryObjectuiv = (delegate* unmanaged<uint, uint, uint*, void>)fv("glGetQueryObjectuiv");
+                beginConditional = (delegate* unmanaged<uint, uint, void>)fv("glBeginConditionalRender");
+                endConditional = (delegate* unmanaged<void>)fv("glEndConditionalRender");
+                getBooleanv = (delegate* unmanaged<uint, byte*, void>)fv("glGetBooleanv");
+                colorMask = (delegate* unmanaged<byte, byte, byte, byte, void>)fv("glColorMask");
+                depthMask = (delegate* unmanaged<byte, void>)fv("glDepthMask");
+                Ok = true;
+            }
+            catch (Exception e) { Error = e.Message; }
+            return Ok;
+        }
+
+        public static uint GenQuery() { uint id = 0; genQueries(1, &id); return id; }
+        public static void DeleteQuery(uint id) => deleteQueries(1, &id);
+        public static void BeginQuery(uint target, uint id) => beginQuery(target, id);
+        public static void EndQuery(uint target) => endQuery(target);
+        public static uint QueryUint(uint id, uint pname) { uint v = 0; getQueryObjectuiv(id, pname, &v); return v; }
+        public static void BeginConditionalRender(uint id, uint mode) => beginConditional(id, mode);
+        public static void EndConditionalRender() => endConditional();
+
+        // The four colour masks and the depth mask, as GL reports them now.
+        public static void GetMasks(bool[] color, out bool depth)
+        {
+            byte* c = stackalloc byte[4];
+            byte d = 0;
+            getBooleanv(COLOR_WRITEMASK, c);
+            getBooleanv(DEPTH_WRITEMASK, &d);
+            for (int i = 0; i < 4; i++) color[i] = c[i] != 0;
+            depth = d != 0;
+        }
+
+        public static void ColorMask(bool r, bool g, bool b, bool a) => colorMask(B(r), B(g), B(b), B(a));
+        public static void DepthMask(bool on) => depthMask(B(on));
+        static byte B(bool v) => v ? (byte)1 : (byte)0;
     }
 }

@@ -60,9 +60,12 @@ namespace CyriDex
         private int chiselId = -1;
         private long reported;
 
-        private static readonly string[] SafeBehaviors;
-        private static readonly EnumBlockMaterial[] BadMaterials;
-        private static readonly string[] TickMethods;
+        // Block behaviours that neither fall nor tick nor change the block's shape.
+        private static readonly string[] SafeBehaviors = { "Lockable", "Reinforcable", "Decor", "Sound" };
+        // Materials that fall, flow, melt, decay or grow, so a plain cube of them would not stay put.
+        private static readonly EnumBlockMaterial[] BadMaterials = { EnumBlockMaterial.Sand, EnumBlockMaterial.Gravel, EnumBlockMaterial.Snow, EnumBlockMaterial.Ice, EnumBlockMaterial.Leaves, EnumBlockMaterial.Liquid, EnumBlockMaterial.Lava, EnumBlockMaterial.Plant, EnumBlockMaterial.Soil };
+        // Tick and neighbour-reaction hooks: a block type that overrides one of them acts on its own.
+        private static readonly string[] TickMethods = { "ShouldReceiveServerGameTicks", "OnServerGameTick", "OnNeighbourBlockChange" };
 
         /// <summary>
         /// Loads only when PerfGate.Load allows it and only on the server side.

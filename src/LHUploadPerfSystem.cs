@@ -18,6 +18,7 @@ using HarmonyLib;
 using LHCore;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 
 namespace CyriDex;

@@ -152,7 +152,7 @@ namespace CyriDex
             // match what is live. If a typed value comes back changed, SameUiValues fails,
             // _version bumps and the fields rebuild with the real value. When nothing changed the
             // fields and caret stay put.
-            _system.ApplyConfig(_draft, saveToDisk: true);
+            _system.ApplyConfig(_draft, persist: true);
             _draft = _system.Config.Clone();
             if (!SameUiValues(before, _draft)) _version++;
             // Recomposes the Live body so the preset dropdown and rows show the applied values.

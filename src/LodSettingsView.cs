@@ -17,7 +17,7 @@ public sealed class LodSettingsView
     public LodConfig Draft = null!;
     public int Tab;
     public int Version;
-    public CyriDexClientSystem.LodStats? Stats;
+    public CyriDexClientSystem.LodStats Stats;
     public string ConfigPath = "";
     public bool SinglePlayer;
     public long Now;

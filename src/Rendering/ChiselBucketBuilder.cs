@@ -11,7 +11,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
-using CyriDex.Core;
 using Vintagestory.API.Client;
 
 namespace CyriDex.Rendering;
@@ -601,7 +600,7 @@ public sealed class ChiselBucketBuilder
         hash = Mix(hash, (ulong)geo.Rotation);
         hash = Mix(hash, (ulong)geo.BlockId);
         hash = Mix(hash, geo.ColorMapped ? 1UL : 0UL);
-        hash = Mix(hash, (ulong)geo.ColorMap.Value);
+        hash = Mix(hash, (ulong?)geo.ColorMap?.Value ?? 0);
         var mesh = geo.Mesh;
         if (mesh == null) return Mix(hash, 0);
         int v = mesh.VerticesCount;

@@ -1,0 +1,411 @@
+// Stand-in of the game: the server, its systems, chunks, world map and client packets, written from the add-on's calls.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.Common;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.Server
+{
+    public class ServerChunk : WorldChunk
+    {
+        public int X, Y, Z;
+        public byte[] SavedData;
+    }
+
+    public class ServerWorldMap : WorldMap
+    {
+        private readonly ServerMain server;
+        public readonly ServerChunk[] Chunks;
+
+        public ServerWorldMap(ServerMain server, int sizeX, int sizeY, int sizeZ)
+        {
+            this.server = server;
+            ChunkMapSizeX = sizeX; ChunkMapSizeY = sizeY; ChunkMapSizeZ = sizeZ;
+            Chunks = new ServerChunk[sizeX * sizeY * sizeZ];
+            for (int cy = 0; cy < sizeY; cy++)
+                for (int cz = 0; cz < sizeZ; cz++)
+                    for (int cx = 0; cx < sizeX; cx++)
+                        Chunks[(cy * sizeZ + cz) * sizeX + cx] = new ServerChunk { X = cx, Y = cy, Z = cz, Empty = true };
+        }
+
+        public override IWorldAccessor World => server;
+
+        public override WorldChunk GetChunk(int chunkX, int chunkY, int chunkZ)
+        {
+            if (chunkX < 0 || chunkY < 0 || chunkZ < 0 || chunkX >= ChunkMapSizeX || chunkY >= ChunkMapSizeY || chunkZ >= ChunkMapSizeZ) return null;
+            return Chunks[(chunkY * ChunkMapSizeZ + chunkZ) * ChunkMapSizeX + chunkX];
+        }
+
+        public override void MarkBlockModified(BlockPos pos, Block oldBlock)
+        {
+            ((ServerChunk)GetChunkAtBlockPos(pos.X, pos.InternalY, pos.Z)).Empty = false;
+            server.ModEventManager.TriggerBlockChanged(pos, oldBlock);
+            server.DirtyBlocks.Add(pos.Copy());
+        }
+
+        public override void MarkBlockDirty(BlockPos pos) => server.DirtyBlocks.Add(pos.Copy());
+        public override void MarkBlockEntityDirty(BlockPos pos) => server.DirtyBlocks.Add(pos.Copy());
+    }
+
+    public abstract class ServerSystem
+    {
+        protected ServerMain server;
+        protected ServerSystem(ServerMain server) { this.server = server; }
+        public virtual void OnServerTick(float dt) { }
+    }
+
+    /// <summary>Saves the world every AutoSaveIntervalSeconds; its chunk writer is a subscriber of the save event.</summary>
+    public class ServerSystemAutoSave : ServerSystem
+    {
+        public int AutoSaveIntervalSeconds = 300;
+        private long lastSaveMs;
+
+        public ServerSystemAutoSave(ServerMain server) : base(server)
+        {
+            server.ModEventManager.OnGameWorldBeingSaved += SaveChunks;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnServerTick(float dt)
+        {
+            if (server.ElapsedMilliseconds - lastSaveMs < AutoSaveIntervalSeconds * 1000L) return;
+            lastSaveMs = server.ElapsedMilliseconds;
+            server.SaveGameWorld();
+        }
+
+        /// <summary>Writes every chunk, deflated, to Saves/world.bin; only chunks changed since the last save are compressed again.</summary>
+        private void SaveChunks()
+        {
+            string dir = Path.Combine(GamePaths.DataPath, "Saves");
+            Directory.CreateDirectory(dir);
+            int packed = 0;
+            using var w = new BinaryWriter(File.Create(Path.Combine(dir, "world.bin")));
+            w.Write(server.WorldMap.Chunks.Length);
+            foreach (var chunk in server.WorldMap.Chunks)
+            {
+                if (chunk.SavedData == null || chunk.DirtyForSaving)
+                {
+                    var ms = new MemoryStream();
+                    chunk.Data.CompressInto(ms);
+                    chunk.SavedData = ms.ToArray();
+                    chunk.DirtyForSaving = false;
+                    packed++;
+                }
+                w.Write(chunk.X); w.Write(chunk.Y); w.Write(chunk.Z);
+                w.Write(chunk.SavedData.Length);
+                w.Write(chunk.SavedData);
+            }
+            server.Logger.Notification("Saved {0} chunks ({1} changed) to Saves/world.bin", server.WorldMap.Chunks.Length, packed);
+        }
+    }
+
+    /// <summary>Announces each chunk column as loaded once the game runs.</summary>
+    public class ServerSystemSupplyChunks : ServerSystem
+    {
+        private bool supplied;
+
+        public ServerSystemSupplyChunks(ServerMain server) : base(server) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnServerTick(float dt)
+        {
+            if (supplied) return;
+            supplied = true;
+            var map = server.WorldMap;
+            for (int cx = 0; cx < map.ChunkMapSizeX; cx++)
+                for (int cz = 0; cz < map.ChunkMapSizeZ; cz++)
+                {
+                    var column = new IWorldChunk[map.ChunkMapSizeY];
+                    for (int cy = 0; cy < column.Length; cy++) column[cy] = map.GetChunk(cx, cy, cz);
+                    server.ModEventManager.TriggerChunkColumnLoaded(new Vec2i(cx, cz), column);
+                }
+        }
+    }
+
+    public class Packet_ChatLine
+    {
+        public string Message;
+        public int Groupid;
+    }
+
+    public class Packet_Client
+    {
+        public const int ChatLineId = 4;
+        public int Id;
+        public Packet_ChatLine Chatline;
+    }
+
+    public class ReceivedClientPacket
+    {
+        public ServerPlayer client;
+        public Packet_Client packet;
+    }
+
+    public class Packet_CustomPacket
+    {
+        public int ChannelId;
+        public int MessageId;
+        public byte[] Data;
+    }
+
+    /// <summary>A mod network channel: handlers indexed by message id.</summary>
+    public class NetworkChannel
+    {
+        public string ChannelName;
+        public Delegate[] handlers = new Delegate[0];
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnPacket(Packet_CustomPacket p, IServerPlayer player)
+        {
+            if (p.MessageId >= 0 && p.MessageId < handlers.Length) handlers[p.MessageId]?.DynamicInvoke(player, p.Data);
+        }
+    }
+
+    /// <summary>The server: world, systems, event manager, chat commands, player and the per-tick work.</summary>
+    public class ServerMain : IServerWorldAccessor
+    {
+        public const int ChunkColumnsX = 8, ChunkColumnsZ = 8, ChunksHigh = 4;
+        public ServerCoreAPI api;
+        public ServerEventManager ModEventManager;
+        public ServerWorldMap WorldMap;
+        public List<ServerSystem> Systems = new List<ServerSystem>();
+        public Dictionary<string, ServerPlayer> PlayersByUid = new Dictionary<string, ServerPlayer>();
+        public HashSet<BlockPos> DirtyBlocks = new HashSet<BlockPos>();
+        public bool Dedicated;
+        public string AddonRoot;
+        /// <summary>Set by the host: hands changed blocks and resent chunks to the client.</summary>
+        public Action<BlockPos> BlockSent;
+        public Action<int, int, int> ChunkSent;
+        private readonly List<Block> blocks = new List<Block>();
+        private readonly ConcurrentQueue<Action> mainThreadTasks = new ConcurrentQueue<Action>();
+        private readonly Stopwatch totalTime = Stopwatch.StartNew();
+        private long lastTickMs;
+        private BlockAccessorBase blockAccessor;
+
+        public ServerMain(string addonRoot, bool dedicated)
+        {
+            Dedicated = dedicated;
+            AddonRoot = addonRoot;
+            string logFile = Path.Combine(GamePaths.Logs, "server-main.log");
+            if (File.Exists(logFile)) File.Delete(logFile);
+            Logger = new FileLogger(logFile, "Server");
+            ModEventManager = new ServerEventManager(this);
+            api = new ServerCoreAPI(this, Path.Combine(addonRoot, "assets"));
+            WorldMap = new ServerWorldMap(this, ChunkColumnsX, ChunksHigh, ChunkColumnsZ);
+            blockAccessor = new BlockAccessorBase(WorldMap, this);
+            Systems.Add(new ServerSystemSupplyChunks(this));
+            Systems.Add(new ServerSystemAutoSave(this));
+        }
+
+        public ICoreAPI Api => api;
+        public EnumAppSide Side => EnumAppSide.Server;
+        public ILogger Logger { get; }
+        public IBlockAccessor BlockAccessor => blockAccessor;
+        public IList<Block> Blocks => blocks;
+        public long ElapsedMilliseconds => totalTime.ElapsedMilliseconds;
+        public IEnumerable<ServerPlayer> Players => PlayersByUid.Values;
+
+        public Block GetBlock(int blockId) => blockId >= 0 && blockId < blocks.Count ? blocks[blockId] : null;
+        public Block GetBlock(AssetLocation blockCode) => blocks.FirstOrDefault(b => b.Code == blockCode);
+        public IPlayer PlayerByUid(string playerUid) => playerUid != null && PlayersByUid.TryGetValue(playerUid, out var p) ? p : null;
+        public void UnregisterGameTickListener(long listenerId) => ModEventManager.RemoveGameTickListener(listenerId);
+
+        /// <summary>Builds the world (full-cube blocks, ground, the chiseled blocks of the world lines) and starts the server mod systems.</summary>
+        public void Start(IEnumerable<string> worldLines)
+        {
+            Logger.Notification("Starting server{0}", Dedicated ? " (dedicated)" : "");
+            ClassRegistryAPI.RegisterBlockEntityType("Chisel", typeof(BlockEntityChisel));
+            ClassRegistryAPI.RegisterBlockEntityType("MicroBlock", typeof(BlockEntityMicroBlock));
+            CreateBlocks();
+            GenerateWorld();
+            foreach (var line in worldLines) Logger.Notification(Chisel(line));
+            DirtyBlocks.Clear();
+            ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.Start);
+            api.ModLoader.LoadMods(ModLoader.FindModAssemblies(AddonRoot), AddonRoot);
+            api.ModLoader.StartMods();
+            ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.Initialization);
+            api.ModLoader.StartSided();
+            ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.WorldReady);
+            ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.GameReady);
+            RegisterBuiltinCommands();
+            ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.RunGame);
+            Logger.Notification("Server running, world {0}x{1}x{2} blocks", WorldMap.MapSizeX, WorldMap.MapSizeY, WorldMap.MapSizeZ);
+        }
+
+        /// <summary>The materials of chiseled blocks: the full-cube blocks, ids 1..N.</summary>
+        public List<Block> FullCubeBlocks => blocks.Where(b => b.BlockId > 0 && !(b is BlockMicroBlock)).ToList();
+
+        private void CreateBlocks()
+        {
+            blocks.Add(new Block { Code = new AssetLocation("game:air"), BlockId = 0, DrawType = EnumDrawType.Empty, BlockMaterial = EnumBlockMaterial.Air, SideSolid = new SmallBoolArray(0), SideOpaque = new SmallBoolArray(0) });
+            AddCube("game:rock-granite", EnumBlockMaterial.Stone);
+            AddCube("game:soil-medium-normal", EnumBlockMaterial.Soil);
+            AddCube("game:planks-oak-ud", EnumBlockMaterial.Wood);
+            AddCube("game:cobblestone-granite", EnumBlockMaterial.Stone);
+            blocks.Add(new BlockMicroBlock
+            {
+                Code = new AssetLocation("game:chiseledblock"), BlockId = blocks.Count, EntityClass = "Chisel", DrawType = EnumDrawType.JSON,
+                SideSolid = new SmallBoolArray(0), SideOpaque = new SmallBoolArray(0)
+            });
+        }
+
+        private void AddCube(string code, EnumBlockMaterial material)
+            => blocks.Add(new Block { Code = new AssetLocation(code), BlockId = blocks.Count, BlockMaterial = material });
+
+        private void GenerateWorld()
+        {
+            int rock = GetBlock(new AssetLocation("game:rock-granite")).BlockId, soil = GetBlock(new AssetLocation("game:soil-medium-normal")).BlockId;
+            foreach (var chunk in WorldMap.Chunks)
+            {
+                if (chunk.Y * 32 >= 64) continue;
+                for (int i = 0; i < ChunkData.Size; i++)
+                {
+                    int y = chunk.Y * 32 + i / 1024;
+                    chunk.Data[i] = y < 61 ? rock : soil;
+                }
+                chunk.Empty = false;
+            }
+        }
+
+        /// <summary>"chisel X Y Z x1 y1 z1 x2 y2 z2 m ...": a chiseled block at X Y Z of voxel boxes (0-16), m an index into the full-cube blocks.</summary>
+        public string Chisel(string line)
+        {
+            var w = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length < 11 || w[0] != "chisel" || (w.Length - 4) % 7 != 0) return "usage: chisel X Y Z x1 y1 z1 x2 y2 z2 m [x1 y1 z1 x2 y2 z2 m ...]";
+            var n = w.Skip(1).Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            var pos = new BlockPos(n[0], n[1], n[2]);
+            if (WorldMap.GetChunkAtBlockPos(pos.X, pos.Y, pos.Z) == null) return "outside the world: " + pos;
+            var cubes = FullCubeBlocks;
+            var ids = new List<int>();
+            var boxes = new List<(int, int, int, int, int, int, int)>();
+            for (int i = 3; i < n.Length; i += 7)
+            {
+                if (n[i + 6] < 0 || n[i + 6] >= cubes.Count) return $"material {n[i + 6]} is not 0..{cubes.Count - 1}";
+                if (n[i] >= n[i + 3] || n[i + 1] >= n[i + 4] || n[i + 2] >= n[i + 5]) return $"empty box {n[i]} {n[i + 1]} {n[i + 2]} {n[i + 3]} {n[i + 4]} {n[i + 5]}";
+                int id = cubes[n[i + 6]].BlockId;
+                if (!ids.Contains(id)) ids.Add(id);
+                boxes.Add((Math.Clamp(n[i], 0, 16), Math.Clamp(n[i + 1], 0, 16), Math.Clamp(n[i + 2], 0, 16),
+                           Math.Clamp(n[i + 3], 0, 16), Math.Clamp(n[i + 4], 0, 16), Math.Clamp(n[i + 5], 0, 16), ids.IndexOf(id)));
+            }
+            blockAccessor.SetBlock(GetBlock(new AssetLocation("game:chiseledblock")).BlockId, pos);
+            var be = (BlockEntityMicroBlock)blockAccessor.GetBlockEntity(pos);
+            be.SetVoxels(boxes, ids.ToArray());
+            be.MarkDirty(true);
+            return $"chiseled block at {pos}: {boxes.Count} boxes";
+        }
+
+        private void RegisterBuiltinCommands()
+        {
+            api.ChatCommands.Create("autosavenow").WithDescription("Saves the world now").RequiresPrivilege(Privilege.controlserver)
+                .HandleWith(_ => { SaveGameWorld(); return TextCommandResult.Success("Autosave completed"); });
+        }
+
+        public ServerPlayer JoinPlayer(string uid, string name)
+        {
+            var player = new ServerPlayer(uid, name);
+            player.Entity = new EntityPlayer { PlayerUID = uid, Player = player, Api = api, World = this, EntityId = PlayersByUid.Count + 1, Code = new AssetLocation("game:player") };
+            player.Entity.Pos.X = WorldMap.MapSizeX / 2 + 0.5;
+            player.Entity.Pos.Y = 64;
+            player.Entity.Pos.Z = WorldMap.MapSizeZ / 2 + 0.5;
+            PlayersByUid[uid] = player;
+            Logger.Notification("{0} joined", name);
+            ModEventManager.TriggerPlayerJoin(player);
+            return player;
+        }
+
+        public void SaveGameWorld()
+        {
+            var sw = Stopwatch.StartNew();
+            Logger.Notification("Autosaving game world...");
+            ModEventManager.TriggerGameWorldBeingSaved();
+            Logger.Notification("Game world saved in {0} ms", sw.ElapsedMilliseconds);
+        }
+
+        /// <summary>One server tick: main-thread tasks, systems, tick listeners, then changed blocks go out.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Process()
+        {
+            long now = ElapsedMilliseconds;
+            float dt = (now - lastTickMs) / 1000f;
+            lastTickMs = now;
+            ProcessMainThreadTasks();
+            foreach (var s in Systems) s.OnServerTick(dt);
+            ModEventManager.TriggerGameTick(now, this);
+            SendDirtyBlocks();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProcessMainThreadTasks()
+        {
+            while (mainThreadTasks.TryDequeue(out var task))
+            {
+                try { task(); }
+                catch (Exception e) { Logger.Error("Exception in main thread task: {0}", e); }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void EnqueueMainThreadTask(Action action) => mainThreadTasks.Enqueue(action);
+
+        public void SendDirtyBlocks()
+        {
+            if (DirtyBlocks.Count == 0) return;
+            var list = DirtyBlocks.ToArray();
+            DirtyBlocks.Clear();
+            foreach (var pos in list) BlockSent?.Invoke(pos);
+        }
+
+        public void SendChunk(int chunkX, int chunkY, int chunkZ) => ChunkSent?.Invoke(chunkX, chunkY, chunkZ);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void HandleClientPacket_mainthread(ReceivedClientPacket cpk)
+        {
+            if (cpk.packet.Id == Packet_Client.ChatLineId) HandleChatLine(cpk.client, cpk.packet.Chatline.Message);
+        }
+
+        /// <summary>A "/cmd" line runs as a chat command of the player; the result is sent to the player as chat.</summary>
+        private void HandleChatLine(ServerPlayer player, string message)
+        {
+            if (!message.StartsWith("/"))
+            {
+                foreach (var p in Players) p.SendMessage(GlobalConstants.GeneralChatGroup, player.PlayerName + ": " + message, EnumChatType.OthersMessage);
+                return;
+            }
+            var result = ExecuteCommand(message.Substring(1), player);
+            if (!string.IsNullOrEmpty(result.StatusMessage))
+                player.SendMessage(GlobalConstants.GeneralChatGroup, result.StatusMessage, result.Status == EnumCommandStatus.Success ? EnumChatType.CommandSuccess : EnumChatType.CommandError);
+        }
+
+        /// <summary>Runs a command line without its "/"; a null player is the server console.</summary>
+        public TextCommandResult ExecuteCommand(string lineWithoutPrefix, ServerPlayer player)
+        {
+            var caller = new Caller { Player = player, CallerPrivileges = player?.Privileges ?? new[] { "*" }, FromChatGroupId = GlobalConstants.GeneralChatGroup };
+            try { return api.ChatCommands.Execute(lineWithoutPrefix, caller); }
+            catch (Exception e)
+            {
+                Logger.Error("Exception in command /{0}: {1}", lineWithoutPrefix, e);
+                return TextCommandResult.Error("Command failed: " + e.Message);
+            }
+        }
+
+        public void Dispose()
+        {
+            ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.Shutdown);
+            api.ModLoader.Dispose();
+            Logger.Notification("Server stopped");
+        }
+    }
+}

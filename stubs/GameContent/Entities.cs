@@ -1,0 +1,83 @@
+// Stand-in of the game: entity helpers, behaviours and mod systems of game content, written from the add-on's calls.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+
+namespace Vintagestory.GameContent
+{
+    public class EntityTalkUtil
+    {
+        protected Entity entity;
+        protected List<ILoadedSound> slidingPitchSounds = new List<ILoadedSound>();
+        protected List<ILoadedSound> stoppedSlidingSounds = new List<ILoadedSound>();
+
+        public EntityTalkUtil(ICoreClientAPI capi, Entity atEntity)
+        {
+            entity = atEntity;
+            capi.Event.RegisterRenderer(new DummyRenderer { action = OnRenderTick }, EnumRenderStage.Before, "talkfasttick");
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void OnRenderTick(float dt)
+        {
+            foreach (var sound in stoppedSlidingSounds) slidingPitchSounds.Remove(sound);
+        }
+    }
+
+    public abstract class EntityBehaviorContainer : EntityBehavior
+    {
+        protected InWorldContainer container = new InWorldContainer();
+        public abstract InventoryBase Inventory { get; }
+
+        protected EntityBehaviorContainer(Entity entity) : base(entity) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected void Inventory_SlotModified(int slotid) => inventoryModified();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected virtual void inventoryModified() => loadInv();
+
+        public virtual void loadInv()
+        {
+            container.Inventory = Inventory;
+            container.FromTreeAttributes(entity.WatchedAttributes, entity.World);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging, ref bool shapeIsCloned, ref string[] willDeleteElements)
+        {
+            if (Inventory == null) return;
+            foreach (var slot in Inventory)
+            {
+                if (slot.Empty) continue;
+                entityShape = addGearToShape(entity.Api, entity, null, entityShape, slot.Itemstack, IAttachableToEntity.FromCollectible(slot.Itemstack.Collectible), "", shapePathForLogging, ref willDeleteElements, null, null);
+            }
+        }
+
+        // The stand-in has no gear shapes to step-parent onto the entity shape.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected Shape addGearToShape(ICoreAPI api, Entity entity, ITextureAtlasAPI targetAtlas, Shape entityShape, ItemStack stack, IAttachableToEntity iatta, string slotCode, string shapePathForLogging, ref string[] willDeleteElements, IDictionary<string, CompositeTexture> textures, Dictionary<string, StepParentElementTo> stepParents)
+            => entityShape;
+    }
+
+    public class EntityBehaviorSelectionBoxes : EntityBehavior, IRenderer
+    {
+        public bool debug;
+        public EntityBehaviorSelectionBoxes(Entity entity) : base(entity) { }
+        public override string PropertyName() => "selectionboxes";
+        public double RenderOrder => 1;
+        public int RenderRange => 24;
+        public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }
+        public void Dispose() { }
+    }
+
+    public class EntityBehaviorRopeTieable : EntityBehavior
+    {
+        public EntityBehaviorRopeTieable(Entity entity) : base(entity) { }
+        public override string PropertyName() => "ropetieable";
+    }
+
+    public class ModSystemRifts : ModSystem { }
+}
