@@ -21,6 +21,7 @@ namespace CyriDex.Tests
     public sealed class AddonGame : IDisposable
     {
         public readonly GameHost Host;
+        readonly string data = Path.Combine(Path.GetTempPath(), "cyridex-addons-" + Guid.NewGuid().ToString("N"));
 
         public AddonGame()
         {
@@ -30,10 +31,15 @@ namespace CyriDex.Tests
             // FACore puts its own prefix on GetLocalTransformMatrix when it starts, before CyriDex's client systems.
             new Harmony("facore").Patch(AccessTools.Method(typeof(ShapeElement), "GetLocalTransformMatrix"),
                 prefix: new HarmonyMethod(typeof(FACore.JoustingHelmetHeadLock), "BeforeTransform"));
-            Host = GameHost.Start(Path.Combine(Path.GetTempPath(), "cyridex-addons-" + Guid.NewGuid().ToString("N")), AppContext.BaseDirectory, false, new string[0]);
+            Host = GameHost.Start(data, AppContext.BaseDirectory, false, new string[0]);
         }
 
-        public void Dispose() { Host.Dispose(); new Harmony("facore").UnpatchAll("facore"); }
+        public void Dispose()
+        {
+            Host.Dispose();
+            new Harmony("facore").UnpatchAll("facore");
+            try { Directory.Delete(data, true); } catch (IOException) { }
+        }
     }
 
     [Collection("game")]

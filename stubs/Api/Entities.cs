@@ -12,7 +12,6 @@ namespace Vintagestory.API.Common.Entities
         public int Dimension;
         public double InternalY => Y + Dimension * 32768;
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);
-        public Vec3d XYZ => new Vec3d(X, Y, Z);
     }
 
     public class EntityDespawnData

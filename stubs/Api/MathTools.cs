@@ -16,13 +16,7 @@ namespace Vintagestory.API.MathTools
         public int InternalY => Y + dimension * 32768;
 
         public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
-        public BlockPos Set(BlockPos pos) { X = pos.X; Y = pos.Y; Z = pos.Z; dimension = pos.dimension; return this; }
         public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
-        public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
-        public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
-        public BlockPos Up(int dy = 1) { Y += dy; return this; }
-        public BlockPos UpCopy(int dy = 1) => AddCopy(0, dy, 0);
-        public BlockPos DownCopy(int dy = 1) => AddCopy(0, -dy, 0);
 
         public bool Equals(BlockPos other) => other != null && X == other.X && Y == other.Y && Z == other.Z && dimension == other.dimension;
         public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
@@ -61,10 +55,7 @@ namespace Vintagestory.API.MathTools
         public static Vec3d Zero => new Vec3d();
         public Vec3d() { }
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Vec3d Set(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
-        public Vec3d Clone() => new Vec3d(X, Y, Z);
         public double DistanceTo(Vec3d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
-        public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
         public override string ToString() => $"{X}, {Y}, {Z}";
     }
 
@@ -90,7 +81,6 @@ namespace Vintagestory.API.MathTools
     public static class GameMath
     {
         public const float TWOPI = (float)(Math.PI * 2);
-        public const float PI = (float)Math.PI;
     }
 }
 

@@ -1,6 +1,7 @@
-// Stand-in of the game: container block entities (barrel, firepit, displays, hen box) and fast-forward growth, written from the add-on's calls.
+// Stand-in of the game: container block entities (chest, barrel, firepit, displays, hen box) and fast-forward growth, written from the add-on's calls.
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 
@@ -28,6 +29,31 @@ namespace Vintagestory.GameContent
         protected virtual void OnTick(float dt) => container.OnTick(dt);
     }
 
+    public class BlockEntityGenericTypedContainer : BlockEntityContainer
+    {
+        readonly InventoryBase inventory = new SlotInventory(16);
+        public override InventoryBase Inventory => inventory;
+    }
+
+    /// <summary>A block entity whose work is done by the behaviours its block type names.</summary>
+    public class BlockEntityGeneric : BlockEntity
+    {
+        public override void Initialize(ICoreAPI api)
+        {
+            Vintagestory.Common.ClassRegistryAPI.CreateBehaviors(this);
+            base.Initialize(api);
+        }
+
+        public override void OnBlockRemoved() { base.OnBlockRemoved(); Gone(); }
+        public override void OnBlockUnloaded() { base.OnBlockUnloaded(); Gone(); }
+
+        void Gone()
+        {
+            GetBehavior<Mechanics.BEBehaviorMPAxle>()?.OnBlockGone();
+            GetBehavior<BEBehaviorAnimatable>()?.OnBlockGone();
+        }
+    }
+
     public class BarrelRecipe { }
 
     public class BlockEntityBarrel : BlockEntityContainer
@@ -47,9 +73,12 @@ namespace Vintagestory.GameContent
         public void FindMatchingRecipe(IPlayer byPlayer) { CurrentRecipe = null; }
     }
 
+    /// <summary>Burns every 100 ms; once a second its state goes to the clients, whose renderer shows the input stack.</summary>
     public class BlockEntityFirepit : BlockEntityContainer, ISlotProvider
     {
         readonly InventoryBase inventory = new SlotInventory(3);
+        FirepitContentsRenderer renderer;
+        float sinceSent;
         public override InventoryBase Inventory => inventory;
         public ItemSlot[] Slots => new[] { inventory[1] };
         ItemStack inputStack => inventory[1].Itemstack;
@@ -59,14 +88,50 @@ namespace Vintagestory.GameContent
         {
             base.Initialize(api);
             RegisterGameTickListener(OnBurnTick, 100);
+            if (api is ICoreClientAPI capi)
+            {
+                renderer = new FirepitContentsRenderer(capi, Pos);
+                capi.Event.RegisterRenderer(renderer, EnumRenderStage.Opaque, "firepit");
+                renderer.SetContents(inputStack, null);
+            }
         }
 
-        void OnBurnTick(float dt) { canSmeltInput(); }
+        void OnBurnTick(float dt)
+        {
+            canSmeltInput();
+            if (Api.Side != EnumAppSide.Server || (sinceSent += dt) < 1) return;
+            sinceSent = 0;
+            MarkDirty(true);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool canSmeltInput()
         {
             return inputStack != null && inputStack.Collectible.CanSmelt(Api.World, this, inputStack, outputStack);
+        }
+
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            tree.SetItemstack("input", inputStack);
+        }
+
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
+        {
+            base.FromTreeAttributes(tree, worldForResolving);
+            inventory[1].Itemstack = tree.GetItemstack("input");
+            renderer?.SetContents(inputStack, null);
+        }
+
+        public override void OnBlockRemoved() { base.OnBlockRemoved(); DisposeRenderer(); }
+        public override void OnBlockUnloaded() { base.OnBlockUnloaded(); DisposeRenderer(); }
+
+        void DisposeRenderer()
+        {
+            if (renderer == null) return;
+            ((ICoreClientAPI)Api).Event.UnregisterRenderer(renderer, EnumRenderStage.Opaque);
+            renderer.Dispose();
+            renderer = null;
         }
     }
 
@@ -94,11 +159,27 @@ namespace Vintagestory.GameContent
         }
     }
 
+    /// <summary>On the server a sitting hen warms the eggs; each 1.5 s the nest's state goes to the clients.</summary>
     public class BlockEntityHenBox : BlockEntityDisplay
     {
+        double occupiedTime;
+
+        public override void Initialize(ICoreAPI api)
+        {
+            base.Initialize(api);
+            if (api.Side == EnumAppSide.Server) RegisterGameTickListener(dt => { occupiedTime += dt; MarkDirty(true); }, 1500);
+        }
+
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            tree.SetInt("occupiedTime", (int)occupiedTime);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
         {
+            occupiedTime = tree.GetInt("occupiedTime");
             base.FromTreeAttributes(tree, worldForResolving);
         }
     }
@@ -124,6 +205,7 @@ namespace Vintagestory.GameContent
     {
         public override void Initialize(ICoreAPI api)
         {
+            Vintagestory.Common.ClassRegistryAPI.CreateBehaviors(this);
             base.Initialize(api);
             if (api.Side == EnumAppSide.Server) RegisterGameTickListener(Update, 3300);
         }

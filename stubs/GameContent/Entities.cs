@@ -7,8 +7,11 @@ using Vintagestory.API.Common.Entities;
 
 namespace Vintagestory.GameContent
 {
+    /// <summary>A creature's speech: each syllable is a sliding-pitch sound that stops after a short while.</summary>
     public class EntityTalkUtil
     {
+        class Syllable : ILoadedSound { public float SecondsLeft = 0.3f; }
+
         protected Entity entity;
         protected List<ILoadedSound> slidingPitchSounds = new List<ILoadedSound>();
         protected List<ILoadedSound> stoppedSlidingSounds = new List<ILoadedSound>();
@@ -19,10 +22,43 @@ namespace Vintagestory.GameContent
             capi.Event.RegisterRenderer(new DummyRenderer { action = OnRenderTick }, EnumRenderStage.Before, "talkfasttick");
         }
 
+        public void Talk() { for (int i = 0; i < 3; i++) slidingPitchSounds.Add(new Syllable()); }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void OnRenderTick(float dt)
         {
+            foreach (var sound in slidingPitchSounds)
+                if (sound is Syllable s && (s.SecondsLeft -= dt) <= 0 && !stoppedSlidingSounds.Contains(s)) stoppedSlidingSounds.Add(s);
             foreach (var sound in stoppedSlidingSounds) slidingPitchSounds.Remove(sound);
+        }
+    }
+
+    /// <summary>A trader: on the client it says something every two seconds.</summary>
+    public class EntityTrader : EntityAgent
+    {
+        public EntityTalkUtil talkUtil;
+        float sinceTalk;
+
+        public override void OnGameTick(float dt)
+        {
+            base.OnGameTick(dt);
+            if (!(Api is ICoreClientAPI capi)) return;
+            talkUtil ??= new EntityTalkUtil(capi, this);
+            if ((sinceTalk += dt) < 2) return;
+            sinceTalk = 0;
+            talkUtil.Talk();
+        }
+    }
+
+    /// <summary>A boat: its collision boxes follow its yaw each tick.</summary>
+    public class EntityBoat : Entity
+    {
+        public float Yaw;
+
+        public override void OnGameTick(float dt)
+        {
+            base.OnGameTick(dt);
+            GetBehavior<EntityBehaviorPassivePhysicsMultiBox>()?.AdjustCollisionBoxesToYaw(dt, true, Yaw);
         }
     }
 
@@ -62,11 +98,21 @@ namespace Vintagestory.GameContent
             => entityShape;
     }
 
+    /// <summary>On the client it draws the entity's selection boxes after the transparent stage.</summary>
     public class EntityBehaviorSelectionBoxes : EntityBehavior, IRenderer
     {
         public bool debug;
+        bool registered;
         public EntityBehaviorSelectionBoxes(Entity entity) : base(entity) { }
         public override string PropertyName() => "selectionboxes";
+
+        public override void OnGameTick(float deltaTime)
+        {
+            if (registered || !(entity.Api is ICoreClientAPI capi)) return;
+            registered = true;
+            capi.Event.RegisterRenderer(this, EnumRenderStage.AfterOIT, "selectionboxes");
+        }
+
         public double RenderOrder => 1;
         public int RenderRange => 24;
         public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }

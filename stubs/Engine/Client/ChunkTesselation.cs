@@ -60,6 +60,9 @@ namespace Vintagestory.Client.NoObf
 
         private readonly ClientMain game;
         private readonly int[] extChunkData = new int[Ext * Ext * Ext];
+        private readonly int[] rawChunkData = new int[32 * 32 * 32];
+        private readonly bool[] extOpaque = new bool[Ext * Ext * Ext];
+        private readonly WorldChunk[] neighbours = new WorldChunk[27];
         private readonly byte[] visibleFaces = new byte[32 * 32 * 32];
         private readonly ChunkMeshPool pool = new ChunkMeshPool();
         private MeshData cubeMesh;
@@ -79,8 +82,12 @@ namespace Vintagestory.Client.NoObf
         public TesselatedChunk NowProcessChunk(ClientChunk chunk)
         {
             BeginProcessChunk(chunk);
-            CalculateVisibleFaces();
-            BuildBlockPolygons(chunk);
+            if (!chunk.Empty || chunk.BlockEntities.Count > 0)
+            {
+                BuildExtendedChunkData(chunk);
+                CalculateVisibleFaces();
+                BuildBlockPolygons(chunk);
+            }
             return populateTesselatedChunkPart(chunk);
         }
 
@@ -89,41 +96,42 @@ namespace Vintagestory.Client.NoObf
         {
             pool.Meshes.Clear();
             cubeMesh = null;
-            BuildExtendedChunkData(chunk);
         }
 
-        /// <summary>The chunk's block ids with a one block border taken from the neighbour chunks.</summary>
+        /// <summary>The chunk's block ids with a one block border taken from the neighbour chunks (-1 outside the world).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuildExtendedChunkData(ClientChunk chunk)
         {
-            int bx = chunk.X * 32 - 1, by = chunk.Y * 32 - 1, bz = chunk.Z * 32 - 1;
+            chunk.Data.CopyBlocksTo(rawChunkData);
+            for (int y = 0; y < 32; y++)
+                for (int z = 0; z < 32; z++)
+                    Array.Copy(rawChunkData, (y * 32 + z) * 32, extChunkData, ((y + 1) * Ext + z + 1) * Ext + 1, 32);
+            for (int i = 0; i < 27; i++) neighbours[i] = game.WorldMap.GetChunk(chunk.X + i % 3 - 1, chunk.Y + i / 9 - 1, chunk.Z + i / 3 % 3 - 1);
             for (int y = 0; y < Ext; y++)
                 for (int z = 0; z < Ext; z++)
-                    for (int x = 0; x < Ext; x++)
+                {
+                    bool innerRow = y > 0 && y < Ext - 1 && z > 0 && z < Ext - 1;
+                    for (int x = 0; x < Ext; x += innerRow ? Ext - 1 : 1)
                     {
-                        int i = (y * Ext + z) * Ext + x;
-                        if (x > 0 && x < Ext - 1 && y > 0 && y < Ext - 1 && z > 0 && z < Ext - 1)
-                        {
-                            extChunkData[i] = chunk.Data[WorldChunk.Index3d(x - 1, y - 1, z - 1)];
-                            continue;
-                        }
-                        var other = game.WorldMap.GetChunkAtBlockPos(bx + x, by + y, bz + z);
-                        extChunkData[i] = other == null ? -1 : other.Data[WorldChunk.Index3d(bx + x, by + y, bz + z)];
+                        var other = neighbours[(y == 0 ? 0 : y == Ext - 1 ? 2 : 1) * 9 + (z == 0 ? 0 : z == Ext - 1 ? 2 : 1) * 3 + (x == 0 ? 0 : x == Ext - 1 ? 2 : 1)];
+                        extChunkData[(y * Ext + z) * Ext + x] = other == null ? -1 : other.Data[WorldChunk.Index3d(x + 31, y + 31, z + 31)];
                     }
+                }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CalculateVisibleFaces()
         {
+            for (int i = 0; i < extOpaque.Length; i++) extOpaque[i] = Opaque(extChunkData[i]);
             for (int y = 0; y < 32; y++)
                 for (int z = 0; z < 32; z++)
                     for (int x = 0; x < 32; x++)
                     {
                         int e = ((y + 1) * Ext + z + 1) * Ext + x + 1;
                         byte faces = 0;
-                        if (extChunkData[e] > 0 && Opaque(extChunkData[e]))
+                        if (extOpaque[e])
                             for (int f = 0; f < 6; f++)
-                                if (!Opaque(extChunkData[e + FaceOffset[f]])) faces |= (byte)(1 << f);
+                                if (!extOpaque[e + FaceOffset[f]]) faces |= (byte)(1 << f);
                         visibleFaces[(y * 32 + z) * 32 + x] = faces;
                     }
         }
@@ -193,8 +201,6 @@ namespace Vintagestory.Client.NoObf
             var list = priority ? dirtyPriority : dirty;
             if (!list.Contains(chunk)) list.Add(chunk);
         }
-
-        public int DirtyCount => dirtyPriority.Count + dirty.Count;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnSeperateThreadGameTick(float dt)

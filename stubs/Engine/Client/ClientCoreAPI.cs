@@ -68,8 +68,6 @@ namespace Vintagestory.Client.NoObf
 
         public void TriggerBlockChanged(BlockPos pos, Block oldBlock) => Each(OnBlockChanged, "BlockChanged", d => d(pos, oldBlock));
 
-        public void TriggerReloadShader() => Each(OnReloadShader, "ReloadShader", d => d());
-
         /// <summary>A chunk's new meshes are uploaded: runs the callbacks given to MarkChunkDirty for it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TriggerChunkRetesselated(Vec3i chunkCoord, ClientChunk chunk)

@@ -45,7 +45,7 @@ namespace Vintagestory.Client.NoObf
                 foreach (var file in Directory.GetFiles(sounds, "*.ogg", SearchOption.AllDirectories))
                 {
                     var loc = new AssetLocation(Path.GetFileName(domainDir), Path.GetRelativePath(domainDir, file).Replace('\\', '/'));
-                    ScreenManager.soundAudioDataAsyncLoadTemp[loc] = new AudioData { Location = loc, FilePath = file };
+                    ScreenManager.soundAudioDataAsyncLoadTemp[loc] = new AudioData { FilePath = file };
                 }
             }
         }
@@ -264,11 +264,7 @@ namespace Vintagestory.Client.NoObf
 
         public static float SSAA { get; set; } = 1f;
 
-        public static int OptimizeRamMode
-        {
-            get => Inst.ints["optimizeRamMode"];
-            set => Inst.ints["optimizeRamMode"] = value;
-        }
+        public static int OptimizeRamMode => Inst.ints["optimizeRamMode"];
     }
 
     /// <summary>One atlas page; each inserted texture gets the next sub id.</summary>
@@ -295,7 +291,6 @@ namespace Vintagestory.Client
     /// <summary>A sound asset; Load reads it once (threads may race for it).</summary>
     public class AudioData
     {
-        public AssetLocation Location;
         public string FilePath;
         public byte[] Data;
         public int Loaded;

@@ -81,6 +81,7 @@ namespace Vintagestory.Client.NoObf
             if (chunks[i] != null)
             {
                 foreach (var be in chunks[i].BlockEntities.Values) be.OnBlockUnloaded();
+                foreach (var mesh in chunks[i].centerModelPoolLocations ?? new MeshRef[0]) game.api.Render.DeleteMesh(mesh);
                 game.chunkDataPool.Free(chunks[i].Data);
             }
             chunk.X = chunkX; chunk.Y = chunkY; chunk.Z = chunkZ;

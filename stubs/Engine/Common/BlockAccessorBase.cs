@@ -155,6 +155,21 @@ namespace Vintagestory.Common
     public class ClassRegistryAPI : IClassRegistryAPI
     {
         private static readonly Dictionary<string, Type> blockEntityTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Type> behaviorTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+
+        public static void RegisterBlockEntityBehaviorClass(string className, Type type)
+        {
+            lock (behaviorTypes) behaviorTypes[className] = type;
+        }
+
+        /// <summary>Adds the behaviours the block type names (once, when the block entity has none yet).</summary>
+        public static void CreateBehaviors(BlockEntity be)
+        {
+            if (be.Behaviors.Count > 0 || be.Block == null) return;
+            foreach (var bt in be.Block.BlockEntityBehaviors)
+                lock (behaviorTypes)
+                    if (behaviorTypes.TryGetValue(bt.Name, out var t)) be.Behaviors.Add((BlockEntityBehavior)Activator.CreateInstance(t, be));
+        }
 
         public static void RegisterBlockEntityType(string className, Type type)
         {

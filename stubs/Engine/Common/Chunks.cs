@@ -16,7 +16,6 @@ namespace Vintagestory.Common
         public ChunkDataLayer fluidsLayer = new ChunkDataLayer();
 
         public int this[int index3d] { get => blocks[index3d]; set => blocks[index3d] = value; }
-        public int Length => Size;
 
         public bool ContainsBlock(int blockId) => Array.IndexOf(blocks, blockId) >= 0;
 

@@ -112,26 +112,34 @@ namespace Vintagestory.Server
         }
     }
 
-    /// <summary>Announces each chunk column as loaded once the game runs.</summary>
+    /// <summary>Loads the chunk columns ring by ring around the spawn, one ring a second, announcing each column as it loads.</summary>
     public class ServerSystemSupplyChunks : ServerSystem
     {
-        private bool supplied;
+        public const int MsPerRing = 1000;
+        private int ringsDone = -1;
+        private long startMs = -1;
 
         public ServerSystemSupplyChunks(ServerMain server) : base(server) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnServerTick(float dt)
         {
-            if (supplied) return;
-            supplied = true;
             var map = server.WorldMap;
-            for (int cx = 0; cx < map.ChunkMapSizeX; cx++)
-                for (int cz = 0; cz < map.ChunkMapSizeZ; cz++)
-                {
-                    var column = new IWorldChunk[map.ChunkMapSizeY];
-                    for (int cy = 0; cy < column.Length; cy++) column[cy] = map.GetChunk(cx, cy, cz);
-                    server.ModEventManager.TriggerChunkColumnLoaded(new Vec2i(cx, cz), column);
-                }
+            if (startMs < 0) startMs = server.ElapsedMilliseconds;
+            int ring = (int)((server.ElapsedMilliseconds - startMs) / MsPerRing);
+            int scx = map.ChunkMapSizeX / 2, scz = map.ChunkMapSizeZ / 2;
+            while (ringsDone < ring && ringsDone < Math.Max(map.ChunkMapSizeX, map.ChunkMapSizeZ))
+            {
+                ringsDone++;
+                for (int cx = 0; cx < map.ChunkMapSizeX; cx++)
+                    for (int cz = 0; cz < map.ChunkMapSizeZ; cz++)
+                    {
+                        if (Math.Max(Math.Abs(cx - scx), Math.Abs(cz - scz)) != ringsDone) continue;
+                        var column = new IWorldChunk[map.ChunkMapSizeY];
+                        for (int cy = 0; cy < column.Length; cy++) column[cy] = map.GetChunk(cx, cy, cz);
+                        server.ModEventManager.TriggerChunkColumnLoaded(new Vec2i(cx, cz), column);
+                    }
+            }
         }
     }
 
@@ -184,6 +192,8 @@ namespace Vintagestory.Server
         public List<ServerSystem> Systems = new List<ServerSystem>();
         public Dictionary<string, ServerPlayer> PlayersByUid = new Dictionary<string, ServerPlayer>();
         public HashSet<BlockPos> DirtyBlocks = new HashSet<BlockPos>();
+        public Dictionary<long, Entity> LoadedEntities = new Dictionary<long, Entity>();
+        public List<Item> Items = new List<Item>();
         public bool Dedicated;
         public string AddonRoot;
         /// <summary>Set by the host: hands changed blocks and resent chunks to the client.</summary>
@@ -229,8 +239,18 @@ namespace Vintagestory.Server
             Logger.Notification("Starting server{0}", Dedicated ? " (dedicated)" : "");
             ClassRegistryAPI.RegisterBlockEntityType("Chisel", typeof(BlockEntityChisel));
             ClassRegistryAPI.RegisterBlockEntityType("MicroBlock", typeof(BlockEntityMicroBlock));
+            ClassRegistryAPI.RegisterBlockEntityType("Firepit", typeof(BlockEntityFirepit));
+            ClassRegistryAPI.RegisterBlockEntityType("Barrel", typeof(BlockEntityBarrel));
+            ClassRegistryAPI.RegisterBlockEntityType("HenBox", typeof(BlockEntityHenBox));
+            ClassRegistryAPI.RegisterBlockEntityType("GenericTypedContainer", typeof(BlockEntityGenericTypedContainer));
+            ClassRegistryAPI.RegisterBlockEntityType("FastForwardGrowth", typeof(BlockEntityFastForwardGrowth));
+            ClassRegistryAPI.RegisterBlockEntityType("Generic", typeof(BlockEntityGeneric));
+            ClassRegistryAPI.RegisterBlockEntityBehaviorClass("FruitingBush", typeof(BEBehaviorFruitingBush));
+            ClassRegistryAPI.RegisterBlockEntityBehaviorClass("Animatable", typeof(BEBehaviorAnimatable));
+            ClassRegistryAPI.RegisterBlockEntityBehaviorClass("MPAxle", typeof(Vintagestory.GameContent.Mechanics.BEBehaviorMPAxle));
             CreateBlocks();
             GenerateWorld();
+            Furnish();
             foreach (var line in worldLines) Logger.Notification(Chisel(line));
             DirtyBlocks.Clear();
             ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.Start);
@@ -246,7 +266,7 @@ namespace Vintagestory.Server
         }
 
         /// <summary>The materials of chiseled blocks: the full-cube blocks, ids 1..N.</summary>
-        public List<Block> FullCubeBlocks => blocks.Where(b => b.BlockId > 0 && !(b is BlockMicroBlock)).ToList();
+        public List<Block> FullCubeBlocks => blocks.Where(b => b.BlockId > 0 && b.DrawType == EnumDrawType.Cube).ToList();
 
         private void CreateBlocks()
         {
@@ -260,6 +280,63 @@ namespace Vintagestory.Server
                 Code = new AssetLocation("game:chiseledblock"), BlockId = blocks.Count, EntityClass = "Chisel", DrawType = EnumDrawType.JSON,
                 SideSolid = new SmallBoolArray(0), SideOpaque = new SmallBoolArray(0)
             });
+            AddShaped("game:firepit-extinct", "Firepit");
+            AddShaped("game:barrel", "Barrel");
+            AddShaped("game:henbox", "HenBox");
+            AddShaped("game:chest-east", "GenericTypedContainer");
+            AddShaped("game:bigberrybush-blueberry-ripe", "FastForwardGrowth", "FruitingBush");
+            AddShaped("game:quern-granite", "Generic", "Animatable");
+            AddShaped("game:woodenaxle-ns", "Generic", "MPAxle");
+            Items.Add(new Item { Code = new AssetLocation("game:ingot-copper"), Id = 1 });
+        }
+
+        /// <summary>A block drawn from a shape (not a cube), with its block entity and the behaviours that block entity gets.</summary>
+        private void AddShaped(string code, string entityClass, params string[] behaviors)
+            => blocks.Add(new Block
+            {
+                Code = new AssetLocation(code), BlockId = blocks.Count, EntityClass = entityClass, DrawType = EnumDrawType.JSON, BlockMaterial = EnumBlockMaterial.Wood,
+                SideSolid = new SmallBoolArray(0), SideOpaque = new SmallBoolArray(0),
+                BlockEntityBehaviors = behaviors.Select(b => new BlockEntityBehaviorType { Name = b }).ToArray()
+            });
+
+        /// <summary>A few things in front of the player (who looks toward -Z) and a few behind, and three creatures.</summary>
+        private void Furnish()
+        {
+            void Place(string code, int x, int z) => blockAccessor.SetBlock(GetBlock(new AssetLocation(code)).BlockId, new BlockPos(x, 64, z));
+            Place("game:firepit-extinct", 127, 122);
+            Place("game:firepit-extinct", 128, 136);
+            foreach (var pos in new[] { new BlockPos(127, 64, 122), new BlockPos(128, 64, 136) })
+                ((BlockEntityFirepit)blockAccessor.GetBlockEntity(pos)).Inventory[1].Itemstack = new ItemStack(Items[0]);
+            Place("game:barrel", 129, 122);
+            Place("game:henbox", 125, 122);
+            Place("game:chest-east", 131, 122);
+            Place("game:bigberrybush-blueberry-ripe", 133, 122);
+            Place("game:quern-granite", 123, 122);
+            Place("game:quern-granite", 126, 136);
+            Place("game:woodenaxle-ns", 130, 120);
+            Place("game:woodenaxle-ns", 130, 136);
+            Spawn(new EntityTrader { Code = new AssetLocation("game:humanoid-trader-commodities") }, 128.5, 120.5);
+            Spawn(new EntityTrader { Code = new AssetLocation("game:humanoid-trader-foods") }, 128.5, 96.5);
+            var boat = new EntityBoat { Code = new AssetLocation("game:boat-raft") };
+            boat.SidedBehaviors.Add(new EntityBehaviorPassivePhysicsMultiBox(boat));
+            Spawn(boat, 133.5, 118.5);
+        }
+
+        private void Spawn(Entity entity, double x, double z)
+        {
+            entity.EntityId = 100 + LoadedEntities.Count;
+            entity.Api = api;
+            entity.World = this;
+            entity.Pos.X = x; entity.Pos.Y = 64; entity.Pos.Z = z;
+            entity.SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
+            if (entity is EntityAgent)
+            {
+                var anim = new AnimationManager();
+                anim.Init(api, entity);
+                entity.AnimManager = anim;
+                entity.SidedBehaviors.Add(new EntityBehaviorSelectionBoxes(entity));
+            }
+            LoadedEntities[entity.EntityId] = entity;
         }
 
         private void AddCube(string code, EnumBlockMaterial material)
@@ -344,6 +421,7 @@ namespace Vintagestory.Server
             ProcessMainThreadTasks();
             foreach (var s in Systems) s.OnServerTick(dt);
             ModEventManager.TriggerGameTick(now, this);
+            foreach (var e in LoadedEntities.Values.ToArray()) e.OnGameTick(dt);
             SendDirtyBlocks();
         }
 
