@@ -512,6 +512,10 @@ namespace CyriDex
                     }
                     catch { }
                 }
+                // Harmony patches only a method taken from its declaring type, so an inherited one
+                // is looked up again there.
+                if (m != null && m.ReflectedType != m.DeclaringType)
+                    m = m.DeclaringType.GetMethod(m.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, args, null) ?? m;
                 // Abstract and open generic methods cannot be patched, and methods declared by
                 // HitchMeter or FrameMeter are left unpatched.
                 if (m == null || m.IsAbstract || m.ContainsGenericParameters || m.DeclaringType == typeof(HitchMeter) || m.DeclaringType == typeof(FrameMeter)) continue;

@@ -1276,8 +1276,13 @@ namespace CyriDex
         /// Records the current stack under a row. At most 6 distinct stacks are kept; later samples
         /// that match one are counted against it, and new ones only raise StackOther.
         /// </summary>
+        [ThreadStatic] static bool sampling;
         static void SampleStack(Stat s)
         {
+            // Reading frames builds Version objects, which are probed too: a nested sample would
+            // recurse without end.
+            if (sampling) return;
+            sampling = true;
             try
             {
                 // Frames are read with file information, so the runtime can supply file:line when
@@ -1304,6 +1309,7 @@ namespace CyriDex
                 else s.Stacks.AddOrUpdate(key, 1, (_, v) => v + 1);
             }
             catch { }
+            finally { sampling = false; }
         }
 
         /// <summary>

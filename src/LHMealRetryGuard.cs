@@ -98,11 +98,12 @@ public class LHMealRetryGuard : ModSystem
         return true;
     }
 
-    public static void Postfix(Block containerBlock, ItemStack[] contentStacks)
+    public static void Postfix(Block containerBlock, ItemStack[] contentStacks, bool __runOriginal)
     {
         // A successful build ends the key's streak and any block, whatever On is and on any
-        // thread.
-        if (contentStacks == null) return;
+        // thread. Harmony runs postfixes also when the prefix answered from the block, which is
+        // no build.
+        if (contentStacks == null || !__runOriginal) return;
         long k = Key(containerBlock, contentStacks);
         streak.TryRemove(k, out _);
         cutUntil.TryRemove(k, out _);

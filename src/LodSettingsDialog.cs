@@ -108,7 +108,7 @@ namespace CyriDex
                 capi.Event.UnregisterGameTickListener(_tickId);
                 _tickId = 0;
             }
-            Flush();                                // closing always leaves committed edits applied
+            if (_dirtyAt != 0) { _dirtyAt = 0; Publish(); }   // closing always leaves committed edits applied, paused or not
         }
 
         // ---- Live commit, no Apply. Widgets call Commit(draft, immediate); immediate applies

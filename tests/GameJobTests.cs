@@ -135,11 +135,13 @@ namespace CyriDex.Tests
                 && g.Output.Contains("[cyridex hitch]") && g.Output.Contains("[cyridex alloc]"), 15), g.Output);
             Assert.Contains("[cyridex gc]", File.ReadAllText(g.Logs("client-main.log")[0]));
 
-            g.Host.ClientCommand(".cyridex deep 5");
+            Assert.True(g.WaitFor(() => !AllocMeter.Running, 10));
+            Assert.StartsWith("Глубокий замер: 5 с", g.Host.ClientCommand(".cyridex deep 5"));
             Assert.True(g.WaitFor(() => g.Logs("cyridex-deep-client-*.txt").Length == 1, 30), g.Output);
             g.Host.ServerCommand("/cyridex alloc 5");
             Assert.True(g.WaitFor(() => File.ReadAllText(g.Logs("server-main.log")[0]).Contains("[cyridex alloc]"), 15), g.Output);
-            g.Host.ServerCommand("/cyridex deep 5");
+            Assert.True(g.WaitFor(() => !AllocMeter.Running, 10));
+            Assert.StartsWith("Глубокий замер: 5 с", g.Host.ServerCommand("/cyridex deep 5"));
             Assert.True(g.WaitFor(() => g.Logs("cyridex-deep-server-*.txt").Length == 1, 30), g.Output);
         }
 

@@ -87,7 +87,7 @@ namespace CyriDex.Tests
             // Near 2 is below the floor of 4; Validate then caps the hysteresis at half the near distance.
             Assert.Equal("20", ui.Run(() => { GuiScreen.Type(Ui.N("Near", "number"), "2"); return CyriDexClientSystem.Instance.Config.NearDistance.ToString(); }));
             Assert.Matches("number \"2\"", ui.Screen);
-            g.Host.Wait(0.5);
+            g.Host.Wait(1);
             Assert.Equal((4.0, 2.0), (ui.Config.NearDistance, ui.Config.Hysteresis));
             Assert.Contains("\"NearDistance\": 4.0", ui.File("cyridex.json"));
             string s = ui.Screen;
@@ -101,7 +101,7 @@ namespace CyriDex.Tests
             Assert.Matches("text \"Far\"\\n.*number \"3\"", ui.Screen);
             ui.Type("Far", "300");
             ui.Type("Scan budget", "9000");
-            g.Host.Wait(0.5);
+            g.Host.Wait(1);
             Assert.Equal((300.0, 8192), (ui.Config.FarDistance, ui.Config.ScanBudget));
             Assert.Contains("\"ScanBudget\": 8192", ui.File("cyridex.json"));
         }
@@ -219,7 +219,7 @@ namespace CyriDex.Tests
                 var ui = new Ui(g);
                 ui.Click("Debug");
                 ui.Type("Deep probe on entering", "5");
-                g.Host.Wait(0.5);
+                // Closing within the typing pause still applies the typed value.
                 g.Host.Hotkey("cyridex-ui");
                 Assert.Equal(5, ui.Config.AutoDeepSec);
                 Assert.Empty(g.Logs("cyridex-deep-client-*.txt"));

@@ -168,6 +168,9 @@ public sealed class ChiselRenderer : IRenderer
                 // (for example medium, captured only while UseMediumLevel is on) is forgotten.
                 if (r.Has(level)) _residency.OnParts(key, level);
                 else if (!_builder.RequestMerge(key, level)) _residency.Cancel(key);
+                // A bucket merged in the last 500 ms takes the request later and unforced, and would
+                // then skip its unchanged content: without its hash it merges and the level lands.
+                else _builder.ForgetPublished();
             }
             // Until the chosen level lands, the region keeps drawing whichever level it has.
             int show = r.Has(level) ? level : Array.FindIndex(r.Parts, p => p is { Count: > 0 });

@@ -15,8 +15,8 @@ namespace ExpandedLib.Blocks.Healing
         {
             chunk.Unpack();
             int n = 0;
-            foreach (int id in _healableBlockIds)
-                if (chunk.Data.ContainsBlock(id)) n++;
+            for (int i = 0; i < 32 * 32 * 32; i++)
+                if (_healableBlockIds.Contains(chunk.Data[i])) n++;
             return n;
         }
     }

@@ -15,6 +15,11 @@ namespace NightWatcher
         public void Initialize(ICoreAPI api)
         {
             Api = api;
+            if (!(api is ICoreServerAPI sapi)) return;
+            sapi.Event.OnTrySpawnEntity += SpawnInterceptor;
+            sapi.Event.OnEntitySpawn += Event_EntitySpawn;
+            ModSystemRifts rifts = api.ModLoader.GetModSystem<ModSystemRifts>();
+            if (rifts != null) rifts.OnTrySpawnRift += OnRiftSpawn;
         }
 
         public bool SpawnInterceptor(Entity entity) => true;

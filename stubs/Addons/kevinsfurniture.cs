@@ -19,7 +19,7 @@ namespace kevinsfurniture
         {
             ItemStack[] inputs = new ItemStack[potSlots.Length];
             for (int i = 0; i < inputs.Length; i++) inputs[i] = potSlots[i].Itemstack;
-            currentRecipe = recipes.FirstOrDefault(r => r != null && inputs.Length > 0);
+            currentRecipe = recipes.FirstOrDefault(r => r.Matches(inputs));
         }
     }
 }

@@ -53,7 +53,6 @@ namespace Vintagestory.API.Common
 
     public class ColorMap
     {
-        public string Code;
     }
 
     public class Block : CollectibleObject
@@ -98,7 +97,7 @@ namespace Vintagestory.API.Common
         public BlockPos Pos;
         public Block Block;
         public List<BlockEntityBehavior> Behaviors = new List<BlockEntityBehavior>();
-        public List<long> TickHandlers = new List<long>();
+        private readonly List<long> TickHandlers = new List<long>();
 
         public virtual void Initialize(ICoreAPI api)
         {

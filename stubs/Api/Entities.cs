@@ -16,10 +16,7 @@ namespace Vintagestory.API.Common.Entities
 
     public class EntityDespawnData
     {
-        public EnumDespawnReason Reason;
     }
-
-    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
 
     public abstract class Entity
     {
@@ -100,7 +97,6 @@ namespace Vintagestory.API.Common
 
     public class EntityItem : Entity
     {
-        public ItemSlot Slot;
     }
 
     public class CompositeTexture

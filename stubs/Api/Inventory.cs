@@ -23,7 +23,6 @@ namespace Vintagestory.API.Common
         protected ItemSlot[] slots = new ItemSlot[0];
         public virtual int Count => slots.Length;
         public virtual ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
-        public virtual void OnTick(float dt) { }
         public IEnumerator<ItemSlot> GetEnumerator() => ((IEnumerable<ItemSlot>)slots).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

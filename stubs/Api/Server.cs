@@ -19,6 +19,8 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerJoin;
         event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
+        event Func<Vintagestory.API.Common.Entities.Entity, bool> OnTrySpawnEntity;
+        event Action<Vintagestory.API.Common.Entities.Entity> OnEntitySpawn;
     }
 
     public interface IWorldManagerAPI

@@ -96,6 +96,8 @@ namespace Vintagestory.API.Common
         public Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode = new Dictionary<string, AnimationMetaData>();
         public bool AnimationsDirty;
 
+        public virtual void Init(ICoreAPI api, Entity entity) { this.entity = entity; }
+
         public bool IsAnimationActive(params string[] anims) => anims.Any(a => ActiveAnimationsByAnimCode.ContainsKey(a));
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -76,6 +76,7 @@ namespace Vintagestory.API.Common
     public interface IChunkBlocks
     {
         bool ContainsBlock(int blockId);
+        int this[int index3d] { get; }
     }
 
     public interface IWorldChunk

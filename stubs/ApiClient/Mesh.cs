@@ -65,6 +65,12 @@ namespace Vintagestory.API.Client
 
         public int AllocationSize => customAllocationSize ? allocationSize : (Values?.Length ?? 0);
 
+        public void SetAllocationSize(int size)
+        {
+            customAllocationSize = true;
+            allocationSize = size;
+        }
+
         protected void CopyTo(CustomMeshDataPart<T> dst)
         {
             dst.Values = (T[])Values?.Clone();

@@ -92,10 +92,14 @@ namespace Vintagestory.GameContent
             }
         }
 
-        // The stand-in has no gear shapes to step-parent onto the entity shape.
+        /// <summary>Loads the gear's shape; the stand-in does not step-parent its elements onto the entity shape.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected Shape addGearToShape(ICoreAPI api, Entity entity, ITextureAtlasAPI targetAtlas, Shape entityShape, ItemStack stack, IAttachableToEntity iatta, string slotCode, string shapePathForLogging, ref string[] willDeleteElements, IDictionary<string, CompositeTexture> textures, Dictionary<string, StepParentElementTo> stepParents)
-            => entityShape;
+        {
+            var gear = (stack.Collectible as Item)?.Shape?.Base;
+            if (gear != null) Shape.TryGet(api, gear.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json"));
+            return entityShape;
+        }
     }
 
     /// <summary>On the client it draws the entity's selection boxes after the transparent stage.</summary>
@@ -125,5 +129,8 @@ namespace Vintagestory.GameContent
         public override string PropertyName() => "ropetieable";
     }
 
-    public class ModSystemRifts : ModSystem { }
+    public class ModSystemRifts : ModSystem
+    {
+        public event System.Func<Vintagestory.API.MathTools.Vec3d, bool> OnTrySpawnRift;
+    }
 }

@@ -172,11 +172,18 @@ namespace Vintagestory.GameContent
         public virtual void TesselateShape(Action<MeshData> onMeshDataReady, string[] overrideSelectiveElements = null) { }
     }
 
-    public class CookingRecipe { }
+    public class CookingRecipe
+    {
+        public bool Matches(ItemStack[] inputStacks) => false;
+    }
 
     public class MealMeshCache : ModSystem
     {
-        // The stand-in has no meal shapes, so there is no mesh to hand out.
-        public MultiTextureMeshRef GetOrCreateMealInContainerMeshRef(Block containerBlock, CookingRecipe forRecipe, ItemStack[] contentStacks, Vec3f foodTranslate = null) => null;
+        // The stand-in has no meal shapes, so there is no mesh to hand out; while an ingredient is not resolved yet the chunk has to be tessellated again.
+        public MultiTextureMeshRef GetOrCreateMealInContainerMeshRef(Block containerBlock, CookingRecipe forRecipe, ItemStack[] contentStacks, Vec3f foodTranslate = null)
+        {
+            if (contentStacks != null && Array.Exists(contentStacks, s => s != null && s.Collectible == null)) throw new RetryTesselationException();
+            return null;
+        }
     }
 }

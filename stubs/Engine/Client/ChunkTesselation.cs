@@ -67,6 +67,7 @@ namespace Vintagestory.Client.NoObf
         private readonly ChunkMeshPool pool = new ChunkMeshPool();
         private MeshData cubeMesh;
         public bool[] IsOpaqueCube = new bool[0];
+        public bool[] IsShaped = new bool[0];
 
         public ChunkTesselator(ClientMain game) { this.game = game; }
 
@@ -74,6 +75,7 @@ namespace Vintagestory.Client.NoObf
         public void LoadBlockShapes()
         {
             IsOpaqueCube = game.Blocks.Select(b => b.DrawType == EnumDrawType.Cube && b.RenderPass == EnumChunkRenderPass.Opaque).ToArray();
+            IsShaped = game.Blocks.Select(b => b.DrawType == EnumDrawType.JSON && !(b is Vintagestory.GameContent.BlockMicroBlock)).ToArray();
         }
 
         bool Opaque(int id) => id < 0 || (id < IsOpaqueCube.Length && IsOpaqueCube[id]);
@@ -87,6 +89,7 @@ namespace Vintagestory.Client.NoObf
                 BuildExtendedChunkData(chunk);
                 CalculateVisibleFaces();
                 BuildBlockPolygons(chunk);
+                BuildDecorPolygons(chunk);
             }
             return populateTesselatedChunkPart(chunk);
         }
@@ -136,17 +139,23 @@ namespace Vintagestory.Client.NoObf
                     }
         }
 
-        /// <summary>Cube faces into one mesh (chunk-relative); block entities add their own meshes to the pool.</summary>
+        /// <summary>Cube faces (a box for each block drawn from a shape) into one mesh (chunk-relative); block entities add their own meshes to the pool.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuildBlockPolygons(ClientChunk chunk)
         {
             for (int i = 0; i < visibleFaces.Length; i++)
             {
+                int id = rawChunkData[i];
+                if (id > 0 && id < IsShaped.Length && IsShaped[id]) visibleFaces[i] = 0x3f;
                 if (visibleFaces[i] == 0) continue;
-                cubeMesh ??= new MeshData(1024, 1536);
+                cubeMesh ??= new MeshData(1024, 1536) { CustomInts = new CustomMeshDataPartInt { Values = new int[4 * 6 * 1024] } };
                 int x = i & 31, z = (i >> 5) & 31, y = i >> 10;
                 for (int f = 0; f < 6; f++)
-                    if ((visibleFaces[i] & (1 << f)) != 0) AddCubeFace(cubeMesh, x, y, z, f);
+                {
+                    if ((visibleFaces[i] & (1 << f)) == 0) continue;
+                    AddCubeFace(cubeMesh, x, y, z, f);
+                    for (int v = 0; v < 4; v++) cubeMesh.CustomInts.Add(f);
+                }
             }
             foreach (var be in chunk.BlockEntities.Values.ToArray())
             {
@@ -155,6 +164,10 @@ namespace Vintagestory.Client.NoObf
                 catch (Exception e) { game.Logger.Error("Exception while tesselating block entity at {0}: {1}", be.Pos, e); }
             }
         }
+
+        /// <summary>Decor on block faces; the stand-in world has none.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BuildDecorPolygons(ClientChunk chunk) { }
 
         public static void AddCubeFace(MeshData mesh, int x, int y, int z, int face)
         {
@@ -166,8 +179,12 @@ namespace Vintagestory.Client.NoObf
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TesselatedChunk populateTesselatedChunkPart(ClientChunk chunk)
         {
-            var parts = pool.Meshes.ToList();
-            if (cubeMesh != null) parts.Insert(0, cubeMesh);
+            var parts = pool.Meshes.Select(m => m.Clone()).ToList();
+            if (cubeMesh != null)
+            {
+                cubeMesh.CustomInts.SetAllocationSize(cubeMesh.CustomInts.Count);
+                parts.Insert(0, cubeMesh.Clone());
+            }
             return new TesselatedChunk
             {
                 chunk = chunk,

@@ -83,6 +83,7 @@ namespace Vintagestory.Client.NoObf
             clientSystems.Add(new SystemRenderEntities(this));
             clientSystems.Add(new SystemChunkVisibilityCalc(this));
             clientSystems.Add(new SystemRainExposure(this));
+            clientSystems.Add(new SystemNetworkProcess(this));
         }
 
         public ClientCoreAPI Api => api;

@@ -190,15 +190,27 @@ namespace Vintagestory.Common
         }
     }
 
-    /// <summary>Assets read from the add-on's assets folder: assets/&lt;domain&gt;/&lt;path&gt;.</summary>
+    /// <summary>Assets read from the add-on's assets folder: assets/&lt;domain&gt;/&lt;path&gt;, plus the few game assets the stand-in world uses.</summary>
     public class AssetManager : IAssetManager
     {
+        private static readonly Dictionary<AssetLocation, string> gameAssets = new Dictionary<AssetLocation, string>
+        {
+            [new AssetLocation("game:shapes/block/wood/mechanics/axle.json")] = "{ \"elements\": [ { \"from\": [6, 6, 0], \"to\": [10, 10, 16], \"rotationOrigin\": [8, 8, 8] } ] }",
+            [new AssetLocation("game:shapes/entity/humanoid/seraphclothes/upperbody/tunic.json")] = "{ \"elements\": [ { \"from\": [4, 12, 6], \"to\": [12, 24, 10] } ] }",
+        };
         private readonly string assetsFolder;
+        private readonly Dictionary<AssetLocation, IAsset> loaded = new Dictionary<AssetLocation, IAsset>();
 
         public AssetManager(string assetsFolder) { this.assetsFolder = assetsFolder; }
 
+        /// <summary>A game asset is made once and kept; the add-on's files are read each time (they may change while the game runs).</summary>
         public IAsset TryGet(AssetLocation location, bool loadAsset = true)
         {
+            lock (loaded)
+            {
+                if (loaded.TryGetValue(location, out var asset)) return asset;
+                if (gameAssets.TryGetValue(location, out var text)) return loaded[location] = new Asset(location, System.Text.Encoding.UTF8.GetBytes(text));
+            }
             string file = Path.Combine(assetsFolder, location.Domain, location.Path);
             return File.Exists(file) ? new Asset(location, File.ReadAllBytes(file)) : null;
         }

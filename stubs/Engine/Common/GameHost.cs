@@ -6,8 +6,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.Client.NoObf;
+using Vintagestory.GameContent;
 using Vintagestory.Server;
 
 namespace Vintagestory.Common
@@ -43,9 +46,35 @@ namespace Vintagestory.Common
                 host.Server.BlockSent = host.Client.CopyBlockFromServer;
                 host.Server.ChunkSent = host.Client.CopyChunkFromServer;
                 host.Client.Start();
+                host.SendEntities();
                 host.LocalPlayer = host.Server.JoinPlayer(PlayerUid, PlayerName);
             });
             return host;
+        }
+
+        /// <summary>The client gets its copy of each creature of the server, with a shape renderer.</summary>
+        private void SendEntities()
+        {
+            foreach (var se in Server.LoadedEntities.Values)
+            {
+                var e = (Entity)Activator.CreateInstance(se.GetType());
+                e.EntityId = se.EntityId;
+                e.Code = se.Code;
+                e.Api = Client.Api;
+                e.World = Client;
+                e.Pos.X = se.Pos.X; e.Pos.Y = se.Pos.Y; e.Pos.Z = se.Pos.Z;
+                e.SelectionBox = se.SelectionBox;
+                foreach (var b in se.SidedBehaviors) e.SidedBehaviors.Add((EntityBehavior)Activator.CreateInstance(b.GetType(), e));
+                if (se.AnimManager != null)
+                {
+                    var anim = new AnimationManager();
+                    anim.Init(Client.Api, e);
+                    e.AnimManager = anim;
+                }
+                e.IsRendered = true;
+                Client.LoadedEntities[e.EntityId] = e;
+                Client.EntityRenderers[e.EntityId] = new EntityShapeRenderer(e, Client.Api);
+            }
         }
 
         private void Loop()

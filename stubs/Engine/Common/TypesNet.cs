@@ -1,4 +1,4 @@
-// Stand-in of the game: block and item type packets and the creative inventory tabs, written from the add-on's calls.
+// Stand-in of the game: block and item type packets, mod channel packets and the creative inventory tabs, written from the add-on's calls.
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -93,5 +93,13 @@ namespace Vintagestory.Common
             CreativeTabs.Tabs.Add(new CreativeTab("general", world.Blocks.Where(b => b.BlockId != 0)));
             CurrentTab = CreativeTabs.Tabs[0];
         }
+    }
+
+    /// <summary>A message on a mod network channel.</summary>
+    public class Packet_CustomPacket
+    {
+        public int ChannelId;
+        public int MessageId;
+        public byte[] Data;
     }
 }

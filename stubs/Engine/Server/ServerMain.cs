@@ -162,13 +162,6 @@ namespace Vintagestory.Server
         public Packet_Client packet;
     }
 
-    public class Packet_CustomPacket
-    {
-        public int ChannelId;
-        public int MessageId;
-        public byte[] Data;
-    }
-
     /// <summary>A mod network channel: handlers indexed by message id.</summary>
     public class NetworkChannel
     {
