@@ -160,6 +160,7 @@ namespace CyriDex.Tests
         {
             using var g = new TestGame(perfJson: "{ \"Off\": [], \"DeepSec\": 5 }");
             Assert.True(g.WaitFor(() => g.Logs("cyridex-deep-server-*.txt").Length == 1, 30), g.Output);
+            CyriDexOpts.ServerDeepSec = 0;
         }
 
         [Fact]

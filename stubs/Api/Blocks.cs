@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
 
     public class Item : CollectibleObject
     {
+        public CompositeShape Shape;
     }
 
     public abstract class BlockBehavior

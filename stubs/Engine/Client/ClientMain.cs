@@ -96,6 +96,7 @@ namespace Vintagestory.Client.NoObf
         public long ElapsedMilliseconds => totalTime.ElapsedMilliseconds;
         public IPlayer Player => player;
         public IEnumerable<Block> HostBlocks => host.Server.Blocks;
+        public IEnumerable<Packet_BlockType> HostBlockTypePackets => host.Server.BlockTypePackets();
         public string AddonRoot => host.Server.AddonRoot;
 
         public Block GetBlock(int blockId) => blockId >= 0 && blockId < blocks.Count ? blocks[blockId] : null;

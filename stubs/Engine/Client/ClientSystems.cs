@@ -8,6 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.Common;
 using Vintagestory.Client;
 
 namespace Vintagestory.Client.NoObf
@@ -31,11 +32,17 @@ namespace Vintagestory.Client.NoObf
             HandleLevelFinalize();
         }
 
-        /// <summary>The block and item types of the server (shared objects in single player) and the sound assets.</summary>
+        /// <summary>The block types from the server's packets (in single player the client keeps the server's block objects and reads their attributes) and the sound assets.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void HandleServerAssets_Step1()
         {
-            foreach (var block in game.HostBlocks) game.Blocks.Add(block);
+            var shared = game.HostBlocks.ToList();
+            foreach (var packet in game.HostBlockTypePackets)
+            {
+                var block = shared[packet.BlockId];
+                block.Attributes = BlockTypeNet.ReadBlockTypePacket(packet).Attributes;
+                game.Blocks.Add(block);
+            }
             string assets = Path.Combine(game.AddonRoot, "assets");
             if (!Directory.Exists(assets)) return;
             foreach (var domainDir in Directory.GetDirectories(assets))

@@ -285,12 +285,24 @@ namespace Vintagestory.Server
 
         /// <summary>A block drawn from a shape (not a cube), with its block entity and the behaviours that block entity gets.</summary>
         private void AddShaped(string code, string entityClass, params string[] behaviors)
-            => blocks.Add(new Block
+        {
+            blocks.Add(new Block
             {
                 Code = new AssetLocation(code), BlockId = blocks.Count, EntityClass = entityClass, DrawType = EnumDrawType.JSON, BlockMaterial = EnumBlockMaterial.Wood,
                 SideSolid = new SmallBoolArray(0), SideOpaque = new SmallBoolArray(0),
                 BlockEntityBehaviors = behaviors.Select(b => new BlockEntityBehaviorType { Name = b }).ToArray()
             });
+            attributesJson[blocks.Count - 1] = ShapedAttributes;
+            blocks[blocks.Count - 1].Attributes = new JsonObject(Newtonsoft.Json.Linq.JToken.Parse(ShapedAttributes));
+        }
+
+        private const string ShapedAttributes = "{ \"handbook\": { \"groupBy\": [\"shaped\"] }, \"rightClickPickup\": false }";
+
+        private readonly Dictionary<int, string> attributesJson = new Dictionary<int, string>();
+
+        /// <summary>The block types as they go to a joining client, attributes as JSON text.</summary>
+        public IEnumerable<Packet_BlockType> BlockTypePackets()
+            => blocks.Select(b => new Packet_BlockType { Code = b.Code.ToString(), BlockId = b.BlockId, EntityClass = b.EntityClass, Attributes = attributesJson.GetValueOrDefault(b.BlockId) });
 
         /// <summary>A few things in front of the player (who looks toward -Z) and a few behind, and three creatures.</summary>
         private void Furnish()
