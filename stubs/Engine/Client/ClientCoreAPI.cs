@@ -76,16 +76,6 @@ namespace Vintagestory.Client.NoObf
             chunk.onRetesselated = null;
             Each(callbacks, "ChunkRetesselated " + chunkCoord, d => d());
         }
-
-        private void Each<T>(T handlers, string name, Action<T> call) where T : Delegate
-        {
-            if (handlers == null) return;
-            foreach (T d in handlers.GetInvocationList())
-            {
-                try { call(d); }
-                catch (Exception e) { Logger.Error("Exception thrown during handling event {0}. Will skip over: {1}", name, e); }
-            }
-        }
     }
 
     /// <summary>The client's IClientEventAPI: forwards to the client event manager.</summary>

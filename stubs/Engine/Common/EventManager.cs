@@ -61,6 +61,17 @@ namespace Vintagestory.Common
         public abstract ILogger Logger { get; }
         public abstract long InWorldEllapsedMs { get; }
 
+        /// <summary>Calls each subscriber of an event in turn; one that throws is logged and skipped.</summary>
+        protected void Each<T>(T handlers, string name, Action<T> call) where T : Delegate
+        {
+            if (handlers == null) return;
+            foreach (T d in handlers.GetInvocationList())
+            {
+                try { call(d); }
+                catch (Exception e) { Logger.Error("Exception thrown during handling event {0}. Will skip over: {1}", name, e); }
+            }
+        }
+
         public long AddGameTickListener(Action<float> handler, int millisecondInterval, int initialDelayOffsetMs = 0)
         {
             long id = ++listenerId;

@@ -42,20 +42,6 @@ namespace Vintagestory.Server
             if (!serverRunPhaseDelegates.TryGetValue(phase, out var list)) return;
             foreach (var d in list.ToArray()) Each(d, "ServerRunPhase " + phase, h => h());
         }
-
-        private void Each<T>(T handlers, string name, Action<T> call) where T : Delegate
-        {
-            if (handlers == null) return;
-            foreach (T d in handlers.GetInvocationList())
-            {
-                try { call(d); }
-                catch (Exception e)
-                {
-                    Logger.Error("Exception thrown during handling event {0}. Will skip over.", name);
-                    Logger.Error(e);
-                }
-            }
-        }
     }
 
     /// <summary>The server's IServerEventAPI: forwards to the server event manager.</summary>
