@@ -1,6 +1,7 @@
 // Issue 4: the LOD renderer takes the chiseled blocks the game tessellates, merges, uploads and draws them.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using CyriDex.Rendering;
 using Vintagestory.API.Client;
 using Vintagestory.Client.NoObf;
@@ -73,6 +74,36 @@ namespace CyriDex.Tests
             Until(g, s => GameMeshes(g, 3, 2, 2) == captured + 1 && s.GpuParts == 0 && s.DrawnParts == 0);
             Assert.Contains("LOD вкл", g.Host.ClientCommand(".cyridex lod on"));
             Until(g, s => GameMeshes(g, 3, 2, 2) == captured && s.DrawnParts > 0);
+        }
+
+        [Fact]
+        public void ALevelChosenRightAfterItsBucketMergedStillLands()
+        {
+            // 52 blocks away in a straight line: drawn near until the far distance drops below that.
+            using var g = new TestGame(world: "chisel 128 120 112 0 0 0 16 16 16 0");
+            Until(g, s => s.UploadedMeshes > 0 && s.GpuParts0 > 0, 20);
+            Apply(g, c => { c.SingleLevelGpu = true; c.ChiselFrustumCulling = false; });
+            Until(g, s => s.GpuParts0 > 0 && s.GpuParts2 == 0);
+            // A new material merges both levels at once, and only the near one is kept. The far level, chosen
+            // within the 500 ms that follow, merges once that time is up and lands.
+            long uploaded = S.UploadedMeshes;
+            g.Host.Chisel("chisel 128 120 112 0 0 0 16 16 16 1");
+            Until(g, s => s.UploadedMeshes > uploaded);
+            Apply(g, c => { c.MediumDistance = 30; c.FarDistance = 40; });
+            Until(g, s => s.DrawnParts2 > 0 && s.GpuParts0 == 0);
+        }
+
+        [Fact]
+        public void TurningLodOnAfterAStartWithItOffCapturesTheLoadedBlocks()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "cyridex-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "cyridex.json"), "{ \"Enabled\": false }");
+            using var g = new TestGame(data: data, world: new[] { Near, Near2, Far });
+            // The game has meshed the near blocks itself before the renderer is turned on.
+            Assert.True(g.WaitFor(() => GameMeshes(g, 3, 2, 2) > 0, 10));
+            Assert.Contains("LOD вкл", g.Host.ClientCommand(".cyridex lod on"));
+            Until(g, s => s.UploadedMeshes > 0 && s.Near >= 3 && s.GpuParts0 >= 2 && s.DrawnParts > 0);
         }
 
         [Fact]

@@ -59,7 +59,8 @@ public sealed class ChiselBucketBuilder
     /// </summary>
     private readonly Dictionary<(ChunkRegionKey Region, int Level), long> _lastMergeMs = new();
     /// <summary>
-    /// Buckets requested in the current drain; these merge even when their hash matches.
+    /// Buckets requested and not merged yet; these merge even when their hash matches. A mark
+    /// stays while its bucket waits out the 500 ms throttle.
     /// </summary>
     private readonly HashSet<(ChunkRegionKey Region, int Level)> _forced = new();
     /// <summary>
@@ -156,8 +157,6 @@ public sealed class ChiselBucketBuilder
         int rebuilt = 0;
         int drained = 0;
         long startTicks = Environment.TickCount64;
-        // _forced describes only this drain, so it is reset before the new requests are added.
-        _forced.Clear();
         while (_requests.TryDequeue(out var request))
         {
             _dirty.Add(request);
@@ -202,9 +201,10 @@ public sealed class ChiselBucketBuilder
         }
         foreach (var key in _due)
         {
-            // Removed from _dirty and stamped whether the merge then succeeds, is skipped or
-            // throws.
+            // Removed from _dirty and _forced and stamped whether the merge then succeeds, is
+            // skipped or throws.
             _dirty.Remove(key);
+            bool forced = _forced.Remove(key);
             _lastMergeMs[key] = due;
             // A bucket removed by InvalidateRegion or InvalidateBlock after being marked has
             // nothing left to merge.
@@ -226,7 +226,7 @@ public sealed class ChiselBucketBuilder
                 ulong hash = ContentHash(snapshot);
                 // Skips only when the bucket is not forced and its last merged hash equals this
                 // one; a skipped bucket queues no Built.
-                if (!_forced.Contains(key) && _builtHash.TryGetValue(key, out ulong prior) && prior == hash)
+                if (!forced && _builtHash.TryGetValue(key, out ulong prior) && prior == hash)
                 {
                     Interlocked.Increment(ref ChiselRenderStats.MergeSkipped);
                     continue;

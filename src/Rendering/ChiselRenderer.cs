@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Threading;
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
 
 namespace CyriDex.Rendering;
 
@@ -168,9 +169,6 @@ public sealed class ChiselRenderer : IRenderer
                 // (for example medium, captured only while UseMediumLevel is on) is forgotten.
                 if (r.Has(level)) _residency.OnParts(key, level);
                 else if (!_builder.RequestMerge(key, level)) _residency.Cancel(key);
-                // A bucket merged in the last 500 ms takes the request later and unforced, and would
-                // then skip its unchanged content: without its hash it merges and the level lands.
-                else _builder.ForgetPublished();
             }
             // Until the chosen level lands, the region keeps drawing whichever level it has.
             int show = r.Has(level) ? level : Array.FindIndex(r.Parts, p => p is { Count: > 0 });
@@ -412,8 +410,9 @@ public sealed class ChiselRenderer : IRenderer
         _api.World.BlockAccessor.MarkBlockDirty(new BlockPos(key.X * 32 + 16, key.Y * 32 + 16, key.Z * 32 + 16, key.Dimension));
 
     /// <summary>
-    /// Re-publishes every retained bucket and re-tessellates its chunk, so the capture replaces
-    /// the game's own mesh of those blocks again.
+    /// Re-publishes every retained bucket and re-tessellates its chunk, and every loaded chunk
+    /// that holds a chiseled block, so the capture replaces the game's own mesh of those blocks
+    /// again, also of blocks it has never seen.
     /// </summary>
     private void Retake()
     {
@@ -423,6 +422,35 @@ public sealed class ChiselRenderer : IRenderer
             for (int l = 0; l < Levels; l++) _builder.RequestMerge(key, l);
             MarkDirty(key);
         }
+        MarkLoadedChiseledDirty();
+    }
+
+    /// <summary>
+    /// The chunks within the view distance of the player (at most 16 chunks out), in every layer
+    /// of the map: each that holds a chiseled block is re-tessellated.
+    /// </summary>
+    private void MarkLoadedChiseledDirty()
+    {
+        var player = _api.World.Player?.Entity;
+        if (player is null) return;
+        var ba = _api.World.BlockAccessor;
+        int dist = 128;
+        try { dist = _api.Settings.Int["viewDistance"]; } catch { }
+        int r = Math.Min(16, dist / 32 + 1), sy = Math.Max(1, ba.MapSizeY / 32);
+        int cx = (int)player.Pos.X / 32, cz = (int)player.Pos.Z / 32;
+        for (int dx = -r; dx <= r; dx++)
+            for (int dz = -r; dz <= r; dz++)
+                for (int cy = 0; cy < sy; cy++)
+                {
+                    var bes = ba.GetChunk(cx + dx, cy, cz + dz)?.BlockEntities;
+                    if (bes is null) continue;
+                    foreach (var be in bes.Values)
+                        if (be is BlockEntityMicroBlock)
+                        {
+                            ba.MarkBlockDirty(be.Pos);
+                            break;
+                        }
+                }
     }
 
     public void DropAllAndMarkDirty()
