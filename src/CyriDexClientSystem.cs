@@ -134,8 +134,9 @@ public sealed class CyriDexClientSystem
         // The tick interval is fixed here. ApplyConfig re-registers the listener when
         // TickIntervalMs changes.
         _tickId = api.Event.RegisterGameTickListener(Tick, c.TickIntervalMs);
-        // AutoDeepSec > 0: entering the world starts a deep probe for that many seconds.
-        api.Event.LevelFinalize += () => { int sec = Config.AutoDeepSec; if (sec > 0 && !DeepProbe.Running) DeepProbe.Begin(api, sec, null); };
+        // AutoDeepSec > 0: entering the world starts a deep probe for that many seconds, and its
+        // start line goes to the log.
+        api.Event.LevelFinalize += () => { int sec = Config.AutoDeepSec; if (sec > 0 && !DeepProbe.Running) api.Logger.Notification("[cyridex deep] {0}", DeepProbe.Begin(api, sec, null)); };
         if (c.Enabled && c.UseDedicatedRenderer) EnsureAttached();
     }
 
@@ -621,7 +622,7 @@ public sealed class CyriDexClientSystem
         // again before 15000.
         if (now - _lastSummaryMs < config.DebugIntervalMs) return;
         _lastSummaryMs = now;
-        _api!.Logger.Notification("[CyriDex] Prefix={0} nearVanilla={1} medium={2} far={3} submitted={4} unsupported={5} blockedHits={6} emptyFallback={7} sizeFallback={8} exceptions={9} tracked={10} camera={11} near={12} medium={13} force={14} cacheHits={15} cacheMisses={16} scan={17}blocks/{18}chunks/{19}ms; {20}; unsupportedReasons={21}", Volatile.Read(ref _prefixCalls), Volatile.Read(ref _near), Volatile.Read(ref _medium), Volatile.Read(ref _far), Volatile.Read(ref _submitted), Volatile.Read(ref _unsupported), Volatile.Read(ref _blockedHits), Volatile.Read(ref _emptyFallback), Volatile.Read(ref _sizeFallback), Volatile.Read(ref _exceptions), Volatile.Read(ref _trackedCount), camera, config.NearDistance, config.MediumDistance, config.ForceLod, Volatile.Read(ref _cacheHits), Volatile.Read(ref _cacheMisses), _lastScanBlocks, _lastScanChunks, _lastScanMs, _lastDecision, string.Join(", ", _unsupportedReasons));
+        _api!.Logger.Notification("[CyriDex] Prefix={0} nearVanilla={1} medium={2} far={3} submitted={4} unsupported={5} blockedHits={6} emptyFallback={7} sizeFallback={8} exceptions={9} tracked={10} camera={11} near={12} medium={13} force={14} cacheHits={15} cacheMisses={16} scan={17}blocks/{18}chunks/{19}ms; {20}; unsupportedReasons={21}", Volatile.Read(ref _prefixCalls), Volatile.Read(ref _near), Volatile.Read(ref _medium), Volatile.Read(ref _far), Volatile.Read(ref _submitted), Volatile.Read(ref _unsupported), Volatile.Read(ref _blockedHits), Volatile.Read(ref _emptyFallback), Volatile.Read(ref _mediumUnreduced) + Volatile.Read(ref _farUnreduced), Volatile.Read(ref _exceptions), Volatile.Read(ref _trackedCount), camera, config.NearDistance, config.MediumDistance, config.ForceLod, Volatile.Read(ref _cacheHits), Volatile.Read(ref _cacheMisses), _lastScanBlocks, _lastScanChunks, _lastScanMs, _lastDecision, string.Join(", ", _unsupportedReasons));
         if (config.DebugLog)
         {
             _api.Logger.Notification("[CyriDex] Render: gpu={0} ({1}/{2}/{3}) drawn={4} ({5}/{6}/{7}) levelSkip={8} frustumSkip={9} regions={10} sel={11}/{12}/{13} queued={14} occlusionSkip={15}",

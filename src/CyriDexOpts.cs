@@ -343,12 +343,16 @@ public static class CyriDexOpts
     }
 
     /// <summary>
-    /// Rebuilds the whole file from live getters on each call instead of merging with what is
-    /// stored, so a code that is no longer in Opts drops out of Off on the next save.
+    /// Rebuilds the switches and levels from live getters on each call instead of merging with
+    /// what is stored, so a code that is no longer in Opts drops out of Off on the next save. The
+    /// server settings DeepSec and GenOnStart keep the values the file holds.
     /// </summary>
     private static void Save()
     {
         if (capi == null) return;
+        // An unreadable file is written afresh.
+        Saved stored = null;
+        try { stored = capi.LoadModConfig<Saved>(File); } catch { }
         try
         {
             // Levels at index 0 are left out, which matches Load ignoring index 0. Write failures
@@ -356,6 +360,8 @@ public static class CyriDexOpts
             capi.StoreModConfig(new Saved
             {
                 PerfOff = !PerfGate.Load(EnumAppSide.Client),
+                DeepSec = stored?.DeepSec ?? 0,
+                GenOnStart = stored?.GenOnStart ?? false,
                 Off = Opts.Where(x => !x.Get()).Select(x => x.Code).ToList(),
                 Aggr = Aggr.Where(c => c.Get() > 0).ToDictionary(c => c.Code, c => c.Values[c.Get()]),
             }, File);

@@ -67,6 +67,8 @@ public class CyriDexSystem : ModSystem
         // returns an empty success, and any other index returns the choice's warnings. Clamps: gc
         // 5–600 s, deep and alloc 5–300 s, hitch 5–1800 s, frames at least 3 s with no upper
         // bound.
+        // Each choice code with its values, e.g. "agr upscale off|fsr|fsr75".
+        var agrHelp = string.Join("; ", CyriDexOpts.Aggr.Select(c => "agr " + c.Code + " " + string.Join("|", c.Values)));
         capi.ChatCommands.Create("cyridex").WithDescription("Замер на клиенте: start | stop | show | frames [сек] | gc [сек] | hitch [сек] | alloc [сек] | deep [сек] | chisel | opt <код> on|off | agr <код> <режим> | lod on|off (рендерер LOD) | ui (окно, Ctrl+F9)")
             .BeginSubCommand("start").HandleWith(_ =>
             {
@@ -94,10 +96,10 @@ public class CyriDexSystem : ModSystem
             .BeginSubCommand("show").HandleWith(_ => TextCommandResult.Success(LHTicks.Report(20) + CyriDexOpts.Report())).EndSubCommand()
             .BeginSubCommand("opt").WithArgs(p.Word(CyriDexOpts.Codes), p.OptionalBool("on", "on"))
                 .HandleWith(a => { var o = CyriDexOpts.Find((string)a[0]); if (o is null) return TextCommandResult.Error(CyriDexOpts.Codes.Replace("|", " | "), ""); CyriDexOpts.Set(o, (bool)a[1]); return TextCommandResult.Success(CyriDexOpts.Report()); }).EndSubCommand()
-            .BeginSubCommand("agr").WithDescription("Агрессивные правки (меняют картинку): agr chfar|chnear full|half|quarter|box|hide; agr upscale off|fsr|fsr75")
+            .BeginSubCommand("agr").WithDescription("Агрессивные правки (меняют картинку): " + agrHelp)
                 .WithArgs(p.Word("code", CyriDexOpts.Aggr.Select(c => c.Code).ToArray()),
                           p.Word("mode", CyriDexOpts.Aggr.SelectMany(c => c.Values).Distinct().ToArray()))
-                .HandleWith(a => { var c = CyriDexOpts.FindChoice((string)a[0]); var v = c is null ? -1 : Array.IndexOf(c.Values, (string)a[1]); if (c is null || v < 0) return TextCommandResult.Error("agr chfar|chnear full|half|quarter|box|hide; agr upscale off|fsr|fsr75", ""); var why = c.Locked?.Invoke(); if (why is not null) return TextCommandResult.Error(why, ""); CyriDexOpts.SetChoice(c, v); return TextCommandResult.Success(v == 0 ? "" : c.Warn + " " + c.ValueWarn(v)); }).EndSubCommand()
+                .HandleWith(a => { var c = CyriDexOpts.FindChoice((string)a[0]); var v = c is null ? -1 : Array.IndexOf(c.Values, (string)a[1]); if (c is null || v < 0) return TextCommandResult.Error(agrHelp, ""); var why = c.Locked?.Invoke(); if (why is not null) return TextCommandResult.Error(why, ""); CyriDexOpts.SetChoice(c, v); return TextCommandResult.Success(v == 0 ? "" : c.Warn + " " + c.ValueWarn(v)); }).EndSubCommand()
             .BeginSubCommand("ui").HandleWith(_ => { capi.ModLoader.GetModSystem<CyriDexUiSystem>(true)?.Toggle(); return TextCommandResult.Success(""); }).EndSubCommand()
             .BeginSubCommand("lod").WithArgs(p.OptionalBool("on", "on")).HandleWith(a =>
             {
@@ -128,6 +130,6 @@ public class CyriDexSystem : ModSystem
             .BeginSubCommand("hitch").WithArgs(p.OptionalInt("sec", 120))
                 .HandleWith(a => TextCommandResult.Success(HitchMeter.Begin(capi, Math.Clamp((int)a[0], 5, 1800)))).EndSubCommand()
             .BeginSubCommand("frames").WithArgs(p.OptionalInt("sec", 20))
-                .HandleWith(a => { FrameMeter.Begin(capi, Math.Max(3, (int)a[0])); return TextCommandResult.Success($"Пишу время кадра {(int)a[0]} с — не трогайте мышь"); }).EndSubCommand();
+                .HandleWith(a => { var sec = Math.Max(3, (int)a[0]); FrameMeter.Begin(capi, sec); return TextCommandResult.Success($"Пишу время кадра {sec} с — не трогайте мышь"); }).EndSubCommand();
     }
 }

@@ -1272,11 +1272,11 @@ namespace CyriDex
             return id < 0 || id >= pktNames.Length ? (object)"пакет ?" : pktNames[id];
         }
 
+        [ThreadStatic] static bool sampling;
         /// <summary>
         /// Records the current stack under a row. At most 6 distinct stacks are kept; later samples
         /// that match one are counted against it, and new ones only raise StackOther.
         /// </summary>
-        [ThreadStatic] static bool sampling;
         static void SampleStack(Stat s)
         {
             // Reading frames builds Version objects, which are probed too: a nested sample would
@@ -1990,7 +1990,7 @@ namespace CyriDex
                 .Select(s => $"{Name(s)} {s.InclB * s.Weight / MB / phase1Sec:0.0} МБ/с")) + ".");
             sb.Append(file != null ? " Полный отчёт: " + file : " Файл не записан — см. лог.");
             Last = sb.ToString();
-            api.Logger.Notification("[cyridex deep] {0}", Last);
+            api.Logger.Notification("{0}", Last);
             if (file == null) api.Logger.Notification("[cyridex deep] {0}", text);
             // Итог — в чат: на клиенте себе, на сервере тому, кто запустил.
             // Угловые скобки чат принял бы за разметку — заменяем на похожие знаки.

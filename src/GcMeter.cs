@@ -67,5 +67,5 @@ public partial class GcMeter {
     // Heap size of one generation in MB after the last collection: 0–2 the generations, 3 the LOH,
     // 4 the pinned heap.
     static long Gen(GCMemoryInfo info, int index) =>
-        index < info.GenerationInfo.Length ? info.GenerationInfo[index].SizeAfterBytes / 1048576L : 0;
+        info.GenerationInfo[index].SizeAfterBytes / 1048576L;
 }

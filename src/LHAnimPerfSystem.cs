@@ -225,6 +225,7 @@ namespace CyriDex
         {
             var list = new List<CodeInstruction>(instr);
             var get = AccessTools.Method(typeof(LHAnimPerfSystem), nameof(ShadowMatrix));
+            int sites = 0;
             // Scans adjacent pairs for a load of 16 followed by an unlabelled newarr of float.
             // Labels and exception blocks move from the load to the call so that branches and try
             // regions still start there, and the newarr is removed because the call already leaves
@@ -237,8 +238,11 @@ namespace CyriDex
                     list[i] = new CodeInstruction(OpCodes.Call, get)
                         .MoveLabelsFrom(list[i]).MoveBlocksFrom(list[i]);
                     list.RemoveAt(i + 1);
-                    ShadowMatSites++;
+                    sites++;
                 }
+            // Harmony runs the transpiler again whenever it rebuilds the method, so each run sets
+            // the count rather than adding to it.
+            ShadowMatSites = sites;
             return list;
         }
 

@@ -49,8 +49,8 @@ namespace CyriDex {
         public static volatile bool Vigor  = true;   // полоса выносливости чужого мода: Off — как в чистой игре
 
         /// <summary>
-        /// Diagnostic counters shown by Report. AnimArrSites counts sites rewritten once at patch
-        /// time, which is why ResetCounters leaves it alone.
+        /// Diagnostic counters shown by Report. AnimArrSites counts the sites the last patch run
+        /// rewrote, which is why ResetCounters leaves it alone.
         /// </summary>
         public static long AnimArrSites, SearchSkipped, SearchBuiltLater, SelBoxSkipped, VigorSkipped, VigorDone;
 
@@ -94,6 +94,7 @@ namespace CyriDex {
         public static IEnumerable<CodeInstruction> AnimArrTranspiler(IEnumerable<CodeInstruction> instr) {
             var code = instr.ToList();
             var act1 = AccessTools.Method(typeof(LHFramePerfSystem), nameof(Active1));
+            long sites = 0;
             for (int i = 1; i + 3 < code.Count; i++) {
                 if (code[i].opcode != OpCodes.Newarr || !(code[i].operand is Type t) || t != typeof(string)) continue;
                 if (!code[i - 1].LoadsConstant(1)) continue;
@@ -126,12 +127,15 @@ namespace CyriDex {
                 // an instruction and the indices found above stay valid until the removal below.
                 code[store] = new CodeInstruction(OpCodes.Nop) { labels = code[store].labels, blocks = code[store].blocks };
                 code.RemoveRange(i - 1, 4);                // ldc 1, newarr, dup, ldc 0
-                AnimArrSites++;
+                sites++;
                 // With four instructions gone, this keeps the scan from skipping ahead: after the
                 // loop's i++ it resumes right after the element's first load. It never goes below
                 // index 1, which code[i - 1] needs.
                 i = Math.Max(1, i - 1);
             }
+            // Harmony runs the transpiler again whenever it rebuilds the method, so each run sets
+            // the count rather than adding to it.
+            AnimArrSites = sites;
             return code;
         }
 

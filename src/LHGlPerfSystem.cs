@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
@@ -68,9 +69,10 @@ namespace CyriDex
         static readonly MethodInfo odEnum = AccessTools.DeclaredMethod(typeof(OrderedDictionary<string, UBORef>), nameof(OrderedDictionary<string, UBORef>.GetEnumerator), Type.EmptyTypes)!;
 
         /// <summary>Подменяет вызовы OrderedDictionary.GetEnumerator на Ubos.</summary>
-        public static IEnumerable<CodeInstruction> UboTranspiler(IEnumerable<CodeInstruction> instr)
+        public static IEnumerable<CodeInstruction> UboTranspiler(IEnumerable<CodeInstruction> instr, MethodBase original)
         {
             var repl = AccessTools.Method(typeof(LHGlPerfSystem), nameof(Ubos));
+            int n = 0;
             foreach (var c in instr)
             {
                 if (c.opcode == OpCodes.Callvirt || c.opcode == OpCodes.Call)
@@ -78,10 +80,11 @@ namespace CyriDex
                     // The static Ubos takes the dictionary from the stack as its argument. Labels
                     // and exception blocks move to the new instruction so branches still land on
                     // it.
-                    if (c.operand is MethodInfo m && m == odEnum) { UboSites++; yield return new CodeInstruction(OpCodes.Call, repl).MoveLabelsFrom(c).MoveBlocksFrom(c); continue; }
+                    if (c.operand is MethodInfo m && m == odEnum) { n++; yield return new CodeInstruction(OpCodes.Call, repl).MoveLabelsFrom(c).MoveBlocksFrom(c); continue; }
                 }
                 yield return c;
             }
+            uboSites[original] = n;
         }
 
         /// <summary>Отдаёт свободный перечислитель из пула текущего потока; если пул занят — обычный.</summary>
@@ -180,8 +183,9 @@ namespace CyriDex
         static readonly MethodInfo? monFromWin = AccessTools.Method(typeof(Monitors), nameof(Monitors.GetMonitorFromWindow), new[] { typeof(NativeWindow) });
 
         /// <summary>Подменяет вызовы Monitors.GetMonitorFromWindow и Monitors.GetMonitors на кэширующие.</summary>
-        public static IEnumerable<CodeInstruction> MonTranspiler(IEnumerable<CodeInstruction> instr)
+        public static IEnumerable<CodeInstruction> MonTranspiler(IEnumerable<CodeInstruction> instr, MethodBase original)
         {
+            int n = 0;
             var fw = AccessTools.Method(typeof(LHGlPerfSystem), nameof(MonitorOf));
             var all = AccessTools.Method(typeof(LHGlPerfSystem), nameof(AllMonitors));
             foreach (var c in instr)
@@ -191,12 +195,13 @@ namespace CyriDex
                     var m = c.operand as MethodInfo;
                     if (m != null)
                     {
-                        if (monFromWin != null && m == monFromWin) { MonSites++; yield return new CodeInstruction(OpCodes.Call, fw).MoveLabelsFrom(c).MoveBlocksFrom(c); continue; }
-                        if (monList != null && m == monList) { MonSites++; yield return new CodeInstruction(OpCodes.Call, all).MoveLabelsFrom(c).MoveBlocksFrom(c); continue; }
+                        if (monFromWin != null && m == monFromWin) { n++; yield return new CodeInstruction(OpCodes.Call, fw).MoveLabelsFrom(c).MoveBlocksFrom(c); continue; }
+                        if (monList != null && m == monList) { n++; yield return new CodeInstruction(OpCodes.Call, all).MoveLabelsFrom(c).MoveBlocksFrom(c); continue; }
                     }
                 }
                 yield return c;
             }
+            monSites[original] = n;
         }
 
         public static MonitorInfo MonitorOf(NativeWindow w)
@@ -239,7 +244,13 @@ namespace CyriDex
         /// </summary>
         public static void ResetCounters() { MonAsked = MonCached = UboFallback = UboReused = 0; }
         /// <summary>Счёт переборов, чтобы на окне можно было увидеть, что заплата встала.</summary>
-        public static int MonSites, UboSites;
+        public static int MonSites => monSites.Values.Sum();
+        public static int UboSites => uboSites.Values.Sum();
+        /// <summary>
+        /// Sites per patched method. Harmony runs a transpiler again whenever it rebuilds the
+        /// method, so each run sets its method's count rather than adding to it.
+        /// </summary>
+        static readonly Dictionary<MethodBase, int> monSites = new(), uboSites = new();
 
         public static string Report()
             => $"Буферы шейдеров: перебор без мусора {UboReused}, обычный {UboFallback} (мест {UboSites}); мониторы VSImGui: из памяти {MonCached}, спрошено {MonAsked} (мест {MonSites}). " +

@@ -108,6 +108,7 @@ namespace CyriDex
 			lock (leakPatched) { leakPatched.Clear(); leakCleanupPatched.Clear(); }
 			carriedSys = null; carriedApi = null;
 			scafCache = new sbyte[0];
+			patchedPlow = false; patchedUnload.Clear();
 		}
 
 		/// <summary>

@@ -36,17 +36,22 @@ public static class SaveMeter
     {
         sapi = api;
         askedBy = by?.PlayerUID;
-        // A non-null harmony means a patch is already active. Because sapi and askedBy are set
-        // above this check, a repeat request sends the chat result to the newer requester.
-        if (harmony != null) return "Уже жду автосейв";
+        // A non-null harmony with fired clear means a patch is already waiting. Because sapi and
+        // askedBy are set above this check, a repeat request sends the chat result to the newer
+        // requester. After a measured save whose patch is not removed yet, the patch is armed
+        // again, and the pending Disarm leaves it in place.
+        if (harmony != null && !fired) return "Уже жду автосейв";
         var host = AccessTools.TypeByName("Vintagestory.Server.ServerEventManager");
         var method = host == null ? null : AccessTools.Method(host, "TriggerGameWorldBeingSaved");
         var evField = host == null ? null : AccessTools.Field(host, "OnGameWorldBeingSaved");
         if (method == null || evField == null) return "Не нашёл ServerEventManager.TriggerGameWorldBeingSaved — другая версия игры?";
         // Reset before patching so the new patch is the one that measures.
         fired = false;
-        harmony = new Harmony(HarmonyId);
-        harmony.Patch(method, prefix: new HarmonyMethod(typeof(SaveMeter), nameof(Prefix)));
+        if (harmony == null)
+        {
+            harmony = new Harmony(HarmonyId);
+            harmony.Patch(method, prefix: new HarmonyMethod(typeof(SaveMeter), nameof(Prefix)));
+        }
         return "Жду следующий автосейв (или /autosavenow) — время каждого мода придёт в чат и в server-main.log";
     }
 
@@ -55,7 +60,8 @@ public static class SaveMeter
         if (fired) return true;
         fired = true;
         // Whatever the outcome, the finally block schedules Disarm through a 1 ms server callback
-        // instead of unpatching right away.
+        // instead of unpatching right away; an Arm before that callback clears fired and keeps the
+        // patch.
         try
         {
             // If the field holds no Action, for example when there are no subscribers, the
@@ -95,7 +101,7 @@ public static class SaveMeter
             sapi?.Logger.Warning("[cyridex save] замер не удался ({0}) — ванильное сохранение", e.Message);
             return true;
         }
-        finally { sapi?.Event.RegisterCallback(_ => Disarm(), 1); }
+        finally { sapi?.Event.RegisterCallback(_ => { if (fired) Disarm(); }, 1); }
     }
 
     public static void Disarm()

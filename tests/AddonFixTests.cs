@@ -25,9 +25,6 @@ namespace CyriDex.Tests
 
         public AddonGame()
         {
-            // LHModPerfSystem.Dispose leaves these guards set, so a host started earlier in this process would keep the two patches off.
-            Traverse.Create(typeof(LHModPerfSystem)).Field("patchedPlow").SetValue(false);
-            Traverse.Create(typeof(LHModPerfSystem)).Field("patchedUnload").GetValue<HashSet<MethodInfo>>().Clear();
             // FACore puts its own prefix on GetLocalTransformMatrix when it starts, before CyriDex's client systems.
             new Harmony("facore").Patch(AccessTools.Method(typeof(ShapeElement), "GetLocalTransformMatrix"),
                 prefix: new HarmonyMethod(typeof(FACore.JoustingHelmetHeadLock), "BeforeTransform"));

@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using Vintagestory.API.Common;
 using Vintagestory.Common;
 using Xunit;
 
@@ -110,7 +112,8 @@ namespace CyriDex.Tests
                 Assert.Contains("gear | shapes", g.Host.ClientCommand(".cyridex opt nosuch on"));
                 Assert.Contains(Vintagestory.API.Config.Lang.Get("cyridex:perfui-agr-w-4-meshtime"), g.Host.ClientCommand(".cyridex agr meshtime 4"));
                 Assert.Equal(4f, LHMeshQueue.BudgetMs);
-                Assert.Contains("agr chfar", g.Host.ClientCommand(".cyridex agr meshtime b32"));
+                Assert.Contains("agr upscale off|fsr|fsr75; agr animlod off|b12|b16|b24|b32|b48|b64|b96|b128; agr meshtime 2|1|4|8",
+                    g.Host.ClientCommand(".cyridex agr meshtime b32"));
             }
             LHClientPerfSystem.Talk = true;
             LHMeshQueue.BudgetMs = 2f;
@@ -151,16 +154,54 @@ namespace CyriDex.Tests
             using var g = new TestGame();
             Assert.Contains("Жду следующий автосейв", g.Host.ServerCommand("/cyridex save"));
             Assert.Contains("Уже жду автосейв", g.Host.ServerCommand("/cyridex save"));
+            // Asked again right after the measured save, before its patch is taken off: the next save is measured too.
+            string again = null;
+            g.Host.Invoke(() => { g.Host.ServerCommand("/autosavenow"); again = g.Host.ServerCommand("/cyridex save"); });
+            Assert.Contains("Жду следующий автосейв", again);
             g.Host.ServerCommand("/autosavenow");
-            Assert.True(g.WaitFor(() => File.ReadAllText(g.Logs("server-main.log")[0]).Contains("[cyridex save]"), 5), g.Output);
+            Assert.True(g.WaitFor(() => Regex.Matches(File.ReadAllText(g.Logs("server-main.log")[0]), "Автосейв: подписчики").Count == 2, 5), g.Output);
         }
 
         [Fact]
         public void DeepSecStartsADeepProbeWhenThePlayerJoins()
         {
-            using var g = new TestGame(perfJson: "{ \"Off\": [], \"DeepSec\": 5 }");
+            using var g = new TestGame(perfJson: "{ \"Off\": [], \"DeepSec\": 5, \"GenOnStart\": true }");
+            // A switch changed on the client keeps the server's settings in the file.
+            g.Host.ClientCommand(".cyridex opt talk off");
+            g.Host.ClientCommand(".cyridex opt talk on");
+            string perf = File.ReadAllText(Path.Combine(g.Data, "ModConfig", "cyridex-perf.json"));
+            Assert.Contains("\"DeepSec\": 5", perf);
+            Assert.Contains("\"GenOnStart\": true", perf);
             Assert.True(g.WaitFor(() => g.Logs("cyridex-deep-server-*.txt").Length == 1, 30), g.Output);
             CyriDexOpts.ServerDeepSec = 0;
+            CyriDexOpts.ServerAutoGen = false;
+        }
+
+        [Fact]
+        public void ASecondWorldInOneProcessGetsEveryPatchOnceMore()
+        {
+            using (new TestGame()) { }
+            using var g = new TestGame();
+            // Harmony ran the transpilers again for this world: the counts are of the sites each run rewrote.
+            string show = g.Host.ClientCommand(".cyridex show");
+            Assert.Contains("IsAnimationActive убрано мест 1;", show);
+            Assert.Contains("shadowmat да (мест 1)", show);
+            Assert.Contains("обычный 0 (мест 2)", show);
+            Assert.DoesNotContain("ждали 1", g.Output);
+            // The horse-plow prefix and the meat-hook postfix are back.
+            var sapi = g.Host.Server.api;
+            g.Host.Invoke(() =>
+            {
+                var e = new EntityAgent { Api = sapi, World = sapi.World };
+                e.WatchedAttributes.SetBool("workcollar", true);
+                e.WatchedAttributes.SetBool("eating", true);
+                new HorsePlowMod.HorsePlowModSystem().SuppressWorkCollarEatAnimation(e);
+                Assert.True(e.WatchedAttributes.GetBool("eating"));
+                var hook = new Butchering.src.common.blockentity.BlockEntityMeatHook { Api = sapi };
+                hook.listenerId = sapi.Event.RegisterGameTickListener(dt => { }, 1000);
+                hook.OnBlockUnloaded();
+                Assert.False(g.Host.Server.ModEventManager.GameTickListeners.ContainsKey(hook.listenerId));
+            });
         }
 
         [Fact]
