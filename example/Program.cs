@@ -37,6 +37,8 @@ while ((line = Console.ReadLine()) != null)
             "hotkey" => host.Hotkey(w[1]) ? "" : "no such hotkey: " + w[1],
             "screen" => Gui(GuiScreen.Screen),
             "click" => Gui(() => GuiScreen.Click(int.Parse(w[1]))),
+            "hold" => Hold(int.Parse(w[1]), int.Parse(w[2])),
+            "scroll" => Gui(() => GuiScreen.Scroll(int.Parse(w[1]), float.Parse(w[2], CultureInfo.InvariantCulture))),
             "type" => Gui(() => GuiScreen.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")),
             "pick" => Gui(() => GuiScreen.Pick(int.Parse(w[1]), w.Length > 2 ? w[2] : "")),
             "chisel" => host.Chisel(line),
@@ -49,6 +51,15 @@ while ((line = Console.ReadLine()) != null)
 return 0;
 
 string Wait(double seconds) { host.Wait(seconds); return ""; }
+
+// Presses element n, lets ms of frames pass while the game runs, then releases it.
+string Hold(int n, int ms)
+{
+    string pressed = Gui(() => GuiScreen.Press(n));
+    if (pressed != "") return pressed;
+    host.Wait(ms / 1000.0);
+    return Gui(() => GuiScreen.Release(n));
+}
 
 string Gui(Func<string> action)
 {

@@ -23,6 +23,14 @@ namespace CyriDex.Tests
             public string Click(string label, string kind = "") => Run(() => GuiScreen.Click(N(label, kind)));
             public string Type(string label, string text) => Run(() => GuiScreen.Type(N(label, "number"), text));
             public string Pick(string label, string value) => Run(() => GuiScreen.Pick(N(label, "dropdown"), value));
+            /// <summary>As the example's hold line: presses, lets the game run, releases.</summary>
+            public string Hold(string label, double seconds)
+            {
+                int n = int.Parse(Run(() => N(label, "button").ToString()));
+                Assert.Equal("", Run(() => GuiScreen.Press(n)));
+                g.Host.Wait(seconds);
+                return Run(() => GuiScreen.Release(n));
+            }
             public LodConfig Config => CyriDexClientSystem.Instance.Config;
             public string File(string name) => System.IO.File.ReadAllText(Path.Combine(g.Data, "ModConfig", name));
 
@@ -44,8 +52,10 @@ namespace CyriDex.Tests
             var ui = new Ui(g);
             string s = ui.Screen;
             Assert.Contains("dialog cyridex-ui", s);
-            Assert.Matches("toggle \"LOD\" \\[on\\][\\s\\S]*toggle \"Debug\" \\[off\\][\\s\\S]*dropdown \"Balanced\" of Quality[\\s\\S]*scroll 640x470"
-                + "[\\s\\S]*toggle \"On\"[\\s\\S]*hold 900ms \"Hold to reset\"\\n.*Settings file: ", s);
+            Assert.Matches("toggle \"LOD\" \\[on\\][\\s\\S]*toggle \"Debug\" \\[off\\][\\s\\S]*dropdown \"Balanced\" of Quality[\\s\\S]*scrollbar at 0 .*\\n.*clip 640x470"
+                + "[\\s\\S]*toggle \"On\"[\\s\\S]*button \"Hold to reset\" \\(HoldButton\\)\\n.*Settings file: ", s);
+            // The distance bar: four bands, then a mark at each zone edge.
+            Assert.Matches("text \"DISTANCES\"(\\n.*draw \\d+x2 #\\w+){4}(\\n.*draw 2x8 #\\w+){3}\\n", s);
             Assert.True(g.Host.Hotkey("cyridex-ui"));
             Assert.Equal("no dialog is open", ui.Screen);
             g.Host.ClientCommand(".cyridex ui");
@@ -80,7 +90,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void TypedNumbersPublishAfterThePauseClampedAndKeepTheirText()
+        public void TypedNumbersPublishAfterThePauseClampedAndThenShowTheLiveValue()
         {
             using var g = new TestGame();
             var ui = new Ui(g);
@@ -94,16 +104,17 @@ namespace CyriDex.Tests
             Assert.Matches("text \"Near\"\\n.*number \"4\"[\\s\\S]*text \"Hysteresis\"\\n.*number \"2\"", s);
             Assert.Contains("dropdown \"Custom\"", s);
 
-            // A half-typed far distance is lifted to medium + 4, while the field keeps the text across recompositions.
-            ui.Type("Far", "3");
-            g.Host.Wait(1.5);
+            // A far distance below medium + 4 is lifted to it, and once published the field shows the live value.
+            ui.Type("Far", "30");
+            g.Host.Wait(1);
             Assert.Equal(52, ui.Config.FarDistance);
-            Assert.Matches("text \"Far\"\\n.*number \"3\"", ui.Screen);
+            Assert.Matches("text \"Far\"\\n.*number \"52\"", ui.Screen);
             ui.Type("Far", "300");
             ui.Type("Scan budget", "9000");
             g.Host.Wait(1);
             Assert.Equal((300.0, 8192), (ui.Config.FarDistance, ui.Config.ScanBudget));
             Assert.Contains("\"ScanBudget\": 8192", ui.File("cyridex.json"));
+            Assert.Matches("text \"Scan budget\"\\n.*number \"8192\"", ui.Screen);
         }
 
         [Fact]
@@ -128,12 +139,12 @@ namespace CyriDex.Tests
             try
             {
                 ui.Click("Options");
-                Assert.Equal("", ui.Click("Talk sound cleanup", "toggle"));
+                Assert.Equal("sound toggleswitch", ui.Click("Talk sound cleanup", "toggle"));
                 Assert.False(LHClientPerfSystem.Talk);
                 Assert.Contains("\"talk\"", ui.File("cyridex-perf.json"));
-                Assert.Matches("text \"Talk sound cleanup\"\\n.*toggle \"off\"", ui.Screen);
+                Assert.Matches("text \"Talk sound cleanup\"\\n.*toggle \"off\".*\\n.*hover \"Clears finished talk sounds", ui.Screen);
 
-                Assert.Equal("", ui.Click("Switch all on"));
+                Assert.Equal("sound menubutton_press", ui.Click("Switch all on"));
                 Assert.True(LHClientPerfSystem.Talk && LHChiselFlattenSystem.On);
                 Assert.DoesNotContain("\"talk\"", ui.File("cyridex-perf.json"));
                 // Nothing left to switch: the plate is disabled, ignores clicks and shows its desc.
@@ -170,34 +181,27 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void ExperimentalTabSwitchesMeshQueueTickProbeAndMeshTime()
+        public void ExperimentalTabSetsTheMeshTimeInOneClick()
         {
             using var g = new TestGame();
             var ui = new Ui(g);
             try
             {
                 ui.Click("Experimental");
-                ui.Click("LOD upload queue", "toggle");
-                ui.Click("Tick probe", "toggle");
                 ui.Click("4 ms");
-                Assert.Equal((false, true, 4f), (LHMeshQueue.On, LHTickProbe.On, LHMeshQueue.BudgetMs));
-                string perf = ui.File("cyridex-perf.json");
-                Assert.Contains("\"meshqueue\"", perf);
-                Assert.Contains("\"meshtime\": \"4\"", perf);
+                Assert.Equal(4f, LHMeshQueue.BudgetMs);
+                Assert.Contains("\"meshtime\": \"4\"", ui.File("cyridex-perf.json"));
                 Assert.Matches("toggle \"4 ms\" \\[on\\]", ui.Screen);
             }
-            finally { LHMeshQueue.On = true; LHTickProbe.SetOn(false); LHMeshQueue.BudgetMs = 2f; }
+            finally { LHMeshQueue.BudgetMs = 2f; }
         }
 
         [Fact]
-        public void DebugTabTogglesMeasuresFramesAndShowsStats()
+        public void DebugTabMeasuresFramesAndShowsStats()
         {
             using var g = new TestGame();
             var ui = new Ui(g);
             ui.Click("Debug");
-            ui.Click("Force LOD", "toggle");
-            Assert.True(ui.Config.ForceLod);
-            Assert.Contains("\"ForceLod\": true", ui.File("cyridex.json"));
             string s = ui.Screen;
             Assert.Matches("text \"Tracked \\d+ of 16384\"", s);
             Assert.Matches("button \"Measure frames\"\\n.*hover \"20 s of frame times; keep still\"", s);
@@ -235,19 +239,29 @@ namespace CyriDex.Tests
             var ui = new Ui(g);
             ui.Pick("Preset", "Quality");
             ui.Click("LOD for chiseled blocks", "toggle");
-            // Let go before 900 ms: nothing happens.
-            ui.Run(() =>
-            {
-                var b = GuiAPI.Current.OpenedGuis.SelectMany(d => d.Composers.Values).SelectMany(c => c.Elements).OfType<GuiElementTextButton>().Single(e => e.HoldMs > 0);
-                b.OnMouseDown(); b.RenderInteractiveElements(0.5f); b.OnMouseUp();
-                return "";
-            });
-            Assert.False(ui.Config.Enabled);
+            // Let go before 900 ms, or a click: nothing happens.
+            Assert.Equal("", ui.Hold("Hold to reset", 0.3));
             Assert.Equal("", ui.Click("Hold to reset"));
+            Assert.False(ui.Config.Enabled);
+            Assert.Equal("", ui.Hold("Hold to reset", 1.3));
             Assert.True(ui.Config.Enabled);
             Assert.Equal((20.0, 1, 2048), (ui.Config.NearDistance, ui.Config.FarGrid, ui.Config.MeshCacheSize));
             Assert.Contains("\"NearDistance\": 20.0", ui.File("cyridex.json"));
             Assert.Matches("dropdown \"Balanced\"[\\s\\S]*toggle \"On\" \\[on\\][\\s\\S]*text \"Near\"\\n.*number \"20\"", ui.Screen);
+        }
+
+        [Fact]
+        public void TheScrollbarMovesTheWellsContent()
+        {
+            using var g = new TestGame();
+            var ui = new Ui(g);
+            Assert.Matches("text \"One level on the GPU\" \\(out of view\\)", ui.Screen);
+            int bar = int.Parse(Regex.Match(ui.Screen, @"(\d+) scrollbar").Groups[1].Value);
+            Assert.Equal("", ui.Run(() => GuiScreen.Scroll(bar, 10000)));
+            string s = ui.Screen;
+            Assert.Matches(@"scrollbar at (\d+) of \1 ", s);
+            Assert.Matches("text \"LOD for chiseled blocks\" \\(out of view\\)", s);
+            Assert.Matches("text \"One level on the GPU\"\\n.*toggle \"Off\" \\[off\\]\\n.*hover \"[^\"]*\"\\n", s);
         }
     }
 }

@@ -1,7 +1,8 @@
 /*
  * The add-on's dialog base: Body() is a widget tree that is measured and composed into the game's
  * composer, below a title bar whose close button (like Esc) closes the dialog. A Live in the tree
- * recomposes the whole dialog when its Poke fires and every periodMs.
+ * recomposes the whole dialog when its Poke fires and every periodMs. DialogCode names the dialog
+ * and is the hotkey code the game asks for as ToggleKeyCombinationCode.
  */
 using System;
 using System.Collections.Generic;
@@ -16,11 +17,15 @@ namespace LHCore.Ui
 
         Widget _root;
         readonly Dictionary<string, object> _state = new Dictionary<string, object>();
-        bool _composing, _again;
+        bool _composing, _again, _poked;
         int _periodMs;
         float _sinceMs;
 
-        protected LhDialog(ICoreClientAPI capi) : base(capi) { }
+        protected LhDialog(ICoreClientAPI capi) : base(capi) { Sfx.Capi = capi; }
+
+        public abstract string DialogCode { get; }
+
+        public override string ToggleKeyCombinationCode => DialogCode;
 
         protected abstract string Title { get; }
 
@@ -45,6 +50,13 @@ namespace LHCore.Ui
             base.OnRenderGUI(deltaTime);
         }
 
+        /// <summary>A poke: the next composition shows the values given, not typed text.</summary>
+        void Poked()
+        {
+            _poked = true;
+            Recompose();
+        }
+
         void Recompose()
         {
             if (!IsOpened() || _root == null) return;
@@ -60,10 +72,11 @@ namespace LHCore.Ui
 
         void ComposeOnce()
         {
-            var ctx = new BuildContext(_state, Recompose);
+            var ctx = new BuildContext(capi, _state, Poked, Recompose) { Poked = _poked };
+            _poked = false;
             _root.Measure(ctx, float.PositiveInfinity);
             var c = capi.Gui.CreateCompo(DialogCode, ElementBounds.Fixed(0, 0, _root.SizeW + 2 * Margin, _root.SizeH + TitleH + 2 * Margin));
-            c.AddDialogTitleBar(Title, () => TryClose(), T.Strong(15, Pal.Parchment));
+            c.AddDialogTitleBar(Title, () => TryClose(), T.Strong(15, Pal.Parchment).Font);
             ctx.Composer = c;
             ctx.Emit(_root, "0", Margin, TitleH + Margin);
             ctx.Prune();

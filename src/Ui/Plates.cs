@@ -1,6 +1,6 @@
 /*
- * The toolkit's controls: tabs, plates (buttons and toggles), the hold-to-confirm plate, the
- * scroll well and the banded bar.
+ * The toolkit's controls: tabs, plates (buttons and toggles), the hold-to-confirm plate with its
+ * own button element, the scroll well and the banded bar.
  */
 using System;
 using OpenTK.Mathematics;
@@ -27,9 +27,13 @@ namespace LHCore.Ui
             SizeH = 30;
         }
 
-        internal override void Emit(BuildContext ctx, float x, float y) =>
-            ctx.Composer.AddElement(new GuiElementTextButton(ElementBounds.Fixed(x, y, SizeW, SizeH), _label,
-                T.Strong(13, _active ? Pal.Brass : Pal.ParchmentDim), _onClick) { Toggleable = true, On = _active });
+        internal override void Emit(BuildContext ctx, float x, float y)
+        {
+            var onClick = _onClick;
+            ctx.Composer.AddToggleButton(_label, T.Strong(13, _active ? Pal.Brass : Pal.ParchmentDim).Font, _ => onClick?.Invoke(),
+                ElementBounds.Fixed(x, y, SizeW, SizeH), ctx.Path);
+            ctx.Composer.GetToggleButton(ctx.Path).SetValue(_active);
+        }
     }
 
     /// <summary>
@@ -59,16 +63,28 @@ namespace LHCore.Ui
         {
             var b = ElementBounds.Fixed(x, y, SizeW, SizeH);
             var color = !_enabled ? Pal.A(Pal.ParchmentDim, .5f) : _toggleOn == true ? Pal.Brass : _offHot ? Pal.Parchment : Pal.ParchmentDim;
-            ctx.Composer.AddElement(new GuiElementTextButton(b, _label, T.Strong(_fontSize, color), _onClick)
+            var font = T.Strong(_fontSize, color).Font;
+            var onClick = _onClick;
+            GuiElementControl el;
+            if (_toggleOn is bool on)
             {
-                Enabled = _enabled, Toggleable = _toggleOn.HasValue, On = _toggleOn == true,
-            });
+                ctx.Composer.AddToggleButton(_label, font, _ => onClick?.Invoke(), b, ctx.Path);
+                var toggle = ctx.Composer.GetToggleButton(ctx.Path);
+                toggle.SetValue(on);
+                el = toggle;
+            }
+            else
+            {
+                ctx.Composer.AddButton(_label, () => { onClick?.Invoke(); return true; }, b, font, key: ctx.Path);
+                el = ctx.Composer.GetButton(ctx.Path);
+            }
+            el.Enabled = _enabled;
             var tip = _enabled ? _desc2 : _desc;
-            if (!string.IsNullOrEmpty(tip)) ctx.Composer.AddElement(new GuiElementHoverText(b, tip, T.Caption(12)));
+            if (!string.IsNullOrEmpty(tip)) ctx.Hover(tip, b);
         }
     }
 
-    /// <summary>Acts only once held down for holdMs.</summary>
+    /// <summary>Acts only once held down for holdMs: its HoldButton times the press, kept across compositions.</summary>
     public sealed class HoldPlate : Widget
     {
         readonly string _label;
@@ -86,13 +102,67 @@ namespace LHCore.Ui
         internal override void Measure(BuildContext ctx, float maxW) { }
 
         internal override void Emit(BuildContext ctx, float x, float y) =>
-            ctx.Composer.AddElement(new GuiElementTextButton(ElementBounds.Fixed(x, y, SizeW, SizeH), _label,
-                T.Strong(13, Danger ? Pal.Danger : Pal.Parchment), _onHold) { Enabled = _enabled, HoldMs = _holdMs });
+            ctx.Composer.AddInteractiveElement(new HoldButton(ctx.Capi, _label, T.Strong(13, Danger ? Pal.Danger : Pal.Parchment).Font,
+                ElementBounds.Fixed(x, y, SizeW, SizeH), _holdMs, ctx.Kept<HoldButton.Press>(), _onHold) { Enabled = _enabled });
     }
 
-    /// <summary>A fixed-size window onto its content, which scrolls vertically.</summary>
+    /// <summary>
+    /// The game's text button, timed: a release acts only when the press has lasted holdMs of
+    /// frames. The press lives outside the element, so it carries over to the element of the next
+    /// composition at the same place.
+    /// </summary>
+    public sealed class HoldButton : GuiElementTextButton
+    {
+        internal sealed class Press
+        {
+            public bool Down;
+            public float HeldMs;
+        }
+
+        readonly int _holdMs;
+        readonly Press _press;
+        readonly Action _onHold;
+
+        internal HoldButton(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds, int holdMs, Press press, Action onHold)
+            : base(capi, text, font, font, () => true, bounds)
+        {
+            _holdMs = holdMs; _press = press; _onHold = onHold;
+        }
+
+        public override void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args)
+        {
+            if (!Enabled) return;
+            _press.Down = true;
+            _press.HeldMs = 0;
+        }
+
+        public override void RenderInteractiveElements(float deltaTime)
+        {
+            base.RenderInteractiveElements(deltaTime);
+            if (_press.Down) _press.HeldMs += deltaTime * 1000f;
+        }
+
+        public override void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args)
+        {
+            bool held = _press.Down && _press.HeldMs >= _holdMs;
+            _press.Down = false;
+            if (held && Enabled) _onHold?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// A fixed-size window onto its content, which the game's scrollbar at its right edge scrolls
+    /// vertically; the position is kept across compositions.
+    /// </summary>
     public sealed class ScrollWell : Widget
     {
+        const float BarW = 10;
+
+        sealed class Position
+        {
+            public float Y;
+        }
+
         readonly Widget _content;
 
         public ScrollWell(Widget content, float width, float height)
@@ -100,25 +170,35 @@ namespace LHCore.Ui
             _content = content; SizeW = width; SizeH = height;
         }
 
-        internal override void Measure(BuildContext ctx, float maxW) => _content.Measure(ctx, SizeW);
+        internal override void Measure(BuildContext ctx, float maxW) => _content.Measure(ctx, SizeW - BarW);
 
         internal override void Emit(BuildContext ctx, float x, float y)
         {
-            ctx.Composer.BeginClip(ElementBounds.Fixed(x, y, SizeW, SizeH), _content.SizeH);
-            ctx.Emit(_content, "0", x, y);
+            var pos = ctx.Kept<Position>();
+            pos.Y = Math.Clamp(pos.Y, 0, Math.Max(0, _content.SizeH - SizeH));
+            var refresh = ctx.Refresh;
+            ctx.Composer.AddVerticalScrollbar(v => { pos.Y = v; refresh(); }, ElementBounds.Fixed(x + SizeW - BarW, y, BarW, SizeH), ctx.Path);
+            var bar = ctx.Composer.GetScrollbar(ctx.Path);
+            bar.SetHeights(SizeH, _content.SizeH);
+            bar.CurrentYPosition = pos.Y;
+            ctx.Composer.BeginClip(ElementBounds.Fixed(x, y, SizeW, SizeH));
+            ctx.Emit(_content, "0", x, y - pos.Y);
             ctx.Composer.EndClip();
         }
     }
 
-    /// <summary>A horizontal bar of colour bands; each stop ends a band at u in [0, 1].</summary>
+    /// <summary>A horizontal bar of colour bands; each stop ends a band at u in [0, 1], and a tick mark crosses the bar at each of marksU.</summary>
     public sealed class Tube : Widget
     {
+        const float MarkW = 2, MarkOver = 3;
+
         readonly (float u, Vector4 col)[] _stops;
+        readonly float[] _marksU;
 
         public Tube(float restAmp = 0, Vector4 outCol = default, float width = 100, float height = 2,
             (float, Vector4)[] stops = null, float maxAmp = -1, float[] marksU = null)
         {
-            SizeW = width; SizeH = height; _stops = stops ?? Array.Empty<(float, Vector4)>();
+            SizeW = width; SizeH = height; _stops = stops ?? Array.Empty<(float, Vector4)>(); _marksU = marksU ?? Array.Empty<float>();
         }
 
         internal override void Measure(BuildContext ctx, float maxW) { }
@@ -129,9 +209,11 @@ namespace LHCore.Ui
             foreach (var (u, col) in _stops)
             {
                 float to = Math.Clamp(u, from, 1f);
-                ctx.Composer.AddElement(new GuiElementInset(ElementBounds.Fixed(x + from * SizeW, y, (to - from) * SizeW, SizeH), Pal.Rgba(col)));
+                ctx.Fill(x + from * SizeW, y, (to - from) * SizeW, SizeH, col);
                 from = to;
             }
+            foreach (var u in _marksU)
+                ctx.Fill(x + Math.Clamp(u, 0f, 1f) * SizeW - MarkW / 2, y - MarkOver, MarkW, SizeH + 2 * MarkOver, Pal.Parchment);
         }
     }
 }

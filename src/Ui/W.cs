@@ -19,7 +19,7 @@ namespace LHCore.Ui
 
         public static Widget Box(float width, float? height, Widget child) => new Gui.Widgets.Layout.SizedBox(width, height, child);
 
-        public static Widget Txt(string text, CairoFont style) => new Text(text, style);
+        public static Widget Txt(string text, TextStyle style) => new Text(text, style);
 
         public static Widget Pad(float all, Widget child) => new Padding(all, child);
 
@@ -70,13 +70,13 @@ namespace LHCore.Ui
         sealed class Text : Widget
         {
             readonly string _text;
-            readonly CairoFont _font;
+            readonly TextStyle _style;
 
-            public Text(string text, CairoFont font) { _text = text ?? ""; _font = font; }
+            public Text(string text, TextStyle style) { _text = text ?? ""; _style = style; }
 
             internal override void Measure(BuildContext ctx, float maxW)
             {
-                float size = (float)_font.UnscaledFontsize, cw = size * 0.52f;
+                float size = _style.Size, cw = size * 0.52f;
                 int lines = 0;
                 SizeW = 0;
                 foreach (var part in _text.Split('\n'))
@@ -90,7 +90,7 @@ namespace LHCore.Ui
             }
 
             internal override void Emit(BuildContext ctx, float x, float y) =>
-                ctx.Composer.AddElement(new GuiElementStaticText(ElementBounds.Fixed(x, y, SizeW, SizeH), _text, _font));
+                ctx.Composer.AddStaticText(_text, _style.Font, ElementBounds.Fixed(x, y, SizeW, SizeH));
         }
 
         sealed class Padding : Widget
@@ -128,8 +128,7 @@ namespace LHCore.Ui
             internal override void Emit(BuildContext ctx, float x, float y)
             {
                 ctx.Emit(_child, "0", x, y);
-                if (!string.IsNullOrEmpty(_tip))
-                    ctx.Composer.AddElement(new GuiElementHoverText(ElementBounds.Fixed(x, y, SizeW, SizeH), _tip, T.Caption(12)));
+                if (!string.IsNullOrEmpty(_tip)) ctx.Hover(_tip, ElementBounds.Fixed(x, y, SizeW, SizeH));
             }
         }
 
@@ -142,17 +141,30 @@ namespace LHCore.Ui
 
             internal override void Measure(BuildContext ctx, float maxW) { }
 
-            internal override void Emit(BuildContext ctx, float x, float y) =>
-                ctx.Composer.AddElement(new GuiElementInset(ElementBounds.Fixed(x, y, SizeW, SizeH), Pal.Rgba(_color)));
+            internal override void Emit(BuildContext ctx, float x, float y) => ctx.Fill(x, y, SizeW, SizeH, _color);
+        }
+    }
+
+    /// <summary>A text style: its size, which text measures with, and the game's font for it.</summary>
+    public sealed class TextStyle
+    {
+        internal readonly float Size;
+        internal readonly CairoFont Font;
+
+        internal TextStyle(float size, Vector4 color, bool bold)
+        {
+            Size = size;
+            Font = new CairoFont(size, GuiStyle.StandardFontName, Pal.Rgba(color));
+            if (bold) Font = Font.WithWeight(Cairo.FontWeight.Bold);
         }
     }
 
     /// <summary>Text styles.</summary>
     public static class T
     {
-        public static CairoFont Caption(float size, Vector4? color = null) => new CairoFont(size, Pal.Rgba(color ?? Pal.ParchmentDim));
-        public static CairoFont Strong(float size, Vector4 color) => new CairoFont(size, Pal.Rgba(color), bold: true);
-        public static CairoFont Label(float size) => new CairoFont(size, Pal.Rgba(Pal.Parchment));
+        public static TextStyle Caption(float size, Vector4? color = null) => new TextStyle(size, color ?? Pal.ParchmentDim, false);
+        public static TextStyle Strong(float size, Vector4 color) => new TextStyle(size, color, true);
+        public static TextStyle Label(float size) => new TextStyle(size, Pal.Parchment, false);
     }
 
     public static class Pal
@@ -170,11 +182,13 @@ namespace LHCore.Ui
         internal static double[] Rgba(Vector4 c) => new double[] { c.X, c.Y, c.Z, c.W };
     }
 
-    /// <summary>Click sounds. The stand-in game has no sound output, so they only mark where a sound plays.</summary>
+    /// <summary>Click sounds: the game's menu sounds, played through the client api of the dialog made last.</summary>
     public static class Sfx
     {
-        public static void Commit() { }
-        public static void Toggle() { }
-        public static void Press() { }
+        internal static ICoreClientAPI Capi;
+
+        public static void Commit() => Capi.Gui.PlaySound("menubutton_press");
+        public static void Toggle() => Capi.Gui.PlaySound("toggleswitch");
+        public static void Press() => Capi.Gui.PlaySound("menubutton_press");
     }
 }

@@ -1,8 +1,9 @@
 /*
  * The widget tree the add-on's dialogs are written in. A widget measures itself against the width
- * it is given, then adds the game's plain GUI elements at its place. Nothing keeps element state
- * between compositions except a NumericField's text, kept by tree path (a keyed SizedBox adds its
- * key to the path, so a new key starts the fields below it afresh).
+ * it is given, then adds the game's GUI elements at its place through the composer's helpers.
+ * Nothing keeps element state between compositions except a NumericField's text, a HoldPlate's
+ * press and a ScrollWell's position, kept by tree path (a keyed SizedBox adds its key to the path,
+ * so a new key starts the fields below it afresh).
  */
 using System;
 using System.Collections.Generic;
@@ -31,20 +32,47 @@ namespace Gui.Widgets.Framework
         public override string ToString() => Convert.ToString(Value, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>One composition pass: the composer being filled, the kept field states and who to tell when a Live needs recomposing.</summary>
+    /// <summary>
+    /// One composition pass: the client api, the composer being filled, the kept states and who to
+    /// tell when a Live needs recomposing (Invalidate, for a poke) or the same state is to be shown
+    /// again (Refresh, for a scroll).
+    /// </summary>
     public sealed class BuildContext
     {
+        internal readonly ICoreClientAPI Capi;
         internal GuiComposer Composer;
         internal readonly Dictionary<string, object> State;
         internal readonly HashSet<string> Used = new HashSet<string>();
-        internal readonly Action Invalidate;
+        internal readonly Action Invalidate, Refresh;
+        /// <summary>This pass follows a poke: fields show the values they are given, not typed text.</summary>
+        internal bool Poked;
         internal int PeriodMs;
         internal string Path = "";
 
-        internal BuildContext(Dictionary<string, object> state, Action invalidate)
+        internal BuildContext(ICoreClientAPI capi, Dictionary<string, object> state, Action invalidate, Action refresh)
         {
-            State = state; Invalidate = invalidate;
+            Capi = capi; State = state; Invalidate = invalidate; Refresh = refresh;
         }
+
+        /// <summary>The state kept at this path, made when there is none.</summary>
+        internal TState Kept<TState>() where TState : class, new()
+        {
+            Used.Add(Path);
+            if (!(State.TryGetValue(Path, out var o) && o is TState s)) State[Path] = s = new TState();
+            return s;
+        }
+
+        /// <summary>A hover text over the bounds, in the caption style.</summary>
+        internal void Hover(string text, ElementBounds bounds) => Composer.AddHoverText(text, T.Caption(12).Font, 320, bounds);
+
+        /// <summary>A filled rectangle in the colour: a band, swatch or rule.</summary>
+        internal void Fill(float x, float y, float w, float h, Vector4 color) =>
+            Composer.AddStaticCustomDraw(ElementBounds.Fixed(x, y, w, h), (cr, surface, bounds) =>
+            {
+                cr.SetSourceRGBA(color.X, color.Y, color.Z, color.W);
+                cr.Rectangle(x, y, w, h);
+                cr.Fill();
+            });
 
         internal void Emit(Widget child, string segment, float x, float y)
         {
@@ -123,7 +151,7 @@ namespace Gui.Widgets.Basic
 
         internal override void Emit(BuildContext ctx, float x, float y)
         {
-            ctx.Composer.AddElement(new GuiElementInset(ElementBounds.Fixed(x, y, SizeW, SizeH), _style.Color is { } c ? Pal.Rgba(c) : null));
+            if (_style.Color is { } c) ctx.Fill(x, y, SizeW, SizeH, c);
             ctx.Emit(_child, "0", x, y);
         }
     }
@@ -134,7 +162,11 @@ namespace Gui.Widgets.Input
     using Gui.Widgets.Framework;
     using Gui.Widgets.Painting;
 
-    /// <summary>A number input. onChange gets every edit that reads as a number; the typed text is kept across compositions until the value changes from elsewhere or the key above changes.</summary>
+    /// <summary>
+    /// A number input. onChange gets every edit that reads as a number; the typed text is kept
+    /// across compositions until the value changes from elsewhere, a poke recomposes (a publish:
+    /// the field then shows the live value) or the key above changes.
+    /// </summary>
     public sealed class NumericField : Widget
     {
         sealed class Typed
@@ -163,19 +195,20 @@ namespace Gui.Widgets.Input
         {
             var path = ctx.Path;
             ctx.Used.Add(path);
-            if (!(ctx.State.TryGetValue(path, out var o) && o is Typed s && (s.Edited || s.Seen == _value)))
+            if (ctx.Poked || !(ctx.State.TryGetValue(path, out var o) && o is Typed s && (s.Edited || s.Seen == _value)))
                 ctx.State[path] = s = new Typed { Text = _value.ToString(CultureInfo.InvariantCulture) };
             s.Seen = _value;
             s.Edited = false;
             var onChange = _onChange;
-            var el = new GuiElementNumberInput(ElementBounds.Fixed(x, y, SizeW, SizeH), text =>
+            // Setting the shown text below is no edit: only a text other than the kept one is.
+            ctx.Composer.AddNumberInput(ElementBounds.Fixed(x, y, SizeW, SizeH), text =>
             {
+                if (text == s.Text) return;
                 s.Text = text;
                 s.Edited = true;
                 if (float.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v)) onChange?.Invoke(v);
-            }, T.Label(13));
-            el.SetValue(s.Text, false);
-            ctx.Composer.AddElement(el);
+            }, T.Label(13).Font, path);
+            ctx.Composer.GetNumberInput(path).SetValue(s.Text);
         }
     }
 
@@ -212,8 +245,9 @@ namespace Gui.Widgets.Input
             int sel = _items.FindIndex(it => EqualityComparer<T>.Default.Equals(it.Value, _value));
             var items = _items;
             var onChange = _onChange;
-            ctx.Composer.AddElement(new GuiElementDropDown(ElementBounds.Fixed(x, y, SizeW, SizeH), values, names, sel,
-                (code, selected) => { if (selected) onChange?.Invoke(items[int.Parse(code, CultureInfo.InvariantCulture)].Value); }, LHCore.Ui.T.Label(13)));
+            ctx.Composer.AddDropDown(values, names, sel,
+                (code, selected) => { if (selected) onChange?.Invoke(items[int.Parse(code, CultureInfo.InvariantCulture)].Value); },
+                ElementBounds.Fixed(x, y, SizeW, SizeH), LHCore.Ui.T.Label(13).Font);
         }
     }
 }

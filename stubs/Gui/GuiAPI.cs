@@ -11,9 +11,10 @@ namespace Vintagestory.API.Client
     public interface IGuiAPI
     {
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
+        void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f);
     }
 
-    /// <summary>What the example's screen, click N, type N TEXT and pick N VALUE lines do with the open dialogs.</summary>
+    /// <summary>What the example's screen, click N, hold N MS, type N TEXT, pick N VALUE and scroll N Y lines do with the open dialogs.</summary>
     public static class GuiScreen
     {
         static List<GuiElement> Numbered() =>
@@ -27,33 +28,46 @@ namespace Vintagestory.API.Client
             int n = 0;
             foreach (var d in open)
             {
-                sb.Append("dialog ").Append(d.DialogCode).Append('\n');
+                sb.Append("dialog ").Append(d.ToggleKeyCombinationCode).Append('\n');
                 foreach (var c in d.Composers.Values)
                     foreach (var e in c.Elements)
                     {
                         int depth = 0;
-                        for (var k = e.Clip; k != null; k = k.Clip) depth++;
-                        sb.Append((++n).ToString().PadLeft(4)).Append(new string(' ', 1 + 2 * depth)).Append(Describe(e)).Append('\n');
+                        bool hidden = false;
+                        for (var k = e.Clip; k != null; k = k.Clip) { depth++; hidden |= !Inside(e.Bounds, k.Bounds); }
+                        sb.Append((++n).ToString().PadLeft(4)).Append(new string(' ', 1 + 2 * depth)).Append(Describe(e))
+                            .Append(hidden ? " (out of view)" : "").Append('\n');
                     }
             }
             return sb.ToString().TrimEnd('\n');
         }
 
+        static bool Inside(ElementBounds e, ElementBounds clip) =>
+            e.fixedX >= clip.fixedX && e.fixedY >= clip.fixedY
+            && e.fixedX + e.fixedWidth <= clip.fixedX + clip.fixedWidth && e.fixedY + e.fixedHeight <= clip.fixedY + clip.fixedHeight;
+
         static string Q(string s) => "\"" + (s ?? "").Replace("\n", "\\n") + "\"";
+
+        static string F(double v) => Math.Round(v).ToString(CultureInfo.InvariantCulture);
+
+        /// <summary>An element of the add-on's own class shows that class after the kind it derives from.</summary>
+        static string Own(GuiElement e) => e.GetType().Assembly == typeof(GuiElement).Assembly ? "" : " (" + e.GetType().Name + ")";
 
         static string Describe(GuiElement e) => e switch
         {
             GuiElementDialogTitleBar t => "title " + Q(t.Text) + " (click closes)",
             GuiElementStaticText t => "text " + Q(t.Text),
-            GuiElementTextButton b => (b.HoldMs > 0 ? "hold " + b.HoldMs + "ms " : b.Toggleable ? "toggle " : "button ") + Q(b.Text)
-                + (b.Toggleable ? (b.On ? " [on]" : " [off]") : "") + (b.Enabled ? "" : " (disabled)"),
+            GuiElementTextButton b => "button " + Q(b.Text) + Own(b) + (b.Enabled ? "" : " (disabled)"),
+            GuiElementToggleButton b => "toggle " + Q(b.Text) + (b.On ? " [on]" : " [off]") + (b.Enabled ? "" : " (disabled)"),
             GuiElementDropDown dd => "dropdown " + Q(dd.SelectedIndex >= 0 && dd.SelectedIndex < dd.Names.Length ? dd.Names[dd.SelectedIndex] : "")
                 + " of " + string.Join(" | ", dd.Names),
             GuiElementNumberInput ni => "number " + Q(ni.Text),
             GuiElementHoverText h => "hover " + Q(h.Text),
-            GuiElementClip c => string.Format(CultureInfo.InvariantCulture, "scroll {0}x{1} (content {2})", c.Bounds.fixedWidth, c.Bounds.fixedHeight, Math.Round(c.ContentHeight)),
-            GuiElementInset i => string.Format(CultureInfo.InvariantCulture, "inset {0}x{1}", Math.Round(i.Bounds.fixedWidth), Math.Round(i.Bounds.fixedHeight))
-                + (i.Color != null ? " " + Hex(i.Color) : ""),
+            GuiElementClip c => "clip " + F(c.Bounds.fixedWidth) + "x" + F(c.Bounds.fixedHeight),
+            GuiElementScrollbar s => "scrollbar at " + F(s.CurrentYPosition) + " of " + F(Math.Max(0, s.TotalHeight - s.VisibleHeight))
+                + " (" + F(s.VisibleHeight) + " of " + F(s.TotalHeight) + " shown)",
+            GuiElementCustomDraw d => "draw " + F(d.Bounds.fixedWidth) + "x" + F(d.Bounds.fixedHeight)
+                + string.Concat(d.Fills.Select(f => " " + Hex(f.Rgba)).Distinct()),
             _ => e.GetType().Name,
         };
 
@@ -66,25 +80,47 @@ namespace Vintagestory.API.Client
             return error == null ? all[n - 1] : null;
         }
 
+        static GuiElementControl Control(int n, out string error)
+        {
+            var e = Get(n, out error);
+            if (error == null && e is not GuiElementControl) error = "element " + n + " cannot be clicked";
+            if (error == null && !((GuiElementControl)e).Enabled) error = "element " + n + " is disabled";
+            return error == null ? (GuiElementControl)e : null;
+        }
+
+        /// <summary>Appends the sounds played since the last report, one "sound NAME" line each.</summary>
+        static string WithSounds(string reply)
+        {
+            var played = GuiAPI.Current.TakeSounds().Select(s => "sound " + s);
+            return string.Join("\n", new[] { reply }.Where(r => r != "").Concat(played));
+        }
+
+        /// <summary>Presses and at once releases element N (the title bar's click closes the dialog).</summary>
         public static string Click(int n)
+        {
+            if (Get(n, out var error) is GuiElementDialogTitleBar t) { t.OnClose?.Invoke(); return ""; }
+            var c = Control(n, out error);
+            if (error != null) return error;
+            c.OnMouseDownOnElement(GuiAPI.Current.Api, new MouseEvent());
+            c.OnMouseUpOnElement(GuiAPI.Current.Api, new MouseEvent());
+            return WithSounds("");
+        }
+
+        /// <summary>Presses element N and keeps it down; Release lets go over element N of the screen then shown.</summary>
+        public static string Press(int n)
+        {
+            var c = Control(n, out var error);
+            if (error != null) return error;
+            c.OnMouseDownOnElement(GuiAPI.Current.Api, new MouseEvent());
+            return "";
+        }
+
+        public static string Release(int n)
         {
             var e = Get(n, out var error);
             if (error != null) return error;
-            switch (e)
-            {
-                case GuiElementDialogTitleBar t:
-                    t.OnClose?.Invoke();
-                    return "";
-                case GuiElementTextButton b:
-                    if (!b.Enabled) return "element " + n + " is disabled";
-                    b.OnMouseDown();
-                    // A hold button is held down over frames until it has been held long enough.
-                    while (b.HeldMs < b.HoldMs) b.RenderInteractiveElements(1 / 60f);
-                    b.OnMouseUp();
-                    return "";
-                default:
-                    return "element " + n + " cannot be clicked";
-            }
+            e.OnMouseUpOnElement(GuiAPI.Current.Api, new MouseEvent());
+            return WithSounds("");
         }
 
         public static string Type(int n, string text)
@@ -93,7 +129,7 @@ namespace Vintagestory.API.Client
             if (error != null) return error;
             if (e is not GuiElementNumberInput ni) return "element " + n + " takes no text";
             ni.SetValue(text);
-            return "";
+            return WithSounds("");
         }
 
         public static string Pick(int n, string value)
@@ -101,7 +137,16 @@ namespace Vintagestory.API.Client
             var e = Get(n, out var error);
             if (error != null) return error;
             if (e is not GuiElementDropDown dd) return "element " + n + " is no dropdown";
-            return dd.Select(value) ? "" : "no entry " + Q(value) + " in element " + n + " (" + string.Join(" | ", dd.Names) + ")";
+            return WithSounds(dd.Select(value) ? "" : "no entry " + Q(value) + " in element " + n + " (" + string.Join(" | ", dd.Names) + ")");
+        }
+
+        public static string Scroll(int n, float y)
+        {
+            var e = Get(n, out var error);
+            if (error != null) return error;
+            if (e is not GuiElementScrollbar s) return "element " + n + " is no scrollbar";
+            s.MoveTo(y);
+            return WithSounds("");
         }
     }
 }
@@ -112,11 +157,27 @@ namespace Vintagestory.Client.NoObf
 
     public class GuiAPI : IGuiAPI
     {
-        public static GuiAPI Current = new GuiAPI();
+        public static GuiAPI Current = new GuiAPI(null);
 
+        public readonly ICoreClientAPI Api;
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
+        /// <summary>Every sound played, by name, in order.</summary>
+        public List<string> Sounds { get; } = new List<string>();
+        int reported;
 
-        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName, bounds);
+        public GuiAPI(ICoreClientAPI api) { Api = api; }
+
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(Api, dialogName, bounds);
+
+        public void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f) => Sounds.Add(soundname);
+
+        /// <summary>The sounds played since the last call.</summary>
+        public List<string> TakeSounds()
+        {
+            var list = Sounds.Skip(reported).ToList();
+            reported = Sounds.Count;
+            return list;
+        }
 
         /// <summary>Called by the client engine every frame for the open dialogs.</summary>
         public void RenderFrame(float dt)

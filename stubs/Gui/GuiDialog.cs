@@ -18,7 +18,7 @@ namespace Vintagestory.API.Client
 
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
 
-        public abstract string DialogCode { get; }
+        public abstract string ToggleKeyCombinationCode { get; }
 
         public virtual bool IsOpened() => opened;
 

@@ -16,7 +16,7 @@ namespace Vintagestory.Client.NoObf
             creativeInv.CreativeTabs.CreateSearchCache(capi.World);
         }
 
-        public override string DialogCode => "inventory";
+        public override string ToggleKeyCombinationCode => "inventory";
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerModeChanged() { }

@@ -1,16 +1,46 @@
-// Stand-in of the game: the plain GUI elements (text, button/toggle, dropdown, number input, inset, hover text, scrolled clip), written from the add-on's calls. They keep their kind, bounds, text, state and handlers; nothing is drawn.
+// Stand-in of the game: the plain GUI elements (title bar, text, text and toggle buttons, dropdown, number input, hover text, clip, scrollbar, custom draw), written from the add-on's calls. They keep their kind, bounds, text, state and handlers and run the game's plain behaviour; nothing is drawn.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Vintagestory.API.Common
+{
+    public delegate bool ActionConsumable();
+}
 
 namespace Vintagestory.API.Client
 {
+    using Vintagestory.API.Common;
+
+    public delegate void SelectionChangedDelegate(string code, bool selected);
+
+    public delegate void DrawDelegateWithBounds(Cairo.Context ctx, Cairo.ImageSurface surface, ElementBounds currentBounds);
+
+    public enum EnumButtonStyle { Normal }
+
+    public class MouseEvent { }
+
     public abstract class GuiElement
     {
+        protected ICoreClientAPI api;
         public ElementBounds Bounds;
+        /// <summary>The clip this element was added inside, if any (kept for the example's screen).</summary>
         public GuiElementClip Clip;
 
-        protected GuiElement(ElementBounds bounds) { Bounds = bounds; }
+        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
 
         public virtual void RenderInteractiveElements(float deltaTime) { }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args) { }
+    }
+
+    public abstract class GuiElementControl : GuiElement
+    {
+        bool enabled = true;
+
+        protected GuiElementControl(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+
+        public virtual bool Enabled { get => enabled; set => enabled = value; }
     }
 
     public class GuiElementDialogTitleBar : GuiElement
@@ -19,9 +49,9 @@ namespace Vintagestory.API.Client
         public CairoFont Font;
         public Action OnClose;
 
-        public GuiElementDialogTitleBar(ElementBounds bounds, string text, CairoFont font, Action onClose) : base(bounds)
+        public GuiElementDialogTitleBar(ICoreClientAPI capi, string text, Action onClose, CairoFont font, ElementBounds bounds) : base(capi, bounds)
         {
-            Text = text; Font = font; OnClose = onClose;
+            Text = text; OnClose = onClose; Font = font;
         }
     }
 
@@ -30,51 +60,52 @@ namespace Vintagestory.API.Client
         public string Text;
         public CairoFont Font;
 
-        public GuiElementStaticText(ElementBounds bounds, string text, CairoFont font) : base(bounds)
+        public GuiElementStaticText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds)
         {
             Text = text; Font = font;
         }
     }
 
-    /// <summary>A button; as a toggle it flips On when clicked; with HoldMs above zero it acts only once held that long.</summary>
-    public class GuiElementTextButton : GuiElement
+    /// <summary>A button: a click (press and release on it) calls onClick while enabled.</summary>
+    public class GuiElementTextButton : GuiElementControl
+    {
+        public string Text;
+        public CairoFont Font, HoverFont;
+        public EnumButtonStyle Style;
+        readonly ActionConsumable onClick;
+
+        public GuiElementTextButton(ICoreClientAPI capi, string text, CairoFont font, CairoFont hoverFont, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal)
+            : base(capi, bounds)
+        {
+            Text = text; Font = font; HoverFont = hoverFont; this.onClick = onClick; Style = style;
+        }
+
+        public override void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args)
+        {
+            if (Enabled) onClick?.Invoke();
+        }
+    }
+
+    /// <summary>A toggle button: a click flips On and hands the new state to onToggle.</summary>
+    public class GuiElementToggleButton : GuiElementControl
     {
         public string Text;
         public CairoFont Font;
-        public Action OnClick;
-        public bool Enabled = true;
-        public bool Toggleable;
         public bool On;
-        public int HoldMs;
-        bool pressed;
-        float heldMs;
+        readonly Action<bool> onToggle;
 
-        public GuiElementTextButton(ElementBounds bounds, string text, CairoFont font, Action onClick) : base(bounds)
+        public GuiElementToggleButton(ICoreClientAPI capi, string text, CairoFont font, Action<bool> onToggle, ElementBounds bounds) : base(capi, bounds)
         {
-            Text = text; Font = font; OnClick = onClick;
+            Text = text; Font = font; this.onToggle = onToggle;
         }
 
-        public float HeldMs => heldMs;
+        public void SetValue(bool on) => On = on;
 
-        public void OnMouseDown()
+        public override void OnMouseUpOnElement(ICoreClientAPI api, MouseEvent args)
         {
             if (!Enabled) return;
-            pressed = true;
-            heldMs = 0;
-        }
-
-        public void OnMouseUp()
-        {
-            if (!pressed) return;
-            pressed = false;
-            if (!Enabled || heldMs < HoldMs) return;
-            if (Toggleable) On = !On;
-            OnClick?.Invoke();
-        }
-
-        public override void RenderInteractiveElements(float deltaTime)
-        {
-            if (pressed) heldMs += deltaTime * 1000f;
+            On = !On;
+            onToggle?.Invoke(On);
         }
     }
 
@@ -84,11 +115,12 @@ namespace Vintagestory.API.Client
         public string[] Names;
         public int SelectedIndex;
         public CairoFont Font;
-        public Action<string, bool> OnSelectionChanged;
+        readonly SelectionChangedDelegate onSelectionChanged;
 
-        public GuiElementDropDown(ElementBounds bounds, string[] values, string[] names, int selectedIndex, Action<string, bool> onSelectionChanged, CairoFont font) : base(bounds)
+        public GuiElementDropDown(ICoreClientAPI capi, string[] values, string[] names, int selectedIndex, SelectionChangedDelegate onSelectionChanged, ElementBounds bounds, CairoFont font)
+            : base(capi, bounds)
         {
-            Values = values; Names = names; SelectedIndex = selectedIndex; OnSelectionChanged = onSelectionChanged; Font = font;
+            Values = values; Names = names; SelectedIndex = selectedIndex; this.onSelectionChanged = onSelectionChanged; Font = font;
         }
 
         /// <summary>Selects the entry whose name or value matches, as a click in the open list does.</summary>
@@ -98,52 +130,90 @@ namespace Vintagestory.API.Client
             if (i < 0) i = Array.FindIndex(Values, v => string.Equals(v, nameOrValue, StringComparison.OrdinalIgnoreCase));
             if (i < 0) return false;
             SelectedIndex = i;
-            OnSelectionChanged?.Invoke(Values[i], true);
+            onSelectionChanged?.Invoke(Values[i], true);
             return true;
         }
     }
 
+    /// <summary>A number input: SetValue (and typing) changes the text and calls onTextChanged.</summary>
     public class GuiElementNumberInput : GuiElement
     {
         public string Text = "";
         public CairoFont Font;
-        public Action<string> OnTextChanged;
+        readonly Action<string> onTextChanged;
 
-        public GuiElementNumberInput(ElementBounds bounds, Action<string> onTextChanged, CairoFont font) : base(bounds)
+        public GuiElementNumberInput(ICoreClientAPI capi, Action<string> onTextChanged, CairoFont font, ElementBounds bounds) : base(capi, bounds)
         {
-            OnTextChanged = onTextChanged; Font = font;
+            this.onTextChanged = onTextChanged; Font = font;
         }
 
-        public void SetValue(string text, bool triggerOnChange = true)
+        public void SetValue(string text, bool setCaretPosToEnd = true)
         {
             Text = text ?? "";
-            if (triggerOnChange) OnTextChanged?.Invoke(Text);
+            onTextChanged?.Invoke(Text);
         }
-    }
-
-    public class GuiElementInset : GuiElement
-    {
-        public double[] Color;
-
-        public GuiElementInset(ElementBounds bounds, double[] color) : base(bounds) { Color = color; }
     }
 
     public class GuiElementHoverText : GuiElement
     {
         public string Text;
         public CairoFont Font;
+        public int Width;
 
-        public GuiElementHoverText(ElementBounds bounds, string text, CairoFont font) : base(bounds)
+        public GuiElementHoverText(ICoreClientAPI capi, string text, CairoFont font, int width, ElementBounds bounds) : base(capi, bounds)
         {
-            Text = text; Font = font;
+            Text = text; Font = font; Width = width;
         }
     }
 
-    /// <summary>A scrolled clip: the elements added after it until EndClip show through a window of Bounds' size.</summary>
+    /// <summary>A clip: the elements added after it until EndClip show only inside its bounds.</summary>
     public class GuiElementClip : GuiElement
     {
-        public double ContentHeight;
+        public GuiElementClip(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+    }
 
-        public GuiElementClip(ElementBounds bounds, double contentHeight) : base(bounds) { ContentHeight = contentHeight; }
+    /// <summary>A vertical scrollbar over a visible height of a total height; moving it calls onNewScrollbarValue with the new position.</summary>
+    public class GuiElementScrollbar : GuiElement
+    {
+        public float VisibleHeight, TotalHeight;
+        readonly Action<float> onNewScrollbarValue;
+
+        public GuiElementScrollbar(ICoreClientAPI capi, Action<float> onNewScrollbarValue, ElementBounds bounds) : base(capi, bounds)
+        {
+            this.onNewScrollbarValue = onNewScrollbarValue;
+        }
+
+        public float CurrentYPosition { get; set; }
+
+        public void SetHeights(float visibleHeight, float totalHeight)
+        {
+            VisibleHeight = visibleHeight; TotalHeight = totalHeight;
+        }
+
+        /// <summary>Drags the handle to y (kept within 0 .. total - visible), as the mouse does.</summary>
+        public void MoveTo(float y)
+        {
+            CurrentYPosition = Math.Clamp(y, 0, Math.Max(0, TotalHeight - VisibleHeight));
+            onNewScrollbarValue?.Invoke(CurrentYPosition);
+        }
+    }
+
+    /// <summary>A static custom draw: composing runs onDraw once on the dialog's surface; the fills it made are kept.</summary>
+    public class GuiElementCustomDraw : GuiElement
+    {
+        readonly DrawDelegateWithBounds onDraw;
+        public List<Cairo.Context.FillRecord> Fills = new List<Cairo.Context.FillRecord>();
+
+        public GuiElementCustomDraw(ICoreClientAPI capi, ElementBounds bounds, DrawDelegateWithBounds onDraw) : base(capi, bounds)
+        {
+            this.onDraw = onDraw;
+        }
+
+        public void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface)
+        {
+            int before = ctx.Fills.Count;
+            onDraw?.Invoke(ctx, surface, Bounds);
+            Fills = ctx.Fills.Skip(before).ToList();
+        }
     }
 }

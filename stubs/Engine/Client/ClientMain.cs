@@ -65,9 +65,9 @@ namespace Vintagestory.Client.NoObf
             string logFile = Path.Combine(GamePaths.Logs, "client-main.log");
             if (File.Exists(logFile)) File.Delete(logFile);
             Logger = new FileLogger(logFile, "Client");
-            GuiAPI.Current = new GuiAPI();
             eventManager = new ClientEventManager(this);
             api = new ClientCoreAPI(this, AddonRoot);
+            GuiAPI.Current = new GuiAPI(api);
             var smap = host.Server.WorldMap;
             WorldMap = new ClientWorldMap(this, smap.ChunkMapSizeX, smap.ChunkMapSizeY, smap.ChunkMapSizeZ);
             for (int cy = 0; cy < smap.ChunkMapSizeY; cy++)
