@@ -107,7 +107,7 @@ namespace Vintagestory.Client.NoObf
         public ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ)
             => block?.ClimateColorMapResolved == null ? null : new ColorMapData(1, 0);
 
-        /// <summary>Joins the local player: loads the client mod systems and runs the startup steps on the game thread.</summary>
+        /// <summary>Joins the local player: loads and starts the client mod systems, then runs the startup steps on the game thread.</summary>
         public void Start()
         {
             GameThreadId = Environment.CurrentManagedThreadId;
@@ -118,6 +118,7 @@ namespace Vintagestory.Client.NoObf
             UpdateCamera();
             api.ModLoader.LoadMods(ModLoader.FindModAssemblies(AddonRoot), AddonRoot);
             api.ModLoader.StartMods();
+            api.ModLoader.StartSided();
             ((ClientSystemStartup)clientSystems[0]).Run();
             Logger.Notification("Client running");
         }

@@ -99,9 +99,9 @@ namespace Vintagestory.Client.NoObf
         public bool WaitForBlockTesselation()
             => game.shapeTesselatorManager.FinishInventoryMeshes() & game.shapeTesselatorManager.TesselateItems();
 
-        /// <summary>Assets are loaded and the player has joined: the client sides of the mod systems start.</summary>
+        /// <summary>Assets are loaded and the player has joined: the mod systems, whose client sides started before the server's assets came, get their AssetsLoaded and AssetsFinalize.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnAllAssetsLoadedAndClientJoined() => game.api.ModLoader.StartSided();
+        public void OnAllAssetsLoadedAndClientJoined() => game.api.ModLoader.OnAssetsLoaded();
 
         /// <summary>The server is ready: the player's entity is loaded and the world's chunks arrive.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -100,6 +100,11 @@ namespace Vintagestory.Common
         {
             Each("StartPre", s => s.StartPre(api));
             Each("Start", s => s.Start(api));
+        }
+
+        /// <summary>The assets are loaded: on the server before the sided start, on the client after it, once the server's assets have come.</summary>
+        public void OnAssetsLoaded()
+        {
             Each("AssetsLoaded", s => s.AssetsLoaded(api));
             Each("AssetsFinalize", s => s.AssetsFinalize(api));
         }

@@ -249,6 +249,7 @@ namespace Vintagestory.Server
             ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.Start);
             api.ModLoader.LoadMods(ModLoader.FindModAssemblies(AddonRoot), AddonRoot);
             api.ModLoader.StartMods();
+            api.ModLoader.OnAssetsLoaded();
             ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.Initialization);
             api.ModLoader.StartSided();
             ModEventManager.TriggerServerRunPhase(EnumServerRunPhase.WorldReady);
