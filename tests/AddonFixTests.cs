@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
@@ -18,45 +17,15 @@ using Xunit;
 
 namespace CyriDex.Tests
 {
-    public sealed class AddonGame : IDisposable
-    {
-        public readonly GameHost Host;
-        readonly string data = Path.Combine(Path.GetTempPath(), "cyridex-addons-" + Guid.NewGuid().ToString("N"));
-
-        public AddonGame()
-        {
-            // LHModPerfSystem.Dispose leaves these guards set, so a host started earlier in this process would keep the two patches off.
-            Traverse.Create(typeof(LHModPerfSystem)).Field("patchedPlow").SetValue(false);
-            Traverse.Create(typeof(LHModPerfSystem)).Field("patchedUnload").GetValue<HashSet<MethodInfo>>().Clear();
-            // FACore puts its own prefix on GetLocalTransformMatrix when it starts, before CyriDex's client systems.
-            new Harmony("facore").Patch(AccessTools.Method(typeof(ShapeElement), "GetLocalTransformMatrix"),
-                prefix: new HarmonyMethod(typeof(FACore.JoustingHelmetHeadLock), "BeforeTransform"));
-            Host = GameHost.Start(data, AppContext.BaseDirectory, false, new string[0]);
-        }
-
-        public void Dispose()
-        {
-            Host.Dispose();
-            new Harmony("facore").UnpatchAll("facore");
-            try { Directory.Delete(data, true); } catch (IOException) { }
-        }
-    }
-
     [Collection("game")]
-    public class AddonFixTests : IClassFixture<AddonGame>
+    public class AddonFixTests : IClassFixture<PatchGame>
     {
         readonly GameHost host;
         readonly ICoreServerAPI sapi;
         readonly ICoreClientAPI capi;
+        readonly Action<Action<bool>, Action<bool>> OnOff;
 
-        public AddonFixTests(AddonGame game) { host = game.Host; sapi = host.Server.api; capi = host.Client.Api; }
-
-        /// <summary>Runs check on the game thread with the switch on, then off; leaves it on.</summary>
-        void OnOff(Action<bool> set, Action<bool> check)
-        {
-            try { foreach (bool on in new[] { true, false }) { set(on); host.Invoke(() => check(on)); } }
-            finally { set(true); }
-        }
+        public AddonFixTests(PatchGame game) { host = game.Host; sapi = host.Server.api; capi = host.Client.Api; OnOff = game.OnOff; }
 
         static void Perf(bool on) => LHModPerfSystem.On = on;
 
@@ -90,7 +59,7 @@ namespace CyriDex.Tests
         static Entity Agent(ICoreAPI api) => new EntityAgent { Api = api, World = api.World };
 
         [Fact]
-        public void Lost_tick_listeners_are_unregistered_on_cleanup()
+        public void LostTickListenersAreUnregisteredOnCleanup()
         {
             OnOff(Perf, on =>
             {
@@ -118,20 +87,23 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Downed_prefix_answers_at_once_for_a_player_who_is_not_downed()
+        public void DownedPrefixAnswersAtOnceForAPlayerWhoIsNotDowned()
         {
             var player = new EntityPlayer();
+            var downed = new EntityPlayer();
+            downed.WatchedAttributes.SetBool("downed", true);
             OnOff(Perf, on =>
             {
                 long fast = LHModPerfSystem.DownedFast;
                 bool result = false;
                 Assert.True(Downed.MonsterAggroPatch.Prefix(player, ref result));
                 Assert.Equal(on ? fast + 1 : fast, LHModPerfSystem.DownedFast);
+                Assert.False(Downed.MonsterAggroPatch.Prefix(downed, ref result));
             });
         }
 
         [Fact]
-        public void Carried_mod_system_is_found_once()
+        public void CarriedModSystemIsFoundOnce()
         {
             var systems = Traverse.Create(capi.ModLoader).Field("systems").GetValue<List<ModSystem>>();
             OnOff(Perf, on =>
@@ -146,7 +118,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Chiseltools_decoration_is_disposed_on_despawn()
+        public void ChiseltoolsDecorationIsDisposedOnDespawn()
         {
             OnOff(Perf, on =>
             {
@@ -162,7 +134,7 @@ namespace CyriDex.Tests
         static void Seen(Entity[] __result) => lastArray = __result.Length;
 
         [Fact]
-        public void Quivers_renderer_gets_only_the_players()
+        public void QuiversRendererGetsOnlyThePlayers()
         {
             var h = new Harmony("addonfix.quivers");
             h.Patch(AccessTools.Method(typeof(LHModPerfSystem), "PlayersArray"), postfix: new HarmonyMethod(typeof(AddonFixTests), nameof(Seen)));
@@ -182,8 +154,9 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void FACore_head_lock_waits_for_a_locking_helmet()
+        public void FACoreHeadLockWaitsForALockingHelmet()
         {
+            // FACore's prefix goes on after CyriDex's client start, so the fix takes its place in AssetsFinalize.
             OnOff(Perf, on =>
             {
                 var tf = new ElementPose { translateX = 5 };
@@ -193,7 +166,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void NightWatcher_entity_back_again_drops_the_old_subscriptions()
+        public void NightWatcherEntityBackAgainDropsTheOldSubscriptions()
         {
             var ev = sapi.Event.GetType().GetField("OnTrySpawnEntity", BindingFlags.Instance | BindingFlags.NonPublic);
             int Subs() => (ev.GetValue(sapi.Event) as Delegate)?.GetInvocationList().Length ?? 0;
@@ -208,22 +181,28 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Notice_board_tick_skips_the_database_until_a_write()
+        public void NoticeBoardTickSkipsTheDatabaseUntilAWrite()
         {
+            long now = 1000;
+            var world = Fake.Of<IWorldAccessor>((m, a) => m.Name == "get_ElapsedMilliseconds" ? (object)now : null);
+            var api = Fake.Of<ICoreAPI>((m, a) => m.Name == "get_World" ? world : null);
             OnOff(Perf, on =>
             {
                 var db = new NoticeBoard.Database.SQLiteHandler();
-                var board = new NoticeBoard.BlockType.NoticeBoardBlockEntity { Api = sapi, db = db };
-                db.AddMessage("old", sapi.World.ElapsedMilliseconds - 1);
+                var board = new NoticeBoard.BlockType.NoticeBoardBlockEntity { Api = api, db = db };
+                db.AddMessage("old", now - 1);
                 board.OnPerformAction(1);
                 Assert.Equal(0, board.papers);
-                db.AddMessage("soon", sapi.World.ElapsedMilliseconds + 40);
+                db.AddMessage("soon", now + 40);
                 board.OnPerformAction(1);
-                System.Threading.Thread.Sleep(60);
+                now += 60;
                 // No write since the last tick: the fix skips the expiry and the redraw for up to 10 s.
                 board.OnPerformAction(1);
                 Assert.Equal(on ? 1 : 0, board.papers);
                 Assert.Equal(on ? 1 : 0, db.CountMessages());
+                now += 10000;
+                board.OnPerformAction(1);
+                Assert.Equal(0, board.papers);
             });
         }
 
@@ -236,7 +215,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Cancrops_shapes_are_parsed_once()
+        public void CancropsShapesAreParsedOnce()
         {
             OnOff(Perf, on =>
             {
@@ -251,15 +230,19 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void ExpandedLib_chunk_without_healing_blocks_is_not_walked()
+        public void ExpandedLibChunkWithoutHealingBlocksIsNotWalked()
         {
             var sys = new ExpandedLib.Blocks.Healing.BlockEntityHealModSystem();
             sys._healableBlockIds.Add(987654);
+            var chunk = host.Server.WorldMap.GetChunk(0, 0, 0);
+            var healing = new ExpandedLib.Blocks.Healing.BlockEntityHealModSystem();
+            healing._healableBlockIds.Add(chunk.Data[0]);
             OnOff(Perf, on =>
             {
                 long skipped = LHModPerfSystem.ExlibSkipped;
-                Assert.Equal(0, sys.ScanChunk(0, 0, 0, host.Server.WorldMap.GetChunk(0, 0, 0)));
+                Assert.Equal(0, sys.ScanChunk(0, 0, 0, chunk));
                 Assert.Equal(on ? skipped + 1 : skipped, LHModPerfSystem.ExlibSkipped);
+                Assert.Equal(32 * 32 * 32, healing.ScanChunk(0, 0, 0, chunk));
             });
         }
 
@@ -271,7 +254,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Stove_recipe_is_searched_once_per_contents()
+        public void StoveRecipeIsSearchedOncePerContents()
         {
             OnOff(Perf, on =>
             {
@@ -280,17 +263,20 @@ namespace CyriDex.Tests
                 stove.potSlots[0].Itemstack = new ItemStack(new Item { Id = 7 });
                 stove.OnBurnTick(1); stove.OnBurnTick(1);
                 Assert.Equal(on ? 1 : 2, recipes.Searches);
+                stove.potSlots[0].Itemstack = new ItemStack(new Item { Id = 8 });
+                stove.OnBurnTick(1);
+                Assert.Equal(on ? 2 : 3, recipes.Searches);
             });
         }
 
         [Fact]
-        public void Scaffolding_boxes_only_for_players_and_items()
+        public void ScaffoldingBoxesOnlyForPlayersAndItems()
         {
             var scaffold = new Block { Id = 4000, Code = new AssetLocation("game:scaffolding-wood-north") };
             var blocks = Fake.Of<IBlockAccessor>((m, a) => { if (m.Name == "WalkBlocks") ((Action<Block, int, int, int>)a[2])(scaffold, 1, 2, 3); return null; });
             OnOff(Perf, on =>
             {
-                foreach (var (entity, boxes) in new (Entity, int)[] { (Agent(sapi), on ? 0 : 1), (new EntityItem(), 1) })
+                foreach (var (entity, boxes) in new (Entity, int)[] { (Agent(sapi), on ? 0 : 1), (new EntityItem(), 1), (new EntityPlayer(), 1) })
                 {
                     var tester = new CollisionTester();
                     Scaffolding.Patches.PlayerPatches.InjectCustomTerrainCollisionBoxes(blocks, tester, entity);
@@ -300,7 +286,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void HorsePlow_skips_entities_that_cannot_be_tied()
+        public void HorsePlowSkipsEntitiesThatCannotBeTied()
         {
             OnOff(Perf, on =>
             {
@@ -309,11 +295,14 @@ namespace CyriDex.Tests
                 e.WatchedAttributes.SetBool("eating", true);
                 new HorsePlowMod.HorsePlowModSystem().SuppressWorkCollarEatAnimation(e);
                 Assert.Equal(on, e.WatchedAttributes.GetBool("eating"));
+                e.SidedBehaviors.Add(new EntityBehaviorRopeTieable(e));
+                new HorsePlowMod.HorsePlowModSystem().SuppressWorkCollarEatAnimation(e);
+                Assert.False(e.WatchedAttributes.GetBool("eating"));
             });
         }
 
         [Fact]
-        public void Renderers_left_behind_by_other_addons_are_unregistered()
+        public void RenderersLeftBehindByOtherAddonsAreUnregistered()
         {
             OnOff(Perf, on =>
             {
@@ -348,7 +337,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Addon_renderers_out_of_view_are_culled()
+        public void AddonRenderersOutOfViewAreCulled()
         {
             var far = new BlockPos(-100000, 10, -100000);
             var counter = new BlushAndBins.Features.ChefsCounter.BlockEntityChefsCounter { Pos = far };
@@ -361,14 +350,19 @@ namespace CyriDex.Tests
                 new RPVoiceChat.GameContent.Renderers.WarningBeaconBonfireRenderer(lucerne) };
             OnOff(on => LHClientPerfSystem.Cull = on, on =>
             {
+                far.Set(-100000, 10, -100000);
                 long culled = LHClientPerfSystem.Culled;
                 foreach (var r in renderers) r.OnRenderFrame(0.016f, EnumRenderStage.Opaque);
                 Assert.Equal(on ? culled + renderers.Length : culled, LHClientPerfSystem.Culled);
+                far.Set(128, 64, 110);
+                long drawn = LHClientPerfSystem.Drawn;
+                foreach (var r in renderers) r.OnRenderFrame(0.016f, EnumRenderStage.Opaque);
+                Assert.Equal(on ? drawn + renderers.Length : drawn, LHClientPerfSystem.Drawn);
             });
         }
 
         [Fact]
-        public void CombatOverhaul_armor_answer_is_kept_per_collectible()
+        public void CombatOverhaulArmorAnswerIsKeptPerCollectible()
         {
             OnOff(Perf, on =>
             {
@@ -380,7 +374,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Roof_meshes_are_trimmed()
+        public void RoofMeshesAreTrimmed()
         {
             OnOff(on => LHRoofPerfSystem.Compact = on, on =>
             {
@@ -391,32 +385,25 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Winch_out_of_view_is_not_drawn()
+        public void WinchOutOfViewIsNotDrawn()
         {
+            var pos = new BlockPos(-100000, 40, -100000);
             var winch = new HydrateOrDiedrate.Wells.Winch.WinchTopRenderer
-            { Winch = new BlushAndBins.Features.ChefsCounter.BlockEntityChefsCounter { Pos = new BlockPos(-100000, 40, -100000) }, lastBucketDepth = 8 };
+            { Winch = new BlushAndBins.Features.ChefsCounter.BlockEntityChefsCounter { Pos = pos }, lastBucketDepth = 8 };
             OnOff(on => LHAnimPerfSystem.Winch = on, on =>
             {
+                pos.Set(-100000, 40, -100000);
                 long skipped = LHAnimPerfSystem.WinchSkipped;
+                winch.OnRenderFrame(0.016f, EnumRenderStage.Opaque);
+                Assert.Equal(on ? skipped + 1 : skipped, LHAnimPerfSystem.WinchSkipped);
+                pos.Set(128, 64, 110);
                 winch.OnRenderFrame(0.016f, EnumRenderStage.Opaque);
                 Assert.Equal(on ? skipped + 1 : skipped, LHAnimPerfSystem.WinchSkipped);
             });
         }
 
         [Fact]
-        public void Ship_collision_boxes_are_not_recomputed_while_unmoved()
-        {
-            OnOff(on => LHAnimPerfSystem.ShipColl = on, on =>
-            {
-                var ship = new EntityBehaviorPassivePhysicsMultiBox(Agent(capi));
-                long skipped = LHAnimPerfSystem.ShipSkipped;
-                Assert.True(ship.AdjustCollisionBoxesToYaw(0.016f, true, 1) && ship.AdjustCollisionBoxesToYaw(0.016f, true, 1));
-                Assert.Equal(on ? skipped + 1 : skipped, LHAnimPerfSystem.ShipSkipped);
-            });
-        }
-
-        [Fact]
-        public void ImGui_monitors_are_asked_once_a_second()
+        public void ImGuiMonitorsAreAskedOnceASecond()
         {
             OnOff(on => LHGlPerfSystem.ImGuiMon = on, on =>
             {
@@ -433,7 +420,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Vigor_bar_is_redrawn_only_on_change()
+        public void VigorBarIsRedrawnOnlyOnChange()
         {
             OnOff(on => LHFramePerfSystem.Vigor = on, on =>
             {
@@ -452,7 +439,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Chefs_counter_smelt_answer_is_reused()
+        public void ChefsCounterSmeltAnswerIsReused()
         {
             OnOff(on => LHTickPerfSystem.Smelt = on, on =>
             {
@@ -465,18 +452,20 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Mixing_bowl_at_rest_does_not_tick()
+        public void MixingBowlAtRestDoesNotTick()
         {
             OnOff(on => LHTickPerfSystem.MixIdle = on, on =>
             {
                 long skipped = LHTickPerfSystem.MixSkipped;
                 new ACulinaryArtillery.BlockEntityMixingBowl { Api = sapi }.Every100ms(0.1f);
                 Assert.Equal(on ? skipped + 1 : skipped, LHTickPerfSystem.MixSkipped);
+                new ACulinaryArtillery.BlockEntityMixingBowl { Api = sapi, MixSpeed = 1 }.Every100ms(0.1f);
+                Assert.Equal(on ? skipped + 1 : skipped, LHTickPerfSystem.MixSkipped);
             });
         }
 
         [Fact]
-        public void Bola_behaviour_ticks_only_while_bolaed()
+        public void BolaBehaviourTicksOnlyWhileBolaed()
         {
             OnOff(on => LHTickPerfSystem.Bola = on, on =>
             {

@@ -133,6 +133,8 @@ namespace CyriDex.Tests
             Assert.Contains("Считаю выделения памяти 5 с", g.Host.ClientCommand(".cyridex alloc 5"));
             Assert.True(g.WaitFor(() => g.Output.Contains("[cyridex gc]") && g.Output.Contains("cyridex frames:")
                 && g.Output.Contains("[cyridex hitch]") && g.Output.Contains("[cyridex alloc]"), 15), g.Output);
+            foreach (var found in new[] { "FirepitContentsRenderer", "GenericMechBlockRenderer", "AnimatableRenderer", "BlockEntityFirepit", "BlockEntityBarrel" })
+                Assert.Contains(found, g.Output);
             Assert.Contains("[cyridex gc]", File.ReadAllText(g.Logs("client-main.log")[0]));
 
             Assert.True(g.WaitFor(() => !AllocMeter.Running, 10));
@@ -142,7 +144,21 @@ namespace CyriDex.Tests
             Assert.True(g.WaitFor(() => File.ReadAllText(g.Logs("server-main.log")[0]).Contains("[cyridex alloc]"), 15), g.Output);
             Assert.True(g.WaitFor(() => !AllocMeter.Running, 10));
             Assert.StartsWith("Глубокий замер: 5 с", g.Host.ServerCommand("/cyridex deep 5"));
+            // A chat packet while the server probe runs, for its engine packets.
+            Assert.Contains("Замер не запускался", g.Host.ServerCommand("/cyridex show"));
             Assert.True(g.WaitFor(() => g.Logs("cyridex-deep-server-*.txt").Length == 1, 30), g.Output);
+            string client = File.ReadAllText(g.Logs("cyridex-deep-client-*.txt")[0]), server = File.ReadAllText(g.Logs("cyridex-deep-server-*.txt")[0]);
+            foreach (var report in new[] { client, server })
+            {
+                Assert.DoesNotContain("нет типа", report);
+                Assert.DoesNotContain("нет метода", report);
+                Assert.Contains("системы · ", report);
+                Assert.Contains("тики · ", report);
+                Assert.Contains("существа · ", report);
+            }
+            Assert.Contains("рендереры · ", client);
+            Assert.Contains("сеть · ", client);
+            Assert.Contains("пакеты движка · ", server);
         }
 
         [Fact]

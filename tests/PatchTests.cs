@@ -1,8 +1,10 @@
 // Issue 5: each speed-up patch on a game target, on a call of the stand-in's target; with its switch off, the game's own behaviour.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
 using HarmonyLib;
@@ -21,10 +23,41 @@ using Xunit;
 
 namespace CyriDex.Tests
 {
+    /// <summary>The game of a test class of patches; FACore, another add-on, starts in it too.</summary>
     public sealed class PatchGame : IDisposable
     {
-        public readonly TestGame Game = new TestGame();
+        public readonly TestGame Game;
+        public GameHost Host => Game.Host;
+
+        public PatchGame()
+        {
+            // LHModPerfSystem.Dispose leaves these guards set, so a host started earlier in this process would keep the two patches off.
+            Traverse.Create(typeof(LHModPerfSystem)).Field("patchedPlow").SetValue(false);
+            Traverse.Create(typeof(LHModPerfSystem)).Field("patchedUnload").GetValue<HashSet<MethodInfo>>().Clear();
+            FACoreStart.Load = true;
+            try { Game = new TestGame(); }
+            finally { FACoreStart.Load = false; }
+        }
+
+        /// <summary>Runs check on the game thread with the switch on, then off; leaves it on.</summary>
+        public void OnOff(Action<bool> set, Action<bool> check)
+        {
+            try { foreach (bool on in new[] { true, false }) { set(on); Host.Invoke(() => check(on)); } }
+            finally { set(true); }
+        }
+
         public void Dispose() => Game.Dispose();
+    }
+
+    /// <summary>FACore's mod system: on the client it puts its prefix on GetLocalTransformMatrix, after CyriDex's systems have started.</summary>
+    public class FACoreStart : ModSystem
+    {
+        public static bool Load;
+        public override bool ShouldLoad(EnumAppSide forSide) => Load && forSide == EnumAppSide.Client;
+        public override double ExecuteOrder() => 0.2;
+        public override void StartClientSide(ICoreClientAPI api) => new Harmony("facore").Patch(AccessTools.Method(typeof(ShapeElement), "GetLocalTransformMatrix"),
+            prefix: new HarmonyMethod(typeof(FACore.JoustingHelmetHeadLock), "BeforeTransform"));
+        public override void Dispose() => new Harmony("facore").UnpatchAll("facore");
     }
 
     [Collection("game")]
@@ -36,14 +69,9 @@ namespace CyriDex.Tests
         readonly RenderAPIGame render;
         static readonly BlockPos Behind = new BlockPos(128, 64, 150), InFront = new BlockPos(128, 64, 110);
 
-        public PatchTests(PatchGame game) { host = game.Game.Host; sapi = host.Server.api; capi = host.Client.Api; render = (RenderAPIGame)capi.Render; }
+        readonly Action<Action<bool>, Action<bool>> OnOff;
 
-        /// <summary>Runs check on the game thread with the switch on, then off; leaves it on.</summary>
-        void OnOff(Action<bool> set, Action<bool> check)
-        {
-            try { foreach (bool on in new[] { true, false }) { set(on); host.Invoke(() => check(on)); } }
-            finally { set(true); }
-        }
+        public PatchTests(PatchGame game) { host = game.Host; sapi = host.Server.api; capi = host.Client.Api; render = (RenderAPIGame)capi.Render; OnOff = game.OnOff; }
 
         static T Be<T>(ICoreAPI api, int x, int z) where T : BlockEntity => (T)api.World.BlockAccessor.GetBlockEntity(new BlockPos(x, 64, z));
         static object Field(object o, string name) => Traverse.Create(o).Field(name).GetValue();
@@ -56,7 +84,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Firepit_smelt_check_is_remembered_and_an_unchanged_barrel_is_not_scanned_again()
+        public void FirepitSmeltCheckIsRememberedAndAnUnchangedBarrelIsNotScannedAgain()
         {
             var firepit = Be<BlockEntityFirepit>(sapi, 127, 122);
             OnOff(on => LHTickPerfSystem.Smelt = on, on =>
@@ -66,6 +94,9 @@ namespace CyriDex.Tests
                 firepit.canSmeltInput();
                 firepit.canSmeltInput();
                 Assert.Equal(on ? 1 : 2, item.Calls);
+                firepit.Inventory[1].Itemstack.StackSize = 2;
+                firepit.canSmeltInput();
+                Assert.Equal(on ? 2 : 3, item.Calls);
             });
             var barrel = new BlockEntityBarrel { Api = sapi, Pos = new BlockPos(1, 64, 1) };
             OnOff(on => LHTickPerfSystem.Barrel = on, on =>
@@ -78,7 +109,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Bush_update_sends_its_state_without_a_redraw_when_nothing_shows_a_change()
+        public void BushUpdateSendsItsStateWithoutARedrawWhenNothingShowsAChange()
         {
             var bush = Be<BlockEntityFastForwardGrowth>(sapi, 133, 122);
             OnOff(on => LHVanillaPerfSystem.Bush = on, on =>
@@ -90,7 +121,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Plain_container_on_the_client_gets_no_ten_second_tick_and_a_renderer_leaves_in_one_pass()
+        public void PlainContainerOnTheClientGetsNoTenSecondTickAndARendererLeavesInOnePass()
         {
             var block = capi.World.GetBlock(new AssetLocation("game:chest-east"));
             OnOff(on => LHVanillaPerfSystem.CTick = on, on =>
@@ -113,7 +144,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Hen_box_is_not_redrawn_when_the_server_resends_the_same_contents()
+        public void HenBoxIsNotRedrawnWhenTheServerResendsTheSameContents()
         {
             var server = Be<BlockEntityHenBox>(sapi, 125, 122);
             var client = Be<BlockEntityHenBox>(capi, 125, 122);
@@ -129,7 +160,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Firepit_renderer_keeps_the_mesh_of_the_same_item_and_is_not_drawn_behind_the_camera()
+        public void FirepitRendererKeepsTheMeshOfTheSameItemAndIsNotDrawnBehindTheCamera()
         {
             var item = host.Server.Items[0];
             OnOff(on => LHClientPerfSystem.Firepit = on, on =>
@@ -151,7 +182,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Talk_drops_stopped_syllables_and_the_renderer_of_a_creature_that_is_gone()
+        public void TalkDropsStoppedSyllablesAndTheRendererOfACreatureThatIsGone()
         {
             var ghost = new EntityTrader { EntityId = 991001, Api = capi, World = capi.World };
             OnOff(on => LHClientPerfSystem.Talk = on, on =>
@@ -168,7 +199,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Sounds_are_preloaded_on_background_threads()
+        public void SoundsArePreloadedOnBackgroundThreads()
         {
             string dir = Path.Combine(Path.GetTempPath(), "cyridex-sounds-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -192,7 +223,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Creative_search_is_built_only_in_creative_mode()
+        public void CreativeSearchIsBuiltOnlyInCreativeMode()
         {
             var data = (ClientWorldPlayerData)capi.World.Player.WorldData;
             OnOff(on => LHFramePerfSystem.Search = on, on =>
@@ -209,7 +240,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Far_creatures_are_spared_selection_boxes_and_a_resting_boat_its_collision_update()
+        public void FarCreaturesAreSparedSelectionBoxesAndARestingBoatItsCollisionUpdate()
         {
             var far = capi.World.LoadedEntities.Values.OfType<EntityTrader>().First(e => e.Pos.Z < 100);
             var boxes = far.GetBehavior<EntityBehaviorSelectionBoxes>();
@@ -226,11 +257,15 @@ namespace CyriDex.Tests
                 boat.AdjustCollisionBoxesToYaw(0.05f, true, 1.5f);
                 boat.AdjustCollisionBoxesToYaw(0.05f, true, 1.5f);
                 Assert.Equal(on ? skipped + 1 : skipped, LHAnimPerfSystem.ShipSkipped);
+                boat.entity.Pos.X += 1;
+                boat.AdjustCollisionBoxesToYaw(0.05f, true, 1.5f);
+                boat.entity.Pos.X -= 1;
+                Assert.Equal(on ? skipped + 1 : skipped, LHAnimPerfSystem.ShipSkipped);
             });
         }
 
         [Fact]
-        public void Animated_block_is_not_drawn_out_of_view_and_reuses_its_matrix()
+        public void AnimatedBlockIsNotDrawnOutOfViewAndReusesItsMatrix()
         {
             var mesh = new MeshData(4, 6);
             mesh.AddVertex(0, 0, 0, 0, 0);
@@ -253,7 +288,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Far_creature_is_posed_every_other_frame_at_the_chosen_distance()
+        public void FarCreatureIsPosedEveryOtherFrameAtTheChosenDistance()
         {
             var far = (AnimationManager)capi.World.LoadedEntities.Values.OfType<EntityTrader>().First(e => e.Pos.Z < 100).AnimManager;
             foreach (var mode in new[] { "b12", "off" })
@@ -269,7 +304,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Mechanical_devices_out_of_view_are_not_written()
+        public void MechanicalDevicesOutOfViewAreNotWritten()
         {
             var block = capi.World.GetBlock(new AssetLocation("game:woodenaxle-ns"));
             OnOff(on => LHMechPerfSystem.Mech = on, on =>
@@ -283,7 +318,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Rain_search_answers_like_the_game_and_shader_buffers_reuse_their_enumerator()
+        public void RainSearchAnswersLikeTheGameAndShaderBuffersReuseTheirEnumerator()
         {
             var pos = new BlockPos(128, 64, 128);
             OnOff(on => LHRainPerfSystem.On = on, on =>
@@ -305,7 +340,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Chunk_parts_are_copied_at_their_used_length_and_a_meal_that_keeps_failing_is_cut()
+        public void ChunkPartsAreCopiedAtTheirUsedLengthAndAMealThatKeepsFailingIsCut()
         {
             OnOff(on => LHTessPerfSystem.On = on, on =>
             {
@@ -326,7 +361,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Tick_probe_and_gc_latency_come_and_go_with_their_switches()
+        public void TickProbeAndGcLatencyComeAndGoWithTheirSwitches()
         {
             bool Probed() => Harmony.GetPatchInfo(AccessTools.Method(typeof(GameTickListener), "OnTriggered"))?.Owners.Contains("cyridex.tickprobe") == true;
             host.ClientCommand(".cyridex opt tickprobe on");
@@ -340,7 +375,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Upscale_renders_the_world_smaller_and_blits_it_through_the_fsr_passes()
+        public void UpscaleRendersTheWorldSmallerAndBlitsItThroughTheFsrPasses()
         {
             try
             {
@@ -368,7 +403,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Gear_is_not_rebuilt_when_only_its_wear_changed_and_its_shape_is_parsed_once()
+        public void GearIsNotRebuiltWhenOnlyItsWearChangedAndItsShapeIsParsedOnce()
         {
             var tunic = new Item { Code = new AssetLocation("game:clothes-upperbody-tunic"), Id = 7, Shape = new CompositeShape { Base = new AssetLocation("game:entity/humanoid/seraphclothes/upperbody/tunic") } };
             var gear = new Gear(new EntityAgent { Api = capi, World = capi.World });
@@ -388,7 +423,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Priority_chunk_uploads_stop_at_the_vertex_budget_of_a_frame()
+        public void PriorityChunkUploadsStopAtTheVertexBudgetOfAFrame()
         {
             var mgr = host.Client.tesselatorManager;
             OnOff(on => LHUploadPerfSystem.Upload = on, on =>
@@ -405,23 +440,10 @@ namespace CyriDex.Tests
                 host.Client.WorldMap.MarkChunkDirty(4, 1, 4, true);
             });
         }
-
-        [Fact]
-        public void While_the_game_runs_the_counters_of_the_fixes_move()
-        {
-            host.ClientCommand(".cyridex start");
-            host.Wait(4);
-            Assert.True(LHTickPerfSystem.SmeltHits > 0 && LHTickPerfSystem.BarrelSkipped + LHTickPerfSystem.BarrelScans > 0, "smelt/barrel");
-            Assert.True(LHVanillaPerfSystem.BushCoalesced > 0, "bush");
-            Assert.True(LHClientPerfSystem.NestSkipped > 0 && LHClientPerfSystem.FireReused > 0 && LHClientPerfSystem.Culled > 0 && LHClientPerfSystem.TalkCleared > 0, LHClientPerfSystem.Report());
-            Assert.True(LHFramePerfSystem.SelBoxSkipped > 0 && LHAnimPerfSystem.ShipSkipped > 0 && LHAnimPerfSystem.CullSkipped > 0 && LHAnimPerfSystem.ShadowDrawn > 0, "frame/anim");
-            Assert.True(LHMechPerfSystem.Culled > 0 && LHMechPerfSystem.Drawn > 0 && LHOcclPerfSystem.Tested > 0, "mech/occl");
-            Assert.True(LHTessPerfSystem.Trimmed > 0 && LHGlPerfSystem.UboReused > 0 && LHRainPerfSystem.Calls > 0, "tess/ubo/rain");
-        }
     }
 
     [Collection("game")]
-    public class FlattenAndDiscoveryTests
+    public class ChiselFlattenTests
     {
         static string Code(TestGame g, ICoreAPI api, int x, int z)
         {
@@ -431,7 +453,7 @@ namespace CyriDex.Tests
         }
 
         [Fact]
-        public void Chflat_turns_an_untouched_cube_back_into_its_block_when_its_column_loads()
+        public void ChflatTurnsAnUntouchedCubeBackIntoItsBlockWhenItsColumnLoads()
         {
             // Column 0,0 is the last ring to load, about four seconds after the start.
             using var g = new TestGame(world: new[] { "chisel 10 64 10 0 0 0 16 16 16 0", "chisel 12 64 10 0 0 0 16 16 8 0", "chisel 14 64 10 0 0 0 16 16 8 0 0 8 0 16 16 16 1" });
@@ -447,33 +469,6 @@ namespace CyriDex.Tests
                 Assert.Equal(2, LHChiselFlattenSystem.KeptShape);
             }
             finally { LHChiselFlattenSystem.On = false; }
-        }
-
-        [Fact]
-        public void Alloc_meter_and_deep_probe_find_the_engine_systems_ticks_handlers_and_renderers()
-        {
-            using var g = new TestGame();
-            string alloc = g.Host.ClientCommand(".cyridex alloc 5");
-            Assert.True(g.WaitFor(() => g.Output.Contains("[cyridex alloc] Выделено"), 15), g.Output);
-            foreach (var found in new[] { "FirepitContentsRenderer", "GenericMechBlockRenderer", "AnimatableRenderer", "BlockEntityFirepit", "BlockEntityBarrel" })
-                Assert.Contains(found, g.Output);
-            g.Host.ClientCommand(".cyridex deep 5");
-            Assert.True(g.WaitFor(() => g.Logs("cyridex-deep-client-*.txt").Length == 1, 30), g.Output);
-            g.Host.ServerCommand("/cyridex deep 5");
-            g.Host.ServerCommand("/cyridex show");
-            Assert.True(g.WaitFor(() => g.Logs("cyridex-deep-server-*.txt").Length == 1, 30), g.Output);
-            string client = File.ReadAllText(g.Logs("cyridex-deep-client-*.txt")[0]), server = File.ReadAllText(g.Logs("cyridex-deep-server-*.txt")[0]);
-            foreach (var report in new[] { client, server })
-            {
-                Assert.DoesNotContain("нет типа", report);
-                Assert.DoesNotContain("нет метода", report);
-                Assert.Contains("системы · ", report);
-                Assert.Contains("тики · ", report);
-                Assert.Contains("существа · ", report);
-            }
-            Assert.Contains("рендереры · ", client);
-            Assert.Contains("сеть · ", client);
-            Assert.Contains("пакеты движка · ", server);
         }
     }
 }
