@@ -1,4 +1,4 @@
-// Issue 6: each fix for another add-on, on a call of that add-on's stand-in; with its switch off, the add-on's own behaviour.
+// Each fix for another add-on, on a call of that add-on's stand-in; with its switch off, the add-on's own behaviour.
 using System;
 using System.Collections;
 using System.Collections.Generic;

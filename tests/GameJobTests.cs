@@ -1,4 +1,4 @@
-// Issue 2: the add-on loads into the stand-in as the game would, and each chat-command job answers.
+// The add-on loads into the stand-in as the game would, and each chat-command job answers.
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,4 +1,4 @@
-// Issue 4: the LOD renderer takes the chiseled blocks the game tessellates, merges, uploads and draws them.
+// The LOD renderer takes the chiseled blocks the game tessellates, merges, uploads and draws them.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Issue 5: each speed-up patch on a game target, on a call of the stand-in's target; with its switch off, the game's own behaviour.
+// Each speed-up patch on a game target, on a call of the stand-in's target; with its switch off, the game's own behaviour.
 using System;
 using System.Collections;
 using System.IO;

@@ -1,4 +1,4 @@
-// Issue 3: the settings dialog, opened as CyriDexUiSystem opens it and driven as the example's screen/click/type/pick lines drive it.
+// The settings dialog, opened as CyriDexUiSystem opens it and driven as the example's screen/click/type/pick lines drive it.
 using System;
 using System.IO;
 using System.Linq;
