@@ -123,30 +123,22 @@ namespace Vintagestory.API.Client
             return WithSounds("");
         }
 
-        public static string Type(int n, string text)
-        {
-            var e = Get(n, out var error);
-            if (error != null) return error;
-            if (e is not GuiElementNumberInput ni) return "element " + n + " takes no text";
-            ni.SetValue(text);
-            return WithSounds("");
-        }
+        public static string Type(int n, string text) =>
+            Act<GuiElementNumberInput>(n, "takes no text", ni => { ni.SetValue(text); return ""; });
 
-        public static string Pick(int n, string value)
-        {
-            var e = Get(n, out var error);
-            if (error != null) return error;
-            if (e is not GuiElementDropDown dd) return "element " + n + " is no dropdown";
-            return WithSounds(dd.Select(value) ? "" : "no entry " + Q(value) + " in element " + n + " (" + string.Join(" | ", dd.Names) + ")");
-        }
+        public static string Pick(int n, string value) =>
+            Act<GuiElementDropDown>(n, "is no dropdown", dd =>
+                dd.Select(value) ? "" : "no entry " + Q(value) + " in element " + n + " (" + string.Join(" | ", dd.Names) + ")");
 
-        public static string Scroll(int n, float y)
+        public static string Scroll(int n, float y) =>
+            Act<GuiElementScrollbar>(n, "is no scrollbar", s => { s.MoveTo(y); return ""; });
+
+        /// <summary>Acts on element N when it is a T, else says what it is not; the sounds played follow the reply.</summary>
+        static string Act<T>(int n, string notT, Func<T, string> act) where T : GuiElement
         {
             var e = Get(n, out var error);
             if (error != null) return error;
-            if (e is not GuiElementScrollbar s) return "element " + n + " is no scrollbar";
-            s.MoveTo(y);
-            return WithSounds("");
+            return e is T t ? WithSounds(act(t)) : "element " + n + " " + notT;
         }
     }
 }
