@@ -2037,7 +2037,7 @@ namespace CyriDex
                 // Reached when there is no sidecar file or it is not in portable format.
                 if (prov == null)
                 {
-                    var pe = new PEReader(File.OpenRead(file));
+                    using var pe = new PEReader(File.OpenRead(file));
                     // Looks for an embedded portable pdb in the assembly's debug directory.
                     var ed = pe.ReadDebugDirectory().FirstOrDefault(x => x.Type == DebugDirectoryEntryType.EmbeddedPortablePdb);
                     // When no entry exists, FirstOrDefault yields a default entry with size zero.

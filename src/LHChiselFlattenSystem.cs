@@ -58,7 +58,7 @@ namespace CyriDex
         /// then queues nothing.
         /// </summary>
         private int chiselId = -1;
-        private long reported;
+        private static long reported;
 
         // Block behaviours that neither fall nor tick nor change the block's shape.
         private static readonly string[] SafeBehaviors = { "Lockable", "Reinforcable", "Decor", "Sound" };
@@ -278,7 +278,7 @@ namespace CyriDex
         private static bool IsFullBox(Cuboidf c) => c.X1 <= 0f && c.Y1 <= 0f && c.Z1 <= 0f && c.X2 >= 1f && c.Y2 >= 1f && c.Z2 >= 1f;
 
         /// <summary>Сбросить счётчики.</summary>
-        public static void ResetCounters() { KeptOther = KeptMaterial = KeptShape = Converted = Seen = 0; }
+        public static void ResetCounters() { KeptOther = KeptMaterial = KeptShape = Converted = Seen = reported = 0; }
 
         /// <summary>Строка для ответа на вызов, <c>null</c> — если резных блоков не встречалось.</summary>
         public static string Report()

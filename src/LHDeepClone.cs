@@ -3,8 +3,9 @@
  * compiled delegates. Clone starts Copy with an empty identity map. Copy returns shared types as
  * they are, reuses any object already copied in the same run, and copies arrays element by
  * element. For other objects it takes a shallow MemberwiseClone and hands it to a per-type fixer
- * from Build, which replaces each non-shared field with its own copy. Results of Shared and Build
- * are cached per type, so type analysis and expression compilation happen once per type.
+ * from Build, which replaces each non-shared field with its own copy; a hashed dictionary or set
+ * then files its copied keys afresh. Results of Shared and Build are cached per type, so type
+ * analysis and expression compilation happen once per type.
  */
 using System;
 using System.Collections;
@@ -116,6 +117,23 @@ namespace CyriDex
             map[o] = c; // раньше полей — иначе кольца развернут
             // The fixer rewrites the fields of the shallow copy in place.
             fixers.GetOrAdd(t, Build).Invoke(c, map);
+            // Hashed dictionaries and sets still hold the originals' hash codes and buckets, so
+            // their copied entries are filed afresh under the copies' own hash codes.
+            if (c is IDictionary d && !d.IsReadOnly)
+            {
+                var entries = new DictionaryEntry[d.Count];
+                d.CopyTo(entries, 0);
+                d.Clear();
+                foreach (var e in entries) d.Add(e.Key, e.Value);
+            }
+            else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>))
+            {
+                var items = new List<object>();
+                foreach (object x in (IEnumerable)c) items.Add(x);
+                t.GetMethod("Clear").Invoke(c, null);
+                MethodInfo add = t.GetMethod("Add");
+                foreach (object x in items) add.Invoke(c, new[] { x });
+            }
             return c;
         }
 

@@ -331,11 +331,12 @@ public class LHOcclPerfSystem : ModSystem {
             broken = true;
             capi.Logger.Error("[cyridex] occl: {0} — выключено", ex);
         } finally {
-            // The saved colour and depth masks are restored only when a box was drawn, including
-            // after an exception.
+            // The saved colour and depth masks, and face culling, are restored only when a box was
+            // drawn, including after an exception.
             if (began) {
                 GlFn.ColorMask(masks[0], masks[1], masks[2], masks[3]);
                 GlFn.DepthMask(depthWas);
+                capi.Render.GlEnableCullFace();
                 prog.Stop();
             }
         }

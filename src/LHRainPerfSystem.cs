@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using HarmonyLib;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -109,17 +110,17 @@ namespace CyriDex
             try
             {
                 __result = Fast(ba, pos, h, v);
-                Calls++;
+                Interlocked.Increment(ref Calls);
                 // tick is per thread, so each thread cross-checks its own 64th, 128th and later
                 // calls; for example tick going from 63 to 64 gives 64 & 63 = 0.
                 if ((++tick & 63) == 0)
                 {
-                    Checked++;
+                    Interlocked.Increment(ref Checked);
                     int old = Vanilla(ba, pos, h, v);
                     if (old != __result)
                     {
-                        Mismatch++;
-                        if (warned++ == 0)
+                        Interlocked.Increment(ref Mismatch);
+                        if (Interlocked.Increment(ref warned) == 1)
                             capi?.Logger.Warning("[cyridex] rainperf: расхождение с ванилью у {0} ({1},{2}): {3} против {4}", pos, h, v, __result, old);
                         // On disagreement the reference answer wins, so a checked call never
                         // returns a value that differs from Vanilla.

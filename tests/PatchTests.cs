@@ -1,6 +1,7 @@
 // Each speed-up patch on a game target, on a call of the stand-in's target; with its switch off, the game's own behaviour.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -415,6 +416,10 @@ namespace CyriDex.Tests
                 gear.Modified(0);
                 Assert.Equal(on ? 0 : 1, gear.Loads);
             });
+            // A cached copy's dictionaries and sets keyed by objects hashed by identity find their copied keys.
+            var map = LHDeepClone.Clone(new Dictionary<List<int>, int> { [new List<int> { 1 }] = 1 });
+            var set = LHDeepClone.Clone(new HashSet<List<int>> { new List<int> { 2 } });
+            Assert.True(map.ContainsKey(map.Keys.First()) && set.Contains(set.First()));
         }
 
         [Fact]

@@ -174,6 +174,9 @@ public sealed class ChiselBucketBuilder
             var list = _retained.GetOrAdd(key, _ => new List<ChiselBlockGeometry>());
             lock (list)
             {
+                // A bucket that InvalidateBlock emptied and dropped after GetOrAdd took it is put
+                // back, so this geometry is not filed into a list nothing holds.
+                _retained.TryAdd(key, list);
                 // Replaces any earlier geometry for the same position, so a bucket never holds two
                 // entries for one block.
                 list.RemoveAll(g => g.Position == geo.Position);
@@ -202,7 +205,7 @@ public sealed class ChiselBucketBuilder
         foreach (var key in _due)
         {
             // Removed from _dirty and _forced and stamped whether the merge then succeeds, is
-            // skipped or throws.
+            // skipped or throws; a throw marks it dirty again.
             _dirty.Remove(key);
             bool forced = _forced.Remove(key);
             _lastMergeMs[key] = due;
@@ -237,14 +240,22 @@ public sealed class ChiselBucketBuilder
             }
             catch (Exception ex)
             {
-                // Forget the recorded hash so the next drain retries this bucket.
+                // Forget the recorded hash and mark the bucket dirty again, so a drain past the
+                // throttle retries it.
                 _builtHash.TryRemove(key, out ulong _);
+                _dirty.Add(key);
                 Interlocked.Increment(ref ChiselRenderStats.WorkerFailures);
                 Console.WriteLine($"[CyriDex] chisel merge failed for region {key.Region} level {key.Level}: " + ex);
             }
             // Reached after both a successful and a failed merge; on failure Parts is null and
-            // textureId is 0, while count still holds the snapshot size.
-            _built.Enqueue(new Built(key.Region, key.Level, parts, count, textureId, origin.X, origin.Y, origin.Z));
+            // textureId is 0, while count still holds the snapshot size. A bucket dropped while it
+            // merged has queued its empty result already, so this one would be stale, and so
+            // would its hash.
+            lock (list)
+            {
+                if (!_retained.TryGetValue(key, out var held) || held != list) { _builtHash.TryRemove(key, out _); continue; }
+                _built.Enqueue(new Built(key.Region, key.Level, parts, count, textureId, origin.X, origin.Y, origin.Z));
+            }
             rebuilt++;
         }
         _due.Clear();
@@ -327,9 +338,15 @@ public sealed class ChiselBucketBuilder
             // worker, so the consumer removes that mesh.
             if (now_empty)
             {
-                _retained.TryRemove(key, out _);
-                _builtHash.TryRemove(key, out _);
-                _built.Enqueue(new Built(region, level, null, 0, 0, 0f, 0f, 0f));
+                // Under the list's lock, and only while it is still empty: geometry the worker
+                // filed meanwhile stays, and a merge the worker finishes now sees the bucket gone.
+                lock (list)
+                {
+                    if (list.Count > 0) continue;
+                    _retained.TryRemove(key, out _);
+                    _builtHash.TryRemove(key, out _);
+                    _built.Enqueue(new Built(region, level, null, 0, 0, 0f, 0f, 0f));
+                }
             }
             else
             {

@@ -203,6 +203,7 @@ namespace Vintagestory.Client.NoObf
         public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) => Blend = blend;
         public void GLEnableDepthTest() => DepthTest = true;
         public void GLDisableDepthTest() => DepthTest = false;
+        public void GlEnableCullFace() => CullFace = true;
         public void GlDisableCullFace() => CullFace = false;
     }
 

@@ -107,6 +107,7 @@ namespace Vintagestory.API.Client
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
         void GLEnableDepthTest();
         void GLDisableDepthTest();
+        void GlEnableCullFace();
         void GlDisableCullFace();
     }
 
