@@ -4,8 +4,8 @@
  * they are, reuses any object already copied in the same run, and copies arrays element by
  * element. For other objects it takes a shallow MemberwiseClone and hands it to a per-type fixer
  * from Build, which replaces each non-shared field with its own copy; a hashed dictionary or set
- * then files its copied keys afresh. Results of Shared and Build are cached per type, so type
- * analysis and expression compilation happen once per type.
+ * then files its copied keys afresh. Results of Shared, Build and Refiler are cached per type, so
+ * type analysis and expression compilation happen once per type.
  */
 using System;
 using System.Collections;
@@ -27,11 +27,12 @@ namespace CyriDex
             Delegate.CreateDelegate(typeof(Func<object, object>), typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic));
 
         /// <summary>
-        /// Caches for Shared answers and per-type field fixers; ConcurrentDictionary lets clones
-        /// run on several threads.
+        /// Caches for Shared answers, per-type field fixers and refilers; ConcurrentDictionary lets
+        /// clones run on several threads.
         /// </summary>
         private static readonly ConcurrentDictionary<Type, bool> immut = new ConcurrentDictionary<Type, bool>();
         private static readonly ConcurrentDictionary<Type, Action<object, Dictionary<object, object>>> fixers = new ConcurrentDictionary<Type, Action<object, Dictionary<object, object>>>();
+        private static readonly ConcurrentDictionary<Type, Action<object>> refilers = new ConcurrentDictionary<Type, Action<object>>();
 
         public static T Clone<T>(T obj) where T : class
         {
@@ -117,23 +118,7 @@ namespace CyriDex
             map[o] = c; // раньше полей — иначе кольца развернут
             // The fixer rewrites the fields of the shallow copy in place.
             fixers.GetOrAdd(t, Build).Invoke(c, map);
-            // Hashed dictionaries and sets still hold the originals' hash codes and buckets, so
-            // their copied entries are filed afresh under the copies' own hash codes.
-            if (c is IDictionary d && !d.IsReadOnly)
-            {
-                var entries = new DictionaryEntry[d.Count];
-                d.CopyTo(entries, 0);
-                d.Clear();
-                foreach (var e in entries) d.Add(e.Key, e.Value);
-            }
-            else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>))
-            {
-                var items = new List<object>();
-                foreach (object x in (IEnumerable)c) items.Add(x);
-                t.GetMethod("Clear").Invoke(c, null);
-                MethodInfo add = t.GetMethod("Add");
-                foreach (object x in items) add.Invoke(c, new[] { x });
-            }
+            refilers.GetOrAdd(t, Refiler)?.Invoke(c);
             return c;
         }
 
@@ -190,6 +175,38 @@ namespace CyriDex
             {
                 fast(obj, map);
                 foreach (FieldInfo f in sa) f.SetValue(obj, Copy(f.GetValue(obj), map));
+            };
+        }
+        /// <summary>
+        /// Hashed dictionaries and sets still hold the originals' hash codes and buckets once their
+        /// keys are copied, so their entries are filed afresh under the copies' own hash codes.
+        /// Null for other types, and for keys of a shared type, which are not copied.
+        /// </summary>
+        private static Action<object> Refiler(Type t)
+        {
+            bool set = t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>);
+            if (!set && !typeof(IDictionary).IsAssignableFrom(t)) return null;
+            Type key = set ? t.GetGenericArguments()[0] : t.GetInterface(typeof(IDictionary<,>).Name)?.GetGenericArguments()[0];
+            if (key != null && Shared(key)) return null;
+            if (set)
+            {
+                MethodInfo clear = t.GetMethod("Clear"), add = t.GetMethod("Add");
+                return c =>
+                {
+                    var items = new List<object>();
+                    foreach (object x in (IEnumerable)c) items.Add(x);
+                    clear.Invoke(c, null);
+                    foreach (object x in items) add.Invoke(c, new[] { x });
+                };
+            }
+            return c =>
+            {
+                var d = (IDictionary)c;
+                if (d.IsReadOnly) return;
+                var entries = new DictionaryEntry[d.Count];
+                d.CopyTo(entries, 0);
+                d.Clear();
+                foreach (var e in entries) d.Add(e.Key, e.Value);
             };
         }
         /// <summary>

@@ -332,28 +332,20 @@ public sealed class ChiselBucketBuilder
             {
                 removed = list.RemoveAll(g => g.Position == position) > 0;
                 now_empty = list.Count == 0;
-            }
-            if (!removed) continue;
-            // An emptied bucket is dropped and an empty Built is queued straight away, without the
-            // worker, so the consumer removes that mesh.
-            if (now_empty)
-            {
-                // Under the list's lock, and only while it is still empty: geometry the worker
-                // filed meanwhile stays, and a merge the worker finishes now sees the bucket gone.
-                lock (list)
+                // An emptied bucket is dropped and an empty Built is queued straight away, without
+                // the worker, so the consumer removes that mesh. Both happen under the list's lock,
+                // so a merge the worker finishes afterwards sees the bucket gone.
+                if (removed && now_empty)
                 {
-                    if (list.Count > 0) continue;
                     _retained.TryRemove(key, out _);
                     _builtHash.TryRemove(key, out _);
                     _built.Enqueue(new Built(region, level, null, 0, 0, 0f, 0f, 0f));
                 }
             }
-            else
-            {
-                // Otherwise the remaining blocks are re-merged as a forced request.
-                _requests.Enqueue(key);
-                _wake.Set();
-            }
+            if (!removed || now_empty) continue;
+            // Otherwise the remaining blocks are re-merged as a forced request.
+            _requests.Enqueue(key);
+            _wake.Set();
         }
     }
 
