@@ -921,11 +921,11 @@ namespace CyriDex
             Interlocked.Increment(ref s.Calls);
             Interlocked.Add(ref s.InclT, incT); Interlocked.Add(ref s.InclB, incB);
             Interlocked.Add(ref s.ExclT, exT); Interlocked.Add(ref s.ExclB, exB);
-            long prev, seen;
+            long seen;
             // Compare-and-swap retries while this call beats the stored maximum and another thread
             // changed the maximum in between.
-            do { prev = incT; seen = Volatile.Read(ref s.MaxT); }
-            while (prev > seen && Interlocked.CompareExchange(ref s.MaxT, incT, seen) != seen);
+            do { seen = Volatile.Read(ref s.MaxT); }
+            while (incT > seen && Interlocked.CompareExchange(ref s.MaxT, incT, seen) != seen);
             // Main-thread counters and the frame buffer are written without locks, because only
             // the main thread reaches this branch.
             if (Environment.CurrentManagedThreadId == mainTid)
