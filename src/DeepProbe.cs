@@ -802,7 +802,7 @@ namespace CyriDex
                 post.DefineParameter(1, ParameterAttributes.None, "__state");
                 var pi = post.GetILGenerator();
                 pi.Emit(OpCodes.Ldarg_0);
-                pi.Emit(OpCodes.Call, AccessTools.Method(typeof(DeepProbe), nameof(DeepProbe.Post)));
+                pi.Emit(OpCodes.Call, AccessTools.Method(typeof(DeepProbe), nameof(Post)));
                 pi.Emit(OpCodes.Ret);
                 // Creating the type is what can fail on some runtimes; the catch below then leaves
                 // the slow path in place for all probes.
@@ -1243,10 +1243,10 @@ namespace CyriDex
                 if (f?.GetValue(k.Item1) is Array arr && k.Item2 >= 0 && k.Item2 < arr.Length && arr.GetValue(k.Item2) is Delegate d)
                 {
                     var r = Unwrap(d);
-                    return (object)(MethodName(r.Method) + " (сообщение " + k.Item2 + ")");
+                    return MethodName(r.Method) + " (сообщение " + k.Item2 + ")";
                 }
                 // Fallback label: channel type name plus message id.
-                return (object)(channel.GetType().Name + " сообщение " + k.Item2);
+                return channel.GetType().Name + " сообщение " + k.Item2;
             });
         }
 
@@ -1269,7 +1269,7 @@ namespace CyriDex
             fPacketId ??= AccessTools.Field(p.GetType(), "Id");
             int id = fPacketId == null ? -1 : (int)fPacketId.GetValue(p);
             // Ids outside 0 to 511 share one row.
-            return id < 0 || id >= pktNames.Length ? (object)"пакет ?" : pktNames[id];
+            return id < 0 || id >= pktNames.Length ? "пакет ?" : pktNames[id];
         }
 
         [ThreadStatic] static bool sampling;
@@ -2030,7 +2030,7 @@ namespace CyriDex
                     // The first four bytes are compared with the metadata signature of portable
                     // pdbs, then the stream is rewound for the reader.
                     var magic = new byte[4]; fs0.Read(magic, 0, 4); fs0.Position = 0;
-                    if (magic[0] == (byte)'B' && magic[1] == (byte)'S' && magic[2] == (byte)'J' && magic[3] == (byte)'B')
+                    if (magic[0] == 'B' && magic[1] == 'S' && magic[2] == 'J' && magic[3] == 'B')
                         prov = MetadataReaderProvider.FromPortablePdbStream(fs0);          // переносимый pdb
                     else fs0.Dispose();                          // pdb старого формата — пробуем встроенный
                 }
@@ -2075,8 +2075,8 @@ namespace CyriDex
                     best = sp;
                 }
                 if (best == null) return null;
-                var doc = r.GetDocument(((SequencePoint)best).Document);
-                return Path.GetFileName(r.GetString(doc.Name)) + ":" + ((SequencePoint)best).StartLine;
+                var doc = r.GetDocument(best.Value.Document);
+                return Path.GetFileName(r.GetString(doc.Name)) + ":" + best.Value.StartLine;
             }
             catch { return null; }
         }
