@@ -1813,31 +1813,31 @@ namespace CyriDex
 
         static string Name(Stat s)
         {
-            // Builds a row label from the probed method and its discriminator; caller is the
+            // Builds a row label from the probed method and its discriminator; probe is the
             // probed method in short form, or the task marker.
             var m = methods[s.Mid];
-            string caller = s.Mid == taskMid ? "задача главного потока" : Asm(m.DeclaringType) + ": " + m.DeclaringType?.Name + "." + m.Name;
+            string probe = s.Mid == taskMid ? "задача главного потока" : Asm(m.DeclaringType) + ": " + m.DeclaringType?.Name + "." + m.Name;
             // The discriminator's runtime kind chooses the format.
             switch (s.D)
             {
                 // An unsplit probe shows its full method name; a split probe without a key shows
                 // the short form.
-                case null: return discs[s.Mid] != Disc.None ? caller : MethodName(m);
+                case null: return discs[s.Mid] != Disc.None ? probe : MethodName(m);
                 // Type keys show the runtime type. For OnRenderFrame the method name is left out,
                 // since the type is the renderer itself.
                 case Type ty: return Asm(ty) + ": " + TN(ty) + (m.Name == "OnRenderFrame" ? "" : "." + m.Name);
                 // Entity-code keys print after the probe in brackets.
-                case AssetLocation r: return caller + " [" + r + "]";
+                case AssetLocation r: return probe + " [" + r + "]";
                 // Caller rows read "probed ← caller"; other method keys print only the handler
                 // method.
-                case MethodBase mm: return discs[s.Mid] == Disc.Caller ? (caller + " ← " + MethodName(mm)) : (Name(mm) is string mnm ? mnm : "");
+                case MethodBase mm: return discs[s.Mid] == Disc.Caller ? (probe + " ← " + MethodName(mm)) : Name(mm);
                 // Caller rows read "Type.Method ← label", task rows show the task name in quotes,
                 // and other string keys follow the probe name.
                 case string lab: return discs[s.Mid] == Disc.Caller ? ($"{m.DeclaringType?.Name}.{m.Name} ← " + lab)
-                    : (s.Mid == taskMid ? "задача «" + lab + "»" : caller + ": " + lab);
+                    : (s.Mid == taskMid ? "задача «" + lab + "»" : probe + ": " + lab);
             }
             // Any other key prints after the probe name through its own text form.
-            return caller + " " + s.D;
+            return probe + " " + s.D;
         }
 
         static string BuildReport1()
