@@ -161,7 +161,7 @@ namespace CyriDex
         /// Turns an OS thread id from the runtime allocation events into the label SeeThread
         /// stored. Threads that never entered a probe show as a bare OS id.
         /// </summary>
-        internal static string ft(int tid)
+        internal static string ThreadLabel(int tid)
         {
             if (!threadNames.TryGetValue(tid, out var n)) return "поток ОС " + tid;
             return n;
@@ -578,10 +578,10 @@ namespace CyriDex
                 // keeps the frame group it was registered with above.
                 if (cem != null) foreach (var m in cem.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                     if (m.Name.StartsWith("Trigger") && m.Name != "TriggerRenderStage") Register(m, "события", Disc.None);
-                var cm2 = AccessTools.TypeByName("Vintagestory.Client.NoObf.ClientMain");
+                var clientMain = AccessTools.TypeByName("Vintagestory.Client.NoObf.ClientMain");
                 // This id gets a special prefix that wraps the queued Action instead of timing the
                 // enqueue call.
-                taskMid = Register(AccessTools.Method(cm2, "EnqueueMainThreadTask"), "задачи главного потока", Disc.None);
+                taskMid = Register(AccessTools.Method(clientMain, "EnqueueMainThreadTask"), "задачи главного потока", Disc.None);
             }
             else
             {
@@ -1498,9 +1498,9 @@ namespace CyriDex
         {
             if (m == null || m.IsAbstract || m.ContainsGenericParameters || m.DeclaringType == null || m.DeclaringType.ContainsGenericParameters) return false;
             if (m.DeclaringType == typeof(DeepProbe) || m.DeclaringType == typeof(AllocMeter)) return false;
-            var asm = m.DeclaringType.Namespace ?? "";
+            var ns = m.DeclaringType.Namespace ?? "";
             // The filter tests the declaring type's namespace, not the assembly.
-            if (asm.StartsWith("System") || asm.StartsWith("Microsoft") || asm.StartsWith("HarmonyLib")) return false;
+            if (ns.StartsWith("System") || ns.StartsWith("Microsoft") || ns.StartsWith("HarmonyLib")) return false;
             try { return m.GetMethodBody() != null; } catch { return false; }
         }
 
@@ -1592,10 +1592,10 @@ namespace CyriDex
                 // When the tables are full, the caller leaves the instruction as it is.
                 if (siteN >= MaxSites) return -1;
                 // Linear search; there are at most a few dozen analysed methods.
-                int iI = siteMethods.IndexOf(m);
-                if (iI < 0) { siteMethods.Add(m); iI = siteMethods.Count - 1; }
+                int methodIdx = siteMethods.IndexOf(m);
+                if (methodIdx < 0) { siteMethods.Add(m); methodIdx = siteMethods.Count - 1; }
                 int s = siteN++;
-                siteMethod[s] = iI; siteIl[s] = il; siteWhat[s] = what;
+                siteMethod[s] = methodIdx; siteIl[s] = il; siteWhat[s] = what;
                 // Counters are zeroed because the arrays still hold the previous run's values.
                 siteCalls[s] = siteB[s] = siteT[s] = 0;
                 return s;
@@ -1876,10 +1876,10 @@ namespace CyriDex
                 // Threads ranked by total, top 20, each with its five largest types; then types
                 // ranked, top 50, each with its three heaviest threads.
                 foreach (var g in ty.GroupBy(x => x.Key.Item2).OrderByDescending(g => g.Sum(x => x.Value)).Take(20))
-                    sb.Append($"    {g.Sum(x => x.Value) / MB,9:0.0} МБ  {ft(g.Key)}: " + string.Join(", ", g.OrderByDescending(x => x.Value).Take(5).Select(x => $"{x.Key.Item1} {x.Value / MB:0.0}")) + "\n");
+                    sb.Append($"    {g.Sum(x => x.Value) / MB,9:0.0} МБ  {ThreadLabel(g.Key)}: " + string.Join(", ", g.OrderByDescending(x => x.Value).Take(5).Select(x => $"{x.Key.Item1} {x.Value / MB:0.0}")) + "\n");
                 sb.Append("  По типам:\n");
                 foreach (var g in ty.GroupBy(x => x.Key.Item1).OrderByDescending(g => g.Sum(x => x.Value)).Take(50))
-                    sb.Append($"    {g.Sum(x => x.Value) / MB,9:0.0} МБ  {g.Key}  ← " + string.Join(", ", g.OrderByDescending(x => x.Value).Take(3).Select(x => $"{ft(x.Key.Item2)} {x.Value / MB:0.0}")) + "\n");
+                    sb.Append($"    {g.Sum(x => x.Value) / MB,9:0.0} МБ  {g.Key}  ← " + string.Join(", ", g.OrderByDescending(x => x.Value).Take(3).Select(x => $"{ThreadLabel(x.Key.Item2)} {x.Value / MB:0.0}")) + "\n");
             }
             // Splits rows into creator rows and the rest, leaving out rows with no recorded calls.
             List<Stat> R(bool caller) => rows.Where(s => (discs[s.Mid] == Disc.Caller) == caller && s.Calls > 0).ToList();
@@ -2200,7 +2200,7 @@ namespace CyriDex
                     // Kinds outside 0 to 2 still count toward the type table but not the kind
                     // totals.
                     if (kind >= 0 && kind < 3) kinds[kind] += amount;
-                    // Keyed by type name and OS thread id; ft later turns the id into the name
+                    // Keyed by type name and OS thread id; ThreadLabel later turns the id into the name
                     // SeeThread recorded.
                     var k = (string.IsNullOrEmpty(type) ? "?" : type, (int)e.OSThreadId);
                     typeStats.TryGetValue(k, out var v);
