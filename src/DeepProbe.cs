@@ -1614,14 +1614,14 @@ namespace CyriDex
             var outp = new List<CodeInstruction>(list.Count * 3);
             // Running offset in the original IL bytes, used to label each site with its original
             // position.
-            int dst = 0;
+            int offset = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 var ins = list[i];
                 // Offset of this instruction before moving past it; a prefixed site takes the
                 // prefix's offset.
-                int bytes = dst;
-                dst += Size(ins);
+                int insOffset = offset;
+                offset += Size(ins);
                 // These prefixes must come immediately before their instruction, so the probe
                 // brackets the prefix and its instruction together.
                 bool pref = ins.opcode == OpCodes.Constrained || ins.opcode == OpCodes.Readonly || ins.opcode == OpCodes.Volatile || ins.opcode == OpCodes.Unaligned;
@@ -1631,7 +1631,7 @@ namespace CyriDex
                 {
                     outp.Add(ins);   // хвостовой вызов оставляем как есть
                     // The following call is consumed here, so its size also moves the offset.
-                    if (i + 1 < list.Count) { dst += Size(list[i + 1]); outp.Add(list[++i]); }
+                    if (i + 1 < list.Count) { offset += Size(list[i + 1]); outp.Add(list[++i]); }
                     continue;
                 }
                 // With a prefix, the following instruction decides whether this is a site and how
@@ -1639,7 +1639,7 @@ namespace CyriDex
                 var site = pref && i + 1 < list.Count ? list[i + 1] : ins;
                 // Everything that is not a site is copied unchanged.
                 if (!IsSite(site)) { outp.Add(ins); continue; }
-                int s = NewSite(__originalMethod, bytes, What(site));
+                int s = NewSite(__originalMethod, insOffset, What(site));
                 // Tables full: this instruction is copied unchanged.
                 if (s < 0) { outp.Add(ins); continue; }
                 var ld = new CodeInstruction(OpCodes.Ldc_I4, s);
@@ -1652,7 +1652,7 @@ namespace CyriDex
                 outp.Add(ins);
                 // The prefixed instruction is emitted before the exit pair, and its size is added
                 // to the offset.
-                if (pref) { dst += Size(list[i + 1]); outp.Add(list[++i]); }
+                if (pref) { offset += Size(list[i + 1]); outp.Add(list[++i]); }
                 // Exit is emitted after the instruction, so it is skipped if the instruction
                 // throws; SiteExit's stack walk drops such entries later.
                 outp.Add(new CodeInstruction(OpCodes.Ldc_I4, s));
