@@ -564,10 +564,10 @@ namespace CyriDex
                 ByName("Vintagestory.Client.NoObf.ChunkRenderer", "AddTesselatedChunk", "чанки", Disc.None);
                 // Redraw requests are Caller probes: rows are keyed by who asked for the redraw
                 // and reported separately, ordered by call count.
-                ByName("Vintagestory.Client.NoObf.ClientWorldMap", "MarkChunkDirty", "перерисовка чанков", Disc.Caller);
-                ByName("Vintagestory.Client.NoObf.ClientWorldMap", "MarkBlockDirty", "перерисовка чанков", Disc.Caller);
-                ByName("Vintagestory.Client.NoObf.ClientWorldMap", "MarkBlockModified", "перерисовка чанков", Disc.Caller);
-                ByName("Vintagestory.API.Common.BlockEntity", "MarkDirty", "перерисовка чанков", Disc.Caller);
+                ByName("Vintagestory.Client.NoObf.ClientWorldMap", "MarkChunkDirty", Redraw, Disc.Caller);
+                ByName("Vintagestory.Client.NoObf.ClientWorldMap", "MarkBlockDirty", Redraw, Disc.Caller);
+                ByName("Vintagestory.Client.NoObf.ClientWorldMap", "MarkBlockModified", Redraw, Disc.Caller);
+                ByName("Vintagestory.API.Common.BlockEntity", "MarkDirty", Redraw, Disc.Caller);
                 ByName("Vintagestory.Client.NoObf.ClientChunk", "CreateNewCompressed", "чанки", Disc.None);
                 ByName("Vintagestory.Client.NoObf.ClientChunkDataPool", "Request", "чанки", Disc.None);
                 ByName("Vintagestory.Client.NoObf.ClientMain", "ExecuteMainThreadTasks", "задачи", Disc.None);
