@@ -771,22 +771,22 @@ namespace CyriDex
                     var m = methods[i];
                     var d = discs[i];
                     string wrap;
-                    Type[] pars; string[] names2;
+                    Type[] pars; string[] parNames;
                     // The wrapper choice mirrors PatchProbeSlow, so both paths split and measure
                     // calls the same way.
-                    if (d == Disc.Caller) { wrap = nameof(PreCId); pars = new[] { byRef }; names2 = new[] { "__state" }; }
-                    else if (d == Disc.NetHandler) { wrap = nameof(PreNetId); pars = new[] { typeof(object), typeof(object), byRef }; names2 = new[] { "__instance", "__0", "__state" }; }
-                    else if (d == Disc.ClientPacket) { wrap = nameof(PrePktId); pars = new[] { typeof(object), byRef }; names2 = new[] { "__0", "__state" }; }
-                    else if (m.IsStatic || d == Disc.None) { wrap = nameof(PreSId); pars = new[] { byRef }; names2 = new[] { "__state" }; }
-                    else { wrap = nameof(PreIId); pars = new[] { typeof(object), byRef }; names2 = new[] { "__instance", "__state" }; }
+                    if (d == Disc.Caller) { wrap = nameof(PreCId); pars = new[] { byRef }; parNames = new[] { "__state" }; }
+                    else if (d == Disc.NetHandler) { wrap = nameof(PreNetId); pars = new[] { typeof(object), typeof(object), byRef }; parNames = new[] { "__instance", "__0", "__state" }; }
+                    else if (d == Disc.ClientPacket) { wrap = nameof(PrePktId); pars = new[] { typeof(object), byRef }; parNames = new[] { "__0", "__state" }; }
+                    else if (m.IsStatic || d == Disc.None) { wrap = nameof(PreSId); pars = new[] { byRef }; parNames = new[] { "__state" }; }
+                    else { wrap = nameof(PreIId); pars = new[] { typeof(object), byRef }; parNames = new[] { "__instance", "__state" }; }
                     // Each stub takes the wrapper's parameters minus the leading id. The names are
                     // Harmony's injection names, so Harmony supplies the instance, first argument
                     // and state to the stub.
                     var stub = tb.DefineMethod(names[i] = "P" + i, MethodAttributes.Static | MethodAttributes.Public, typeof(void), pars);
                     // __state is marked out, which Harmony needs to treat the Fr as state produced
                     // by the prefix and handed to the postfix.
-                    for (int p = 0; p < names2.Length; p++)
-                        stub.DefineParameter(p + 1, names2[p] == "__state" ? ParameterAttributes.Out : ParameterAttributes.None, names2[p]);
+                    for (int p = 0; p < parNames.Length; p++)
+                        stub.DefineParameter(p + 1, parNames[p] == "__state" ? ParameterAttributes.Out : ParameterAttributes.None, parNames[p]);
                     var il = stub.GetILGenerator();
                     il.Emit(OpCodes.Ldc_I4, i);
                     // The IL pushes the constant id, then forwards every stub argument unchanged
