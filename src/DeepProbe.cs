@@ -2026,13 +2026,13 @@ namespace CyriDex
                 var pdb = Path.ChangeExtension(file, ".pdb");
                 if (File.Exists(pdb))
                 {
-                    var fs0 = File.OpenRead(pdb);
+                    var fs = File.OpenRead(pdb);
                     // The first four bytes are compared with the metadata signature of portable
                     // pdbs, then the stream is rewound for the reader.
-                    var magic = new byte[4]; fs0.Read(magic, 0, 4); fs0.Position = 0;
+                    var magic = new byte[4]; fs.Read(magic, 0, 4); fs.Position = 0;
                     if (magic[0] == 'B' && magic[1] == 'S' && magic[2] == 'J' && magic[3] == 'B')
-                        prov = MetadataReaderProvider.FromPortablePdbStream(fs0);          // переносимый pdb
-                    else fs0.Dispose();                          // pdb старого формата — пробуем встроенный
+                        prov = MetadataReaderProvider.FromPortablePdbStream(fs);          // переносимый pdb
+                    else fs.Dispose();                          // pdb старого формата — пробуем встроенный
                 }
                 // Reached when there is no sidecar file or it is not in portable format.
                 if (prov == null)
