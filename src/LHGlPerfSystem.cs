@@ -125,12 +125,12 @@ namespace CyriDex
 
             // Перебор буферов шейдера в Use/Stop на каждый вызов создаёт перечислитель OrderedDictionary;
             // подменяем его перечислителем из пула.
-            var unboxer = AccessTools.TypeByName("Vintagestory.Client.NoObf.ShaderProgramBase");
+            var shaderType = AccessTools.TypeByName("Vintagestory.Client.NoObf.ShaderProgramBase");
             // Use and Stop are patched separately, so one missing or failing method doesn't block
             // the other.
             foreach (var name in new[] { "Use", "Stop" })
             {
-                var m = unboxer == null ? null : AccessTools.DeclaredMethod(unboxer, name, Type.EmptyTypes);
+                var m = shaderType == null ? null : AccessTools.DeclaredMethod(shaderType, name, Type.EmptyTypes);
                 if (m == null) { api.Logger.Warning("[cyridex] glperf: uboiter — ShaderProgramBase.{0} не найден", name); continue; }
                 try { harmony.Patch(m, transpiler: new HarmonyMethod(me, nameof(UboTranspiler))); }
                 catch (Exception e) { api.Logger.Warning("[cyridex] glperf: uboiter — патч {0} не встал: {1}", name, e.Message); }
