@@ -195,15 +195,15 @@ public sealed class CyriDexClientSystem
         Volatile.Write(ref _config, next);
         // Tick sees this bump and clears any pending rescan requests.
         Interlocked.Increment(ref _configRevision);
-        bool mix = next.MediumGrid != previous.MediumGrid || next.FarGrid != previous.FarGrid;
-        if (mix || next.MeshCacheSize != previous.MeshCacheSize) _meshCache.Clear();
+        bool gridChanged = next.MediumGrid != previous.MediumGrid || next.FarGrid != previous.FarGrid;
+        if (gridChanged || next.MeshCacheSize != previous.MeshCacheSize) _meshCache.Clear();
         if (next.TickIntervalMs != previous.TickIntervalMs)
         {
             api.Event.UnregisterGameTickListener(_tickId);
             _tickId = api.Event.RegisterGameTickListener(Tick, next.TickIntervalMs);
         }
 
-        if (mix || next.ForceLod != previous.ForceLod) RequestFullRescan();
+        if (gridChanged || next.ForceLod != previous.ForceLod) RequestFullRescan();
         // Dedicated mode counts only when both Enabled and UseDedicatedRenderer are set. The
         // renderer is touched only on a real transition between the two states.
         bool wasDedicated = previous.Enabled && previous.UseDedicatedRenderer;
@@ -487,7 +487,7 @@ public sealed class CyriDexClientSystem
         // bytes per vertex.
         if (mesh is null || mesh.VerticesCount <= 0) return;
         var ba = api?.World?.BlockAccessor; if (ba is null) return;
-        var comp = mesh.Rgba; if (comp is null || comp.Length < mesh.VerticesCount * 4) return;
+        var rgba = mesh.Rgba; if (rgba is null || rgba.Length < mesh.VerticesCount * 4) return;
         // Samples seven light values once per call: the block itself and its six axis neighbours.
         int s = ba.GetLightRGBsAsInt(pos.X, pos.Y, pos.Z);
         int nxn = ba.GetLightRGBsAsInt(pos.X - 1, pos.Y, pos.Z), nxp = ba.GetLightRGBsAsInt(pos.X + 1, pos.Y, pos.Z);
@@ -504,11 +504,11 @@ public sealed class CyriDexClientSystem
             // other value, or a vertex past XyzFacesCount uses the block's own light. With four
             // vertices per face entry, vertex 9 reads faces[2].
             switch (f) { case 1: light = nzn; break; case 2: light = nxp; break; case 3: light = nzp; break; case 4: light = nxn; break; case 5: light = nyp; break; case 6: light = nyn; break; default: light = s; break; }
-            int hi = vi * 4;
+            int at = vi * 4;
             // The value is stored little-endian. For example, 0x11223344 is written as bytes 0x44,
             // 0x33, 0x22, 0x11.
-            comp[hi    ] = (byte)(light & 0xFF); comp[hi+1] = (byte)((light>>8)&0xFF);
-            comp[hi + 2] = (byte)((light>>16)&0xFF); comp[hi+3] = (byte)((light>>24)&0xFF);
+            rgba[at    ] = (byte)(light & 0xFF); rgba[at+1] = (byte)((light>>8)&0xFF);
+            rgba[at + 2] = (byte)((light>>16)&0xFF); rgba[at+3] = (byte)((light>>24)&0xFF);
         }
     }
 
