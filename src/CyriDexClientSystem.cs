@@ -41,7 +41,7 @@ public sealed class CyriDexClientSystem
     private const byte FlagResolved = 1, FlagOpaque = 2, FlagColorMap = 4;
     private static CyriDexClientSystem? _instance;
     private ICoreClientAPI? _api;
-    private HarmonyLib.Harmony? _harmony;
+    private Harmony? _harmony;
     private long _tickId;
     /// <summary>
     /// Latest camera snapshot, replaced on every tick and cleared on dispose.
@@ -111,7 +111,7 @@ public sealed class CyriDexClientSystem
 
     public static CyriDexClientSystem? Instance => Volatile.Read(ref _instance);
 
-    public string ConfigPath => System.IO.Path.Combine(Vintagestory.API.Config.GamePaths.ModConfig, ConfigFile);
+    public string ConfigPath => Path.Combine(GamePaths.ModConfig, ConfigFile);
 
     /// <summary>
     /// Loads the config, falling back to defaults when none exists, validates it and writes it
@@ -119,7 +119,7 @@ public sealed class CyriDexClientSystem
     /// creates the builder and renderer and starts the tick. Attaching happens only if the config
     /// enables the dedicated renderer.
     /// </summary>
-    public void StartClientSide(Vintagestory.API.Client.ICoreClientAPI api)
+    public void StartClientSide(ICoreClientAPI api)
     {
         _api = api;
         var c = api.LoadModConfig<LodConfig>(ConfigFile) ?? new LodConfig();
@@ -154,7 +154,7 @@ public sealed class CyriDexClientSystem
         _attached = true;
         _builder!.StartWorker();
         _renderer!.Register();
-        _harmony ??= new HarmonyLib.Harmony(HarmonyId);
+        _harmony ??= new Harmony(HarmonyId);
         // The prefix runs before every microblock tessellation. Because this comes after
         // StartWorker and Register, anything Prefix enqueues has a running consumer.
         _harmony.Patch(
