@@ -594,7 +594,7 @@ namespace CyriDex
 		/// <summary>
 		/// Direct accessor for the private listenerId field, read on each unload.
 		/// </summary>
-		static HarmonyLib.AccessTools.FieldRef<object, long> hookListener;
+		static AccessTools.FieldRef<object, long> hookListener;
 		/// <summary>
 		/// Unload methods that already have the postfix, so a repeated PatchMeatHook call does not
 		/// stack a second one.
@@ -884,7 +884,7 @@ namespace CyriDex
 		public static Shape WeedShape(IAsset asset, JsonSerializerSettings settings)
 		{
 			if (!On || asset == null || settings != null || asset.Data == null) return asset.ToObject<Shape>(settings);
-			string key = ((object)asset.Location).ToString();
+			string key = asset.Location.ToString();
 			(byte[] data, Shape shape) hit;
 			if (weedCache.TryGetValue(key, out hit) && hit.data == asset.Data) { WeedHits++; return hit.shape; }
 			Shape s = asset.ToObject<Shape>(settings);
