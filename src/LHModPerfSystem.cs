@@ -77,9 +77,9 @@ namespace CyriDex
 			// Блок-сущности этих модов регистрируют в Initialize таймер, не сохраняя его номер,
 			// и не снимают его при выгрузке или удалении блока: номер запоминаем здесь,
 			// а в методах очистки снимаем таймер.
-			foreach (string mine in new string[] { "BlockEntityBellHammer", "BlockEntityRadioEmitter",
+			foreach (string name in new string[] { "BlockEntityBellHammer", "BlockEntityRadioEmitter",
 				"BlockEntitySwitchboard", "BlockEntityTelegraph", "BlockEntityLucerne" })
-				PatchLeak("RPVoiceChat.GameContent.BlockEntity." + mine, "Initialize", new string[] { "OnBlockUnloaded", "OnBlockRemoved" });
+				PatchLeak("RPVoiceChat.GameContent.BlockEntity." + name, "Initialize", new string[] { "OnBlockUnloaded", "OnBlockRemoved" });
 		}
 		/// <summary>
 		/// Runs after Start, so harmony and log are already set. There is no repeat guard here, but
@@ -1097,7 +1097,7 @@ namespace CyriDex
 			int id = block.Id;
 			sbyte[] cache = scafCache;
 			if (id >= 0 && id < cache.Length && cache[id] != 0) return cache[id] > 0;
-			bool is_ = block.WildCardMatch("scaffolding-*-*");
+			bool isScaf = block.WildCardMatch("scaffolding-*-*");
 			if (id >= 0)
 			{
 				if (id >= cache.Length)
@@ -1106,9 +1106,9 @@ namespace CyriDex
 					Array.Copy(cache, bigger, cache.Length);
 					cache = bigger; scafCache = cache;
 				}
-				cache[id] = (sbyte)(is_ ? 1 : -1);
+				cache[id] = (sbyte)(isScaf ? 1 : -1);
 			}
-			return is_;
+			return isScaf;
 		}
 		public static long ScafCalls;
 		void PatchScaffolding()
