@@ -28,7 +28,7 @@ namespace CyriDex
         /// Throws, with the function name as the message, when GLFW returns a zero pointer, so no
         /// caller gets an unbound entry point.
         /// </summary>
-        internal static IntPtr fv(string n)
+        internal static IntPtr GetProc(string n)
         {
             var p = GLFW.GetProcAddress(n);
             if (p == IntPtr.Zero) throw new Exception(n);
@@ -53,16 +53,16 @@ namespace CyriDex
             tried = true;
             try
             {
-                genQueries = (delegate* unmanaged<int, uint*, void>)fv("glGenQueries");
-                deleteQueries = (delegate* unmanaged<int, uint*, void>)fv("glDeleteQueries");
-                beginQuery = (delegate* unmanaged<uint, uint, void>)fv("glBeginQuery");
-                endQuery = (delegate* unmanaged<uint, void>)fv("glEndQuery");
-                getQueryObjectuiv = (delegate* unmanaged<uint, uint, uint*, void>)fv("glGetQueryObjectuiv");
-                beginConditional = (delegate* unmanaged<uint, uint, void>)fv("glBeginConditionalRender");
-                endConditional = (delegate* unmanaged<void>)fv("glEndConditionalRender");
-                getBooleanv = (delegate* unmanaged<uint, byte*, void>)fv("glGetBooleanv");
-                colorMask = (delegate* unmanaged<byte, byte, byte, byte, void>)fv("glColorMask");
-                depthMask = (delegate* unmanaged<byte, void>)fv("glDepthMask");
+                genQueries = (delegate* unmanaged<int, uint*, void>)GetProc("glGenQueries");
+                deleteQueries = (delegate* unmanaged<int, uint*, void>)GetProc("glDeleteQueries");
+                beginQuery = (delegate* unmanaged<uint, uint, void>)GetProc("glBeginQuery");
+                endQuery = (delegate* unmanaged<uint, void>)GetProc("glEndQuery");
+                getQueryObjectuiv = (delegate* unmanaged<uint, uint, uint*, void>)GetProc("glGetQueryObjectuiv");
+                beginConditional = (delegate* unmanaged<uint, uint, void>)GetProc("glBeginConditionalRender");
+                endConditional = (delegate* unmanaged<void>)GetProc("glEndConditionalRender");
+                getBooleanv = (delegate* unmanaged<uint, byte*, void>)GetProc("glGetBooleanv");
+                colorMask = (delegate* unmanaged<byte, byte, byte, byte, void>)GetProc("glColorMask");
+                depthMask = (delegate* unmanaged<byte, void>)GetProc("glDepthMask");
                 Ok = true;
             }
             catch (Exception e) { Error = e.Message; }
