@@ -170,7 +170,7 @@ namespace CyriDex
 
         private static ItemStack[] BarrelStacks(BlockEntityBarrel be)
         {
-            return new[] { ((BlockEntityContainer)be).Inventory[0].Itemstack, ((BlockEntityContainer)be).Inventory[1].Itemstack };
+            return new[] { be.Inventory[0].Itemstack, be.Inventory[1].Itemstack };
         }
 
         public static bool BarrelPrefix(BlockEntityBarrel __instance, IPlayer byPlayer, out bool __state)
@@ -275,7 +275,7 @@ namespace CyriDex
 
             public static Snap Of(ItemStack[] st)
             {
-                Snap snap = new Snap { Refs = st, Copies = new ItemStack[st.Length], Sizes = new int[st.Length] };
+                Snap snap = new Snap { Refs = (ItemStack[])st.Clone(), Copies = new ItemStack[st.Length], Sizes = new int[st.Length] };
                 for (int i = 0; i < st.Length; i++)
                 {
                     if (st[i] != null)
@@ -284,7 +284,6 @@ namespace CyriDex
                         snap.Sizes[i] = st[i].StackSize;
                     }
                 }
-                snap.Refs = (ItemStack[])st.Clone();
                 return snap;
             }
 
