@@ -168,7 +168,7 @@ public static class CyriDexOpts
     /// Applies the same checks as SetChoice except the unchanged-value test, and it also accepts a
     /// null choice. It saves even when the level is unchanged and posts no chat message.
     /// </summary>
-    public static void SetChoiceQuiet(CyriDexOpts.Choice c, int v)
+    public static void SetChoiceQuiet(Choice c, int v)
     {
         if (c == null || c.Locked?.Invoke() != null || v < 0 || v >= c.Values.Length) return;
         c.Set(v);
@@ -176,7 +176,7 @@ public static class CyriDexOpts
     }
 
     // Applies and saves a level, then tells the player in chat.
-    public static void SetChoice(CyriDexOpts.Choice c, int v)
+    public static void SetChoice(Choice c, int v)
     {
         // c must not be null here. Setting the current value again is a no-op, so nothing is saved
         // and no message is shown.
