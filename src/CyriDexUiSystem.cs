@@ -29,11 +29,11 @@ public class CyriDexUiSystem : ModSystem
     public void Toggle()
     {
         if (dlg != null && dlg.IsOpened()) { dlg.TryClose(); return; }
-        CyriDexClientSystem lp = CyriDexClientSystem.Instance;
+        CyriDexClientSystem client = CyriDexClientSystem.Instance;
         // Without CyriDexClientSystem.Instance the hotkey does nothing. Once created, the dialog
         // is kept and reopened rather than rebuilt.
-        if (lp == null) return;
-        dlg ??= new LodSettingsDialog(capi, lp);
+        if (client == null) return;
+        dlg ??= new LodSettingsDialog(capi, client);
         dlg.TryOpen();
     }
 
