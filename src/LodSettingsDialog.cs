@@ -290,7 +290,7 @@ namespace CyriDex
         /// arrives as 8192, and 12.6 arrives as 13.
         /// </summary>
         static GF.Widget NumField(double value, double min, double max, Action<double> set) =>
-            new GIN.NumericField((float)Math.Round(value), 1f, x => set(Math.Clamp(Math.Round((double)x), min, max)),
+            new GIN.NumericField((float)Math.Round(value), 1f, x => set(Math.Clamp(Math.Round(x), min, max)),
                 new GP.BoxStyle { Width = FieldW, Height = 28 });
 
         static GF.Widget Num(string nameKey, string descKey, string unitKey, double value, double min, double max, Action<double> set) =>
