@@ -561,8 +561,8 @@ namespace CyriDex
         // Toggle row; the hover tooltip carries the description plus the server note.
         static GF.Widget OptRow(CyriDexOpts.Opt o, bool sp, LodSettingsView v)
         {
-            // off disables the plate for server options when the game is not single-player.
-            bool on = o.Get(), off = o.Server && !sp;
+            // serverOnly disables the plate for server options when the game is not single-player.
+            bool on = o.Get(), serverOnly = o.Server && !sp;
             // Server options always carry the server note in their tooltip, whether or not they
             // can be switched here.
             string desc = o.Desc + (o.Server ? " " + Lang.Get("cyridex:perfui-server-note") : "");
@@ -574,7 +574,7 @@ namespace CyriDex
                     // Sets the inverse of the state read at composition.
                     CyriDexOpts.Set(o, !on);
                     v.PerfChanged?.Invoke();
-                }, enabled: !off, desc: Lang.Get("cyridex:perfui-server-only"), width: 84, height: 26, fontSize: 12, toggleOn: on)
+                }, enabled: !serverOnly, desc: Lang.Get("cyridex:perfui-server-only"), width: 84, height: 26, fontSize: 12, toggleOn: on)
             ), desc);
         }
 
