@@ -72,7 +72,7 @@ namespace CyriDex
         /// OS thread and the second gathers the rest, and Finish prints the first as the
         /// main-thread share.
         /// </summary>
-        static readonly Dictionary<string, (long glob, long main)> byType = new Dictionary<string, (long, long)>();
+        static readonly Dictionary<string, (long main, long other)> byType = new Dictionary<string, (long, long)>();
         /// <summary>
         /// Indexed by the event's AllocationKind; Finish reads index 0 as small, 1 as large (LOH)
         /// and 2 as pinned.
@@ -163,7 +163,7 @@ namespace CyriDex
                     full.Append($", из них главный поток {main / 1048576.0 / win:0} МБ/с, другие потоки {(total - main) / 1048576.0 / win:0} МБ/с");
                 full.Append($". Сборки: gen0 {GC.CollectionCount(0) - g0}, gen1 {GC.CollectionCount(1) - g1}, gen2 {GC.CollectionCount(2) - g2}.");
 
-                var pairs = new List<KeyValuePair<string, (long glob, long main)>>();
+                var pairs = new List<KeyValuePair<string, (long main, long other)>>();
                 var rend = new List<KeyValuePair<string, Stat>>();
                 var tick = new List<KeyValuePair<string, Stat>>();
                 long kSmall, kLarge, kPinned;
@@ -171,7 +171,7 @@ namespace CyriDex
                 // dictionaries during enumeration.
                 lock (lk)
                 {
-                    pairs = byType.OrderByDescending(x => x.Value.glob + x.Value.main).ToList();
+                    pairs = byType.OrderByDescending(x => x.Value.main + x.Value.other).ToList();
                     rend = byRenderer.OrderByDescending(x => x.Value.Bytes).ToList();
                     tick = byTick.OrderByDescending(x => x.Value.Bytes).ToList();
                     kSmall = byKind[0]; kLarge = byKind[1]; kPinned = byKind[2];
@@ -186,10 +186,10 @@ namespace CyriDex
                     // an OS thread ID was obtained; Math.Max(1, …) keeps a zero total from
                     // dividing by zero.
                     full.Append("\nТипы: " + string.Join("; ", pairs.Take(6)
-                        .Select(t => $"{Short(t.Key)} {(t.Value.glob + t.Value.main) / 1048576.0:0} МБ" + (mainOsThread != 0 ? $" ({100.0 * t.Value.glob / Math.Max(1, t.Value.glob + t.Value.main):0}% гл.)" : ""))));
+                        .Select(t => $"{Short(t.Key)} {(t.Value.main + t.Value.other) / 1048576.0:0} МБ" + (mainOsThread != 0 ? $" ({100.0 * t.Value.main / Math.Max(1, t.Value.main + t.Value.other):0}% гл.)" : ""))));
                     note.Append("\n  По типам (выборка ~100 КБ; гл. — главный поток):");
                     foreach (var t in pairs.Take(40))
-                        note.Append($"\n    {(t.Value.glob + t.Value.main) / 1048576.0,9:0.0} МБ  гл. {t.Value.glob / 1048576.0,8:0.0}  {t.Key}");
+                        note.Append($"\n    {(t.Value.main + t.Value.other) / 1048576.0,9:0.0} МБ  гл. {t.Value.main / 1048576.0,8:0.0}  {t.Key}");
                 }
                 else
                 {
@@ -354,7 +354,7 @@ namespace CyriDex
                     byType.TryGetValue(k, out var s);
                     // The dictionary holds value tuples, so the updated pair is written back; a
                     // missing key starts from (0, 0).
-                    byType[k] = main ? (s.glob + bytes, s.main) : (s.glob, s.main + bytes);
+                    byType[k] = main ? (s.main + bytes, s.other) : (s.main, s.other + bytes);
                 }
             }
         }
