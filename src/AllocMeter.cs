@@ -464,12 +464,12 @@ namespace CyriDex
                 return 0;
             }
 
-            var api0 = (ICoreClientAPI)api;
+            var capi = (ICoreClientAPI)api;
             // The event manager instance is the first field of the world object whose declared
             // type is ClientEventManager.
-            var eventManager = api0.World.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            var eventManager = capi.World.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(x => x.FieldType == cemType)
-                ?.GetValue(api0.World);
+                ?.GetValue(capi.World);
             if (eventManager == null)
             {
                 patchNote += " менеджер событий не найден;";
