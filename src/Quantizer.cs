@@ -93,7 +93,7 @@ namespace CyriDex
         private static ulong Mix(ulong hash, ulong value)
         {
             // The multiply wraps modulo 2^64 in the default unchecked context.
-            hash = ((hash ^ value) * FnvPrime);
+            hash = (hash ^ value) * FnvPrime;
             // Folding the high bits down lets the next Mix see bits that the multiply pushed
             // upward.
             return hash ^ (hash >> 31);
@@ -131,7 +131,7 @@ namespace CyriDex
                 var material = (int)(cuboid >>> 24);
                 if (material >= materialCount)
                 {
-                    throw new System.ArgumentException("Invalid microblock cuboid.", nameof(cuboids));
+                    throw new ArgumentException("Invalid microblock cuboid.", nameof(cuboids));
                 }
 
                 var x1 = (int)(cuboid & 15U);
