@@ -264,7 +264,7 @@ namespace CyriDex
             }
 
             // This is the number of voxels along each cell edge: 8, 4 or 2 for sizes 2, 4 and 8.
-            var shape = 16 / size;
+            var cellEdge = 16 / size;
             for (var cx = 0; cx < size; cx++)
             {
                 for (var cy = 0; cy < size; cy++)
@@ -273,12 +273,12 @@ namespace CyriDex
                     {
                         // Клетка получает самый частый материал; при равенстве — меньший.
                         var distinctCount = 0;
-                        for (var x = cx * shape; x < (cx + 1) * shape; x++)
+                        for (var x = cx * cellEdge; x < (cx + 1) * cellEdge; x++)
                         {
-                            for (var y = cy * shape; y < (cy + 1) * shape; y++)
+                            for (var y = cy * cellEdge; y < (cy + 1) * cellEdge; y++)
                             {
                                 var row = (x << 8) | (y << 4);
-                                for (var z = cz * shape; z < (cz + 1) * shape; z++)
+                                for (var z = cz * cellEdge; z < (cz + 1) * cellEdge; z++)
                                 {
                                     var material = voxel[row | z];
                                     if (material != 0)
@@ -377,10 +377,10 @@ namespace CyriDex
                             z2++;
                         }
 
-                        // Cell bounds times shape give voxel bounds, and slot - 1 restores the
+                        // Cell bounds times cellEdge give voxel bounds, and slot - 1 restores the
                         // material; for example, with size 4, cells (0,0,0)-(2,4,1) become
                         // Pack(0,0,0,8,16,4,m).
-                        result.Add(Pack(cx * shape, cy * shape, cz * shape, x2 * shape, y2 * shape, z2 * shape, material - 1));
+                        result.Add(Pack(cx * cellEdge, cy * cellEdge, cz * cellEdge, x2 * cellEdge, y2 * cellEdge, z2 * cellEdge, material - 1));
                         for (var x = cx; x < x2; x++)
                         {
                             for (var y = cy; y < y2; y++)
