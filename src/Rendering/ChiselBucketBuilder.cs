@@ -192,12 +192,11 @@ public sealed class ChiselBucketBuilder
         if (_dirty.Count == 0) return 0;
         // One timestamp covers the whole pass. For example, a bucket merged at 1000 and dirtied
         // again at 1300 stays in _dirty until a drain that starts at 1500 or later.
-        long due = startTicks;
         _due.Clear();
         foreach (var key in _dirty)
         {
             // A bucket that has never been merged is always due.
-            if (!_lastMergeMs.TryGetValue(key, out long last) || due - last >= MergeMinIntervalMs)
+            if (!_lastMergeMs.TryGetValue(key, out long last) || startTicks - last >= MergeMinIntervalMs)
             {
                 _due.Add(key);
             }
@@ -208,7 +207,7 @@ public sealed class ChiselBucketBuilder
             // skipped or throws; a throw marks it dirty again.
             _dirty.Remove(key);
             bool forced = _forced.Remove(key);
-            _lastMergeMs[key] = due;
+            _lastMergeMs[key] = startTicks;
             // A bucket removed by InvalidateRegion or InvalidateBlock after being marked has
             // nothing left to merge.
             if (!_retained.TryGetValue(key, out var list)) continue;
