@@ -12,6 +12,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using Vintagestory.API.Client;
+using Vintagestory.API.Config;
 
 namespace CyriDex.Rendering;
 
@@ -505,7 +506,7 @@ public sealed class ChiselBucketBuilder
     /// Region coordinates times 32; for example, region (2, 0, -1) starts at block (64, 0, -32).
     /// </summary>
     private static (int X, int Y, int Z) RegionOrigin(ChunkRegionKey key)
-        => (key.X * 32, key.Y * 32, key.Z * 32);
+        => (key.X * GlobalConstants.ChunkSize, key.Y * GlobalConstants.ChunkSize, key.Z * GlobalConstants.ChunkSize);
 
     /// <summary>A leaf's page is its first texture id.</summary>
     private static int PageOf(ChiselBlockGeometry geo)
