@@ -13,7 +13,7 @@ using Vintagestory.API.Client;
 
 namespace CyriDex;
 
-public partial class GcMeter {
+public class GcMeter {
     public static volatile bool Running;
     public static string Last;
 
