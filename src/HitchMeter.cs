@@ -81,8 +81,8 @@ public class HitchMeter : IRenderer {
                 if (mb >= 4.0) why.Add($"выделено {mb:0} МБ");
                 long ch = LHUploadPerfSystem.ChunksUploaded - chunks;
                 if (ch > 0) why.Add($"залито чанков {ch}");
-                long ts = LHGearPerfSystem.TessCount - tess;
-                if (ts > 0) why.Add($"перетесселяция одежды {ts}");
+                long retessed = LHGearPerfSystem.TessCount - tess;
+                if (retessed > 0) why.Add($"перетесселяция одежды {retessed}");
                 if (why.Count == 0) why.Add("причина не видна (движок/другой мод)");
                 foreach (string w in why) {
                     // The tally key is the first word, plus the second for GC causes, so "GC gen2"
