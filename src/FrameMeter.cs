@@ -35,8 +35,7 @@ internal class FrameMeter : IRenderer
     {
         if (Running) return; // замер идёт — не удваивать
         Running = true; // метка «меряю» выставлена синхронно, а не в Render() первого кадра
-        var m = new FrameMeter(capi, sec);
-        capi.Event.RegisterRenderer(m, EnumRenderStage.Done, "cyridex-frames");
+        capi.Event.RegisterRenderer(new FrameMeter(capi, sec), EnumRenderStage.Done, "cyridex-frames");
     }
 
     public void OnRenderFrame(float dt, EnumRenderStage stage)
