@@ -52,11 +52,6 @@ public class LHOcclPerfSystem : ModSystem {
     static Harmony harmony;
     static ICoreClientAPI capi;
 
-    const uint GL_ANY_SAMPLES_PASSED = 0x8C2F;
-    const uint GL_QUERY_RESULT = 0x8866;
-    const uint GL_QUERY_RESULT_AVAILABLE = 0x8867;
-    const uint GL_QUERY_WAIT = 0x8E13;
-
     /// <summary>
     /// Set on any setup, GL or render failure; Frame, Begin and Report all check it, and only
     /// Dispose clears it.
@@ -163,7 +158,7 @@ public class LHOcclPerfSystem : ModSystem {
         if (e == null || !qs.TryGetValue(e.EntityId, out var q) || q.Frame != frame) return false;
         // In wait mode the GPU waits for the query result before it decides, so a hidden entity is
         // dropped in the same frame its box was tested.
-        GlFn.BeginConditionalRender(q.Id, GL_QUERY_WAIT);
+        GlFn.BeginConditionalRender(q.Id, GlFn.QUERY_WAIT);
         inCond = true;
         return true;
     }
@@ -298,8 +293,8 @@ public class LHOcclPerfSystem : ModSystem {
                 // Results are sampled for the statistics only, and only when ready, so the read
                 // never stalls. Each query is sampled every eighth frame, offset by its id: id 5
                 // is read on frames 3, 11, 19.
-                if (q.Issued && ((frame + (int)q.Id) & 7) == 0 && GlFn.QueryUint(q.Id, GL_QUERY_RESULT_AVAILABLE) != 0) {
-                    if (GlFn.QueryUint(q.Id, GL_QUERY_RESULT) != 0) Seen++;
+                if (q.Issued && ((frame + (int)q.Id) & 7) == 0 && GlFn.QueryUint(q.Id, GlFn.QUERY_RESULT_AVAILABLE) != 0) {
+                    if (GlFn.QueryUint(q.Id, GlFn.QUERY_RESULT) != 0) Seen++;
                     else Hid++;
                 }
                 // GL state is set up once, at the first box of the frame. Colour and depth writes
@@ -320,9 +315,9 @@ public class LHOcclPerfSystem : ModSystem {
                 vSize.Set(2f * half, (float)(top - bottom), 2f * half);
                 prog.Uniform("boxMin", vMin);
                 prog.Uniform("boxSize", vSize);
-                GlFn.BeginQuery(GL_ANY_SAMPLES_PASSED, q.Id);
+                GlFn.BeginQuery(GlFn.ANY_SAMPLES_PASSED, q.Id);
                 capi.Render.RenderMesh(cube);
-                GlFn.EndQuery(GL_ANY_SAMPLES_PASSED);
+                GlFn.EndQuery(GlFn.ANY_SAMPLES_PASSED);
                 q.Issued = true;
                 q.Frame = frame;
                 issued++;
