@@ -47,7 +47,7 @@ public class LHOcclPerfSystem : ModSystem {
     /// frame counts Frame calls and stamps each query, and Begin accepts only a query stamped with
     /// the current frame, so an entity skipped this frame is never hidden by an old result.
     /// </summary>
-    static int lastTestedFrame, frame;
+    static int testedLastFrame, frame;
     const string HarmonyId = "cyridex.occlperf";
     static Harmony harmony;
     static ICoreClientAPI capi;
@@ -336,7 +336,7 @@ public class LHOcclPerfSystem : ModSystem {
             }
         }
         Tested += issued;
-        lastTestedFrame = issued;
+        testedLastFrame = issued;
         // Every 600 frames, queries not issued since then are released.
         if (frame % 600 == 0) Prune();
     }
@@ -386,7 +386,7 @@ void main() { outColor = vec4(0.0); }
         if (broken) return "Существа за стенами: выключено (патч или OpenGL не встали, см. лог)";
         long dec = Seen + Hid;
         // The hidden share uses integer division. For example, Hid 30 and Seen 70 give 30 %.
-        return $"Существа за стенами: проверок за кадр {lastTestedFrame}, выборочно скрыто {(dec == 0 ? 0 : 100 * Hid / dec)} % ({Hid} из {dec})";
+        return $"Существа за стенами: проверок за кадр {testedLastFrame}, выборочно скрыто {(dec == 0 ? 0 : 100 * Hid / dec)} % ({Hid} из {dec})";
     }
 
     /// <summary>
