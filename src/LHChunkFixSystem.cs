@@ -67,7 +67,7 @@ public class LHChunkFixSystem : ModSystem
         // Number of vertical chunk parts, never below 1; MapSizeY 256 gives 8.
         int sy = Math.Max(1, ba.MapSizeY / 32);
 
-        int micro = 0, noData = 0, noMesh = 0, emptyMesh = 0, builds = 0, badRebuild = 0, crashes = 0, others = 0, mispl = 0, mplNoMesh = 0, ch = 0, unstuck = 0;
+        int micro = 0, noData = 0, noMesh = 0, emptyMesh = 0, emptyRebuilds = 0, unknownMaterial = 0, crashes = 0, others = 0, mispl = 0, mplNoMesh = 0, ch = 0, unstuck = 0;
         var examples = new List<string>();
         var other = new Dictionary<string, int>();
         var chNotes = new List<string>();
@@ -130,13 +130,13 @@ public class LHChunkFixSystem : ModSystem
                                     {
                                         // Stops at the first unknown material, whether it is null,
                                         // id 0 or has no code, so each entity adds at most one to
-                                        // badRebuild.
+                                        // unknownMaterial.
                                         foreach (int id in m.BlockIds)
                                         {
                                             var b = capi.World.GetBlock(id);
                                             if (b == null || b.Id == 0 || b.Code == null)
                                             {
-                                                badRebuild++;
+                                                unknownMaterial++;
                                                 if (examples.Count >= 8) break;
                                                 examples.Add($"неизвестный материал id {id} в {kv.Key}");
                                                 break;
@@ -154,7 +154,7 @@ public class LHChunkFixSystem : ModSystem
                                             var fresh = m.GenMesh();
                                             if (fresh == null || fresh.VerticesCount == 0)
                                             {
-                                                builds++;
+                                                emptyRebuilds++;
                                                 if (examples.Count < 8) examples.Add($"заново — пустая сетка в {kv.Key} (кубоидов {m.VoxelCuboids.Count}, материалов {m.BlockIds.Length})");
                                             }
                                             else if (redraw)
@@ -183,8 +183,8 @@ public class LHChunkFixSystem : ModSystem
                 }
 
         var s = new System.Text.StringBuilder();
-        s.Append($"Клиент, колонка {cx},{cz} (радиус {r}): частей с блок-сущностями {ch}; резных {micro}: без данных {noData}, неизвестный материал {badRebuild}, ");
-        s.Append($"сетки нет {noMesh}, сетка пустая {emptyMesh}, заново пустая {builds}, сборка падает {crashes}. Прочих блок-сущностей {others}");
+        s.Append($"Клиент, колонка {cx},{cz} (радиус {r}): частей с блок-сущностями {ch}; резных {micro}: без данных {noData}, неизвестный материал {unknownMaterial}, ");
+        s.Append($"сетки нет {noMesh}, сетка пустая {emptyMesh}, заново пустая {emptyRebuilds}, сборка падает {crashes}. Прочих блок-сущностей {others}");
         // Lists only the six most frequent other types, most frequent first.
         if (other.Count > 0) s.Append(" (").Append(string.Join(", ", other.OrderByDescending(x => x.Value).Take(6).Select(x => x.Key + " " + x.Value))).Append(')');
         s.Append($". НЕ НА МЕСТЕ (ключ/позиция/часть не совпадают): {mispl}, из них резных без сетки {mplNoMesh}");
