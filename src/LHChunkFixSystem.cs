@@ -14,6 +14,7 @@ using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
@@ -63,9 +64,9 @@ public class LHChunkFixSystem : ModSystem
         var ba = capi.World.BlockAccessor;
         // Chunk coordinates come from integer division by the 32-block chunk size: X=70.4 gives
         // 70/32=2.
-        int cx = (int)player.Pos.X / 32, cz = (int)player.Pos.Z / 32;
+        int cx = (int)player.Pos.X / GlobalConstants.ChunkSize, cz = (int)player.Pos.Z / GlobalConstants.ChunkSize;
         // Number of vertical chunk parts, never below 1; MapSizeY 256 gives 8.
-        int sy = Math.Max(1, ba.MapSizeY / 32);
+        int sy = Math.Max(1, ba.MapSizeY / GlobalConstants.ChunkSize);
 
         int micro = 0, noData = 0, noMesh = 0, emptyMesh = 0, emptyRebuilds = 0, unknownMaterial = 0, crashes = 0, others = 0, mispl = 0, mplNoMesh = 0, ch = 0, unstuck = 0;
         var examples = new List<string>();
@@ -92,7 +93,7 @@ public class LHChunkFixSystem : ModSystem
                         chM++;
                         if (m.Mesh == null) noMeshButData++;
                     }
-                    if (chM > 0) chNotes.Add($"часть {wx},{cy},{wz} (y {cy * 32}–{cy * 32 + 31}): резных {chM}, без сетки {noMeshButData}; {ChunkState(chunk)}");
+                    if (chM > 0) chNotes.Add($"часть {wx},{cy},{wz} (y {cy * GlobalConstants.ChunkSize}–{(cy + 1) * GlobalConstants.ChunkSize - 1}): резных {chM}, без сетки {noMeshButData}; {ChunkState(chunk)}");
 
                     // Runs before the per-entity pass, only in redraw mode, and counts each part
                     // handed to Unstick.
@@ -261,7 +262,7 @@ public class LHChunkFixSystem : ModSystem
         if (!key.Equals(pos) || key.dimension != 0 || pos.dimension != 0) return true;
         // The entity must also fall inside the chunk part being scanned, using InternalY for the
         // vertical index. Position (70,100,5) matches part 2,3,0.
-        return pos.X / 32 != cx || pos.InternalY / 32 != cy || pos.Z / 32 != cz;
+        return pos.X / GlobalConstants.ChunkSize != cx || pos.InternalY / GlobalConstants.ChunkSize != cy || pos.Z / GlobalConstants.ChunkSize != cz;
     }
 
     public override void StartServerSide(ICoreServerAPI api)
@@ -286,8 +287,8 @@ public class LHChunkFixSystem : ModSystem
         if (sp?.Entity == null) return TextCommandResult.Error("Нужен игрок");
         r = Math.Clamp(r, 0, 2);
         var ba = api.World.BlockAccessor;
-        int cx = (int)sp.Entity.Pos.X / 32, cz = (int)sp.Entity.Pos.Z / 32;
-        int sy = Math.Max(1, ba.MapSizeY / 32);
+        int cx = (int)sp.Entity.Pos.X / GlobalConstants.ChunkSize, cz = (int)sp.Entity.Pos.Z / GlobalConstants.ChunkSize;
+        int sy = Math.Max(1, ba.MapSizeY / GlobalConstants.ChunkSize);
 
         int ghosts = 0, removed = 0, classMismatch = 0, micro = 0, emptyMicro = 0, resent = 0, mispl = 0, moved = 0;
         var notes = new List<string>();
@@ -328,7 +329,7 @@ public class LHChunkFixSystem : ModSystem
                                     : null;
                                 if (target != null)
                                 {
-                                    var dest = ba.GetChunk(target.X / 32, target.Y / 32, target.Z / 32);
+                                    var dest = ba.GetChunk(target.X / GlobalConstants.ChunkSize, target.Y / GlobalConstants.ChunkSize, target.Z / GlobalConstants.ChunkSize);
                                     // Moves only when the destination part is loaded and the slot
                                     // is empty or already holds this same entity; otherwise the
                                     // entry stays and is counted only in mispl.
