@@ -102,7 +102,7 @@ public class LHClientPerfSystem : ModSystem
             Patch(AccessTools.DeclaredMethod(typeof(FirepitContentsRenderer), "SetContents"),
                 "FireSetContentsPrefix");
 
-        (System.Type type, string field, string sub)[] cull =
+        (Type type, string field, string sub)[] cull =
         {
             (typeof(IngotMoldRenderer), "pos", null),
             (typeof(ToolMoldRenderer), "pos", null),
