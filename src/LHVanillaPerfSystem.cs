@@ -104,7 +104,7 @@ namespace CyriDex
             // Resolves patch method names on this class and passes them to Harmony in the order
             // prefix, postfix, transpiler, finalizer; a missing target or a failed patch only logs
             // a warning, and that method stays vanilla.
-            void ApplyTwo(MethodBase m, string pre = null, string post = null, string fin = null, string tr = null)
+            void Patch(MethodBase m, string pre = null, string post = null, string fin = null, string tr = null)
             {
                 if (m == null)
                 {
@@ -127,15 +127,15 @@ namespace CyriDex
 
             // A finalizer is used instead of a postfix so that, even if Update throws, the pass is
             // closed and one MarkDirty still goes out.
-            ApplyTwo(AccessTools.DeclaredMethod(typeof(BlockEntityFastForwardGrowth), "Update", new[] { typeof(float) }),
+            Patch(AccessTools.DeclaredMethod(typeof(BlockEntityFastForwardGrowth), "Update", new[] { typeof(float) }),
                 "BushUpdatePrefix", null, "BushUpdateFinalizer");
             // The patch sits on the base BlockEntity and sees every block entity's MarkDirty; the
             // prefix filters by coalesceBe.
-            ApplyTwo(AccessTools.DeclaredMethod(typeof(BlockEntity), "MarkDirty", new[] { typeof(bool), typeof(IPlayer) }),
+            Patch(AccessTools.DeclaredMethod(typeof(BlockEntity), "MarkDirty", new[] { typeof(bool), typeof(IPlayer) }),
                 "MarkDirtyPrefix");
             // Patching the base method covers every container subclass that registers its tick
             // through it.
-            ApplyTwo(AccessTools.DeclaredMethod(typeof(BlockEntity), "RegisterGameTickListener",
+            Patch(AccessTools.DeclaredMethod(typeof(BlockEntity), "RegisterGameTickListener",
                 new[] { typeof(Action<float>), typeof(int), typeof(int) }), "RegisterTickPrefix");
 
             // Resolved by name; on a dedicated server it can be null, BuildUnreg then returns null
@@ -146,7 +146,7 @@ namespace CyriDex
             // nothing to run without it.
             if (unregFast != null)
             {
-                ApplyTwo(AccessTools.DeclaredMethod(cem, "UnregisterRenderer", new[] { typeof(IRenderer), typeof(EnumRenderStage) }),
+                Patch(AccessTools.DeclaredMethod(cem, "UnregisterRenderer", new[] { typeof(IRenderer), typeof(EnumRenderStage) }),
                     "UnregisterPrefix");
             }
 
@@ -154,7 +154,7 @@ namespace CyriDex
             {
                 // Each method is patched on its own, so if one is missing the other is still
                 // rewritten.
-                ApplyTwo(AccessTools.DeclaredMethod(typeof(AnimationManager), name, new[] { typeof(float) }), tr: "AnyTranspiler");
+                Patch(AccessTools.DeclaredMethod(typeof(AnimationManager), name, new[] { typeof(float) }), tr: "AnyTranspiler");
             }
         }
 
@@ -265,7 +265,7 @@ namespace CyriDex
                 // ahead as usual.
                 if (!CTick || millisecondInterval != 10000 || !(__instance is BlockEntityContainer)
                     || __instance.Api?.Side != EnumAppSide.Client
-                    || onGameTick == null || onGameTick.Target != (object)__instance || onGameTick.Method.Name != "OnTick") return true;
+                    || onGameTick == null || onGameTick.Target != __instance || onGameTick.Method.Name != "OnTick") return true;
                 var ct = __instance.GetType();
                 bool noop;
                 lock (noopType)
