@@ -87,7 +87,7 @@ namespace CyriDex
             // Patches m with the prefix named pre on this class and returns whether it took; a
             // missing method or a failed patch is logged under the label what and leaves that
             // feature unpatched.
-            bool P(System.Reflection.MethodBase m, string what, string pre)
+            bool TryPatch(System.Reflection.MethodBase m, string what, string pre)
             {
                 if (m == null) { api.Logger.Warning(
                     "[cyridex] animperf: {0} — метод не найден, правка выключена", what); return false; }
@@ -99,7 +99,7 @@ namespace CyriDex
             var orf = AccessTools.DeclaredMethod(typeof(AnimatableRenderer),
                 nameof(AnimatableRenderer.OnRenderFrame),
                 new[] { typeof(float), typeof(EnumRenderStage) });
-            P(orf, "animcull", nameof(AnimatablePrefix));
+            TryPatch(orf, "animcull", nameof(AnimatablePrefix));
 
             // The transpiler targets the same OnRenderFrame as the cull prefix; exactly one
             // float[16] site is expected, and any other count, including zero, is logged.
@@ -121,7 +121,7 @@ namespace CyriDex
                 {
                     wWinch = AccessTools.FieldRefAccess<object>(wt, "Winch");
                     wDepth = AccessTools.FieldRefAccess<float>(wt, "lastBucketDepth");
-                    P(AccessTools.DeclaredMethod(wt, "OnRenderFrame",
+                    TryPatch(AccessTools.DeclaredMethod(wt, "OnRenderFrame",
                         new[] { typeof(float), typeof(EnumRenderStage) }),
                       "winch", nameof(WinchPrefix));
                 }
@@ -148,7 +148,7 @@ namespace CyriDex
                 amEntity = AccessTools.FieldRefAccess<AnimationManager, Entity>("entity");
                 // If the entity field or the OnClientFrame patch is missing, lodBroken holds a
                 // localized reason, exposed through LodLocked.
-                if (!P(AccessTools.DeclaredMethod(typeof(AnimationManager),
+                if (!TryPatch(AccessTools.DeclaredMethod(typeof(AnimationManager),
                         nameof(AnimationManager.OnClientFrame), new[] { typeof(float) }),
                         "animlod", nameof(AnimLodPrefix)))
                     lodBroken = Lang.Get("cyridex:perfui-agr-broken");
