@@ -156,12 +156,12 @@ namespace CyriDex {
         /// <summary>
         /// Yields false, not an exception, when any link from the API to the game mode is null.
         /// </summary>
-        static bool IsCreative(ICoreClientAPI capi) => (capi?.World)?.Player?.WorldData?.CurrentGameMode == EnumGameMode.Creative;
+        static bool IsCreative(ICoreClientAPI capi) => capi?.World?.Player?.WorldData?.CurrentGameMode == EnumGameMode.Creative;
 
         // ——— 2: поиск творческого инвентаря строится лишь в творческом режиме ———
         public static bool SearchPrefix(object __instance, IWorldAccessor world, ref Dictionary<int, string> __result) {
             try {
-                if (Search && ((world?.Api as ICoreClientAPI)?.World?.Player?.WorldData) != null && !IsCreative((ICoreClientAPI)world.Api)) {
+                if (Search && (world?.Api as ICoreClientAPI)?.World?.Player?.WorldData != null && !IsCreative((ICoreClientAPI)world.Api)) {
                     searchPending = true;                     // построим при переходе в творческий режим или вводе в поиск
                     SearchSkipped++;
                     __result = fTabCache?.GetValue(__instance) as Dictionary<int, string>;
