@@ -166,7 +166,7 @@ namespace CyriDex
             // is.
             if (!string.IsNullOrEmpty(be.BlockName)) return null;
             if (be.DecorIds != null && be.DecorIds.Any(d => d != 0)) return null;
-            Vintagestory.API.Datastructures.TreeAttribute tree = new Vintagestory.API.Datastructures.TreeAttribute();
+            TreeAttribute tree = new TreeAttribute();
             be.ToTreeAttributes(tree);
             if (tree.HasAttribute("originalCuboids")) return null;
             // Bits 10–19 of "rotation" minus 360; the default 368640 gives 368640 >> 10 = 360, so
