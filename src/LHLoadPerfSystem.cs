@@ -233,8 +233,8 @@ public class LHLoadPerfSystem : ModSystem
     {
         var css = AccessTools.TypeByName("Vintagestory.Client.NoObf.ClientSystemStartup");
         var stm = AccessTools.TypeByName("Vintagestory.Client.NoObf.ShapeTesselatorManager");
-        var blocksMethod = AccessTools.TypeByName("Vintagestory.Common.BlockTypeNet");
-        var itemMethod = AccessTools.TypeByName("Vintagestory.Common.ItemTypeNet");
+        var blockNet = AccessTools.TypeByName("Vintagestory.Common.BlockTypeNet");
+        var itemNet = AccessTools.TypeByName("Vintagestory.Common.ItemTypeNet");
         // Without the startup or tesselator class nothing is patched, not even the timers.
         if (css == null || stm == null)
         {
@@ -265,7 +265,7 @@ public class LHLoadPerfSystem : ModSystem
             catch (Exception e) { log.Warning("[cyridex] loadperf: {0} — loadslice не встал: {1}", m, e.Message); }
         }
 
-        foreach (var t in new[] { blocksMethod, itemMethod })
+        foreach (var t in new[] { blockNet, itemNet })
         {
             // The reader is the first declared method whose name starts with Read and ends with
             // TypePacket, and it must contain at least one Parse call.
