@@ -194,15 +194,15 @@ namespace CyriDex
             var center = new Vec3d(8, 8, 8);
             foreach (var element in shape.Elements)
             {
-                var (corner, reach) = Bound(element, Vec3d.Zero);
-                best = Math.Max(best, corner.DistanceTo(center) + reach);
+                var (pivot, reach) = Bound(element, Vec3d.Zero);
+                best = Math.Max(best, pivot.DistanceTo(center) + reach);
             }
             return (float)(best / 16.0);
         }
 
         // Центр вращения элемента и наибольшее расстояние от него до вершин куба
         // и дочерних элементов, умноженное на наибольший масштаб (не меньше 1).
-        static (Vec3d corner, double reach) Bound(ShapeElement e, Vec3d offset)
+        static (Vec3d pivot, double reach) Bound(ShapeElement e, Vec3d offset)
         {
             // A missing From becomes the origin, and a missing To collapses the box onto From. A
             // missing pivot sits at offset itself.
