@@ -24,7 +24,7 @@ using Vintagestory.GameContent;
 namespace CyriDex;
 
 /// <summary>
-/// §K — клиентская перф-половина:
+/// Клиентская перф-половина:
 /// A) речь: EntityTalkUtil регистрирует рендерер, который переживает смерть сущности — снимаем его.
 /// B) гнездовые коробки не перерисовываются, если содержимое не изменилось.
 /// C) костёр — меш содержимого переиспользуется для того же предмета.
@@ -102,7 +102,7 @@ public class LHClientPerfSystem : ModSystem
             Patch(AccessTools.DeclaredMethod(typeof(FirepitContentsRenderer), "SetContents"),
                 "FireSetContentsPrefix");
 
-        (System.Type type, string field, string sub)[] cull =
+        (Type type, string field, string sub)[] cull =
         {
             (typeof(IngotMoldRenderer), "pos", null),
             (typeof(ToolMoldRenderer), "pos", null),

@@ -290,7 +290,7 @@ namespace CyriDex
         /// arrives as 8192, and 12.6 arrives as 13.
         /// </summary>
         static GF.Widget NumField(double value, double min, double max, Action<double> set) =>
-            new GIN.NumericField((float)Math.Round(value), 1f, x => set(Math.Clamp(Math.Round((double)x), min, max)),
+            new GIN.NumericField((float)Math.Round(value), 1f, x => set(Math.Clamp(Math.Round(x), min, max)),
                 new GP.BoxStyle { Width = FieldW, Height = 28 });
 
         static GF.Widget Num(string nameKey, string descKey, string unitKey, double value, double min, double max, Action<double> set) =>
@@ -561,8 +561,8 @@ namespace CyriDex
         // Toggle row; the hover tooltip carries the description plus the server note.
         static GF.Widget OptRow(CyriDexOpts.Opt o, bool sp, LodSettingsView v)
         {
-            // off disables the plate for server options when the game is not single-player.
-            bool on = o.Get(), off = o.Server && !sp;
+            // serverOnly disables the plate for server options when the game is not single-player.
+            bool on = o.Get(), serverOnly = o.Server && !sp;
             // Server options always carry the server note in their tooltip, whether or not they
             // can be switched here.
             string desc = o.Desc + (o.Server ? " " + Lang.Get("cyridex:perfui-server-note") : "");
@@ -574,7 +574,7 @@ namespace CyriDex
                     // Sets the inverse of the state read at composition.
                     CyriDexOpts.Set(o, !on);
                     v.PerfChanged?.Invoke();
-                }, enabled: !off, desc: Lang.Get("cyridex:perfui-server-only"), width: 84, height: 26, fontSize: 12, toggleOn: on)
+                }, enabled: !serverOnly, desc: Lang.Get("cyridex:perfui-server-only"), width: 84, height: 26, fontSize: 12, toggleOn: on)
             ), desc);
         }
 
